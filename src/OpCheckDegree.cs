@@ -1,0 +1,289 @@
+using Calculators;
+
+using Operators.Utils;
+
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+
+namespace Operators
+{
+    /// <summary>
+    /// Measures three fitted edge lines of a part: the three pairwise angles in degrees, and the
+    /// distance from a reference spot's centre to each line.
+    /// </summary>
+    public class OpCheckDegree : EmptyOperator, ICalculator, ICloneable
+    {
+        private int grayStart;
+        private int grayEnd;
+        private double opening;
+        private bool isCluster;
+        private int minArea;
+        private string errorDegree;
+        private string grayType;
+        private bool isMax;
+
+        public override string Type
+        {
+            get
+            {
+                return "缺陷检测";
+            }
+        }
+        public override string Mode
+        {
+            get
+            {
+                return "度数或弧度测量";
+            }
+        }
+        public override string Help
+        {
+            get
+            {
+                return "";
+            }
+        }
+        public override bool ROI
+        {
+            get
+            {
+                return false;
+            }
+        }
+        public override bool MODEL
+        {
+            get
+            {
+                return true;
+            }
+        }
+        public override bool VALUE
+        {
+            get
+            {
+                return true;
+            }
+        }
+
+
+        /// <summary>
+        /// The order here must match the indices SetParameters reads: 0 grayStart through 7 isMax.
+        /// </summary>
+        public override List<object> GetParameters()
+        {
+            var retvalue = new List<object>();
+            retvalue.Add(grayStart);
+            retvalue.Add(grayEnd);
+            retvalue.Add(opening);
+            retvalue.Add(isCluster);
+            retvalue.Add(minArea);
+            retvalue.Add(errorDegree);
+            retvalue.Add(grayType);
+            retvalue.Add(isMax);
+            return retvalue;
+        }
+        public override void SetParameters(List<object> para)
+        {
+            try
+            {
+                // The fields are read only when at least 8 entries are given. A shorter list keeps
+                // the current values but the panel is still rebuilt.
+                if (para.Count > 7)
+                {
+                    grayStart = Convert.ToInt32(para[0]);
+                    grayEnd = Convert.ToInt32(para[1]);
+                    opening = Convert.ToInt32(para[2]);
+                    isCluster = Convert.ToBoolean(para[3]);
+                    minArea = Convert.ToInt32(para[4]);
+                    errorDegree = Convert.ToString(para[5]);
+                    grayType = Convert.ToString(para[6]);
+                    isMax = Convert.ToBoolean(para[7]);
+                }
+                createParaGroup();
+            }
+            catch (Exception) { throw; }
+        }
+
+        public OpCheckDegree()
+        {
+            grayStart = 0;
+            grayEnd = 255;
+            opening = 1;
+            isCluster = false;
+            minArea = 20;
+            errorDegree = "dark";
+            grayType = "绝对灰度";
+            isMax = false;
+            createParaGroup();
+        }
+
+        /// <summary>
+        /// Rebuilds the settings panel from the current fields. It runs again whenever the gray
+        /// mode changes, so the sliders shown always match that mode.
+        /// </summary>
+        private void createParaGroup()
+        {
+            paras.clear();
+            paras.addParameter("黑/白点", errorDegree, new string[] { "dark", "light" },
+                (object sender, EventArgs e) => { var cb = (ComboBox)sender; errorDegree = (string)cb.SelectedItem; });
+            // Changing the mode rebuilds and refreshes the panel, so the absolute and relative
+            // sliders swap at once.
+            paras.addParameter("灰度模式", grayType, new string[] { "绝对灰度", "相对灰度" },
+                (object sender, EventArgs e) => { var cb = (ComboBox)sender; grayType = (string)cb.SelectedItem; createParaGroup(); paras.Refresh(); });
+            if (grayType == "绝对灰度")
+            {
+                paras.addParameter("灰度起始", grayStart, 0, 255, 1,
+                    (object sender, EventArgs e) => { var tb = (TrackBar)sender; grayStart = tb.Value; });
+                paras.addParameter("灰度结束", grayEnd, 0, 255, 1,
+                    (object sender, EventArgs e) => { var tb = (TrackBar)sender; grayEnd = tb.Value; });
+            }
+            else
+            {
+                // In relative mode grayStart is reused as the smoothing factor, whose slider spans
+                // 1..10. It is clamped before the slider is built, so 0 becomes 1 and 255 becomes
+                // 10. Switching back to absolute mode keeps the clamped value.
+                if (grayStart > 10)
+                {
+                    grayStart = 10;
+                }
+                else if (grayStart < 1)
+                {
+                    grayStart = 1;
+                }
+                paras.addParameter("平滑系数", grayStart, 1, 10, 1,
+                    (object sender, EventArgs e) => { var tb = (TrackBar)sender; grayStart = tb.Value; });
+                paras.addParameter("灰度差异", grayEnd, 1, 255, 1,
+                    (object sender, EventArgs e) => { var tb = (TrackBar)sender; grayEnd = tb.Value; });
+            }
+
+            paras.addParameter("去噪", opening, 1.0, 20.0, 0.1,
+                (object sender, EventArgs e) => { var tb = (NumericUpDown)sender; opening = Convert.ToDouble(tb.Value);  });
+            paras.addParameter("坏点最小面积", minArea, 0, 999, 1,
+                (object sender, EventArgs e) => { var tb = (TrackBar)sender; minArea = tb.Value; });
+            paras.addParameter("取最大点", isMax,
+                (object sender, EventArgs e) => { var cb = (CheckBox)sender; isMax = cb.Checked; });
+            paras.addParameter("相邻聚类", isCluster,
+                (object sender, EventArgs e) => { var cb = (CheckBox)sender; isCluster = cb.Checked; });
+
+        }
+
+        //算法处理
+        public override void Calculate(HWindowPlusControl window = null, int time = 0)
+        {
+            // Timing restarts only when no window is passed. It is stopped in finally either way.
+            if (window == null)
+                CalcTimeSW.Restart();
+
+            HObject srcImg, modelImg, mCalcImage, mCalcRegion, X1, X1_2, Y1, Y1_2, pReg, lReg;
+            HObject skeletonContours, segmentContours, lineContours;
+            HTuple foreImg = null, backImg = null, ErrReg = null, tolErrReg = null;
+            HTuple w = null, h = null, WindowHandle_2 = null;
+            HOperatorSet.GenEmptyObj(out mCalcImage);
+            HOperatorSet.GenEmptyObj(out mCalcRegion);
+            HOperatorSet.GenEmptyObj(out X1);
+            HOperatorSet.GenEmptyObj(out X1_2);
+            HOperatorSet.GenEmptyObj(out Y1);
+            HOperatorSet.GenEmptyObj(out Y1_2);
+            HOperatorSet.GenEmptyObj(out pReg);
+            HOperatorSet.GenEmptyObj(out lReg);
+            HOperatorSet.GenEmptyObj(out skeletonContours);
+            HOperatorSet.GenEmptyObj(out segmentContours);
+            HOperatorSet.GenEmptyObj(out lineContours);
+            try
+            {
+                // 加载原图和模板
+                LoadAll(out srcImg, out modelImg);
+                // Closes the previous debug window before a new one is pushed, so repeated runs do
+                // not pile up windows.
+                if (HDevWindowStack.IsOpen())
+                    HOperatorSet.CloseWindow(HDevWindowStack.Pop());
+
+                mCalcImage.Dispose();
+                HOperatorSet.ReadImage(out mCalcImage,"F:/图1.png");
+                mCalcRegion.Dispose();
+            	// Keeps rows 75..400 and columns 0..400, so w and h are the size of that crop.
+            	HOperatorSet.CropRectangle1(mCalcImage, out mCalcRegion, 75, 0, 400, 400);
+            	HOperatorSet.GetImageSize(mCalcRegion, out w, out h);
+            	HOperatorSet.SetWindowAttr("background_color","black");
+            	HOperatorSet.OpenWindow(0,0,w,h,0,"","",out WindowHandle_2);
+            	HDevWindowStack.Push(WindowHandle_2);
+            	if (HDevWindowStack.IsOpen())
+            		HOperatorSet.DispObj(mCalcRegion, HDevWindowStack.GetActive());
+                X1.Dispose();
+            	// Dark pixels, gray 0..112, form the spot and the part outline.
+            	HOperatorSet.Threshold(mCalcRegion, out X1, 0, 112);
+                Y1.Dispose();
+            	HOperatorSet.Connection(X1, out Y1);
+                X1_2.Dispose();
+            	// Sorted by column from left to right: the first region is the reference spot and
+            	// the second is the part whose edges are measured.
+            	HOperatorSet.SortRegion(Y1, out X1_2, "upper_left", "true", "column");
+                Y1_2.Dispose();
+            	HOperatorSet.SelectObj(X1_2, out Y1_2, 1);
+                pReg.Dispose();
+            	HOperatorSet.SelectObj(X1_2, out pReg, 2);
+                lReg.Dispose();
+            	// Thins the part to one-pixel lines so the contours follow its edges.
+            	HOperatorSet.Skeleton(pReg, out lReg);
+                skeletonContours.Dispose();
+            	HOperatorSet.GenContoursSkeletonXld(lReg, out skeletonContours, 1, "filter");
+                segmentContours.Dispose();
+            	// Splits the contours into straight pieces and arcs, so that only the straight
+            	// pieces become lines.
+            	HOperatorSet.SegmentContoursXld(skeletonContours, out segmentContours, "lines_circles", 5, 4, 2);
+                lineContours.Dispose();
+            	// Keeps pieces of length 100..999. Indices 0, 1 and 2 are used below, so fewer
+            	// than three lines raises an exception that the catch records.
+            	HOperatorSet.SelectContoursXld(segmentContours, out lineContours, "contour_length", 100, 999, -0.5, 0.5);
+            	// For each line this gives its begin row, begin column, end row and end column, in
+            	// that order.
+            	HOperatorSet.FitLineContourXld(lineContours, "tukey", -1, 10, 5, 2, out foreImg, out backImg, out ErrReg, out tolErrReg, out HTuple covReg, out HTuple pieMin, out HTuple pieMax);
+            	HOperatorSet.AngleLl(foreImg.TupleSelect(0), backImg.TupleSelect(0), ErrReg.TupleSelect(0), tolErrReg.TupleSelect(0), foreImg.TupleSelect(1), backImg.TupleSelect(1), ErrReg.TupleSelect(1), tolErrReg.TupleSelect(1), out HTuple angleAll0_1);
+            	HOperatorSet.AngleLl(foreImg.TupleSelect(0), backImg.TupleSelect(0), ErrReg.TupleSelect(0), tolErrReg.TupleSelect(0), foreImg.TupleSelect(2), backImg.TupleSelect(2), ErrReg.TupleSelect(2), tolErrReg.TupleSelect(2), out HTuple angleAll0_2);
+            	HOperatorSet.AngleLl(foreImg.TupleSelect(1), backImg.TupleSelect(1), ErrReg.TupleSelect(1), tolErrReg.TupleSelect(1), foreImg.TupleSelect(2), backImg.TupleSelect(2), ErrReg.TupleSelect(2), tolErrReg.TupleSelect(2), out HTuple angleAll1_2);
+            	// AngleLl returns signed radians. Taking degrees and then the absolute value gives
+            	// 0..180, so a result of -0.5236 becomes 30.
+            	angleAll0_1 = angleAll0_1.TupleDeg().TupleAbs();
+            	angleAll0_2 = angleAll0_2.TupleDeg().TupleAbs();
+            	angleAll1_2 = angleAll1_2.TupleDeg().TupleAbs();
+            	// The centroid of the spot is the point whose distance to each line is measured.
+            	HOperatorSet.AreaCenter(Y1_2, out HTuple Area, out HTuple Row, out HTuple Column);
+            	HTuple dis = new HTuple();
+            	// The distances are appended in line order, so dis[i] belongs to line i.
+            	for (int lineIndex = 0; lineIndex <= 2; lineIndex++)
+            	{
+            		HOperatorSet.DistancePl(Row, Column, foreImg.TupleSelect(lineIndex), backImg.TupleSelect(lineIndex), ErrReg.TupleSelect(lineIndex), tolErrReg.TupleSelect(lineIndex), out HTuple distance);
+            		dis = dis.TupleConcat(distance);
+            	}
+
+                mCalcImage.Dispose();
+                mCalcRegion.Dispose();
+                X1.Dispose();
+                Y1.Dispose();
+                X1_2.Dispose();
+                Y1_2.Dispose();
+                pReg.Dispose();
+                lReg.Dispose();
+                skeletonContours.Dispose();
+                segmentContours.Dispose();
+                lineContours.Dispose();
+            }
+            catch (Exception e)
+            {
+                error = e.Message;
+                RecordResult(e);
+            }
+            //结算总时间
+            finally
+            {
+                CalcTimeSW.Stop();
+                // Forces collection so that HALCON objects released during the run free their
+                // memory promptly.
+                GC.Collect();
+            }
+        }
+
+    }
+}
