@@ -19,7 +19,7 @@ namespace Operators
             string[] nameAry = Directory.GetFiles(dir);
             foreach (var item in nameAry)
             {
-                teamplateNameList.Add(item.Replace(dir, "").Replace(".omc", ""));
+                teamplateNameList.Add(Path.GetFileName(item).Replace(".omc", ""));
             }
             return teamplateNameList.ToArray();
          
@@ -36,7 +36,7 @@ namespace Operators
             {
                 if (item.Contains("DotPrint"))
                 {
-                    teamplateNameList.Add(item.Replace(dir, "").Replace(".omc", ""));
+                    teamplateNameList.Add(Path.GetFileName(item).Replace(".omc", ""));
                 }
             }
             return teamplateNameList.ToArray();

@@ -113,7 +113,9 @@ namespace Operators
                 {
                     // A referenced image is copied into the target folder once, and the stored
                     // path becomes the bare file name. LoadAs rebuilds the full path from the
-                    // recipe folder.
+                    // recipe folder. The pack is brought up to date first, because the target file
+                    // is written from the packs below without another SavePara.
+                    op.SavePara();
                     string path = op.pack.imagePath;
                     if (path != "")
                     {
@@ -134,7 +136,9 @@ namespace Operators
                     }
                 }
                 //  保存其他原始文件
-                Save(des);
+                if (!File.Exists(des))
+                    File.Create(des).Close();
+                XmlUtils.Serializer(des, opList);
             }
             catch (InvalidOperationException)
             {
@@ -205,6 +209,7 @@ namespace Operators
                         // Turns the bare image file name written by SaveAs back into a path beside
                         // the loaded recipe file.
                         op.pack.imagePath = src_path + "\\" + path;
+                        op.calc.ImagePath = op.pack.imagePath;
                     }
 
                 }
@@ -254,8 +259,8 @@ namespace Operators
                             }
                             break;
                         case 1:     //  goto
-                            // Every step is skipped until one whose Name equals the stored goto
-                            // text exactly.
+                            // Every step is skipped until one whose Name equals the goto target
+                            // exactly.
                             if (op.Name != jumpPosition)
                                 continue;
                             jumpStack.Pop();
@@ -275,9 +280,8 @@ namespace Operators
                 else if (op.Name.ToLower().Contains("goto:"))
                 {
                     jumpStack.Push(1);
-                    // Keeps the text from "goto:" to the end of the name, so the target step's
-                    // name must hold that same text.
-                    jumpPosition = op.Name.Substring(op.Name.ToLower().IndexOf("goto:"));
+                    // The text after "goto:" is the name of the step where the run resumes.
+                    jumpPosition = op.Name.Substring(op.Name.ToLower().IndexOf("goto:") + 5);
                     continue;
                 }
                 else if (op.Name.ToLower().Contains("if:"))

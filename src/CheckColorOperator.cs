@@ -108,7 +108,7 @@ namespace Operators
         }
 
 
-        public override void Calculate(Utils.HWindowPlusControl window = null, int time = 0)
+        public override void Calculate(HWindowPlusControl window = null, int time = 0)
         {
             try
             {
@@ -150,7 +150,7 @@ namespace Operators
                         // The HSV conversion writes back into the same three channel variables, so
                         // the thresholds below use r1/r2 for the first converted channel, g1/g2
                         // for the second and b1/b2 for the third.
-                        HOperatorSet.TransFromRgb(hv_Red, hv_Green, hv_Blue, ref hv_Red, ref hv_Green, ref hv_Blue, model);
+                        HOperatorSet.TransFromRgb(hv_Red, hv_Green, hv_Blue, out hv_Red, out hv_Green, out hv_Blue, model);
                     }
                     //对分割得到的三通道进行颜色阈值算，得到通道中的某一区间。
                     HOperatorSet.Threshold(hv_Red, out hv, r1, r2);

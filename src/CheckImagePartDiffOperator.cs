@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Calculators;
-using WinSight;
 using System.Windows.Forms;
 namespace Operators
 {

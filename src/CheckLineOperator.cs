@@ -226,7 +226,7 @@ namespace Operators
                         // SelectObj counts objects from 1, while sortIndex holds 0-based
                         // positions.
                         HOperatorSet.SelectObj(shapeRegionDilation, out shapeRegionTrans, sortIndex[hv_i] + 1);
-                        HOperatorSet.ConcatObj(shapeRegionErode, shapeRegionTrans, ref shapeRegionErode);
+                        HOperatorSet.ConcatObj(shapeRegionErode, shapeRegionTrans, out shapeRegionErode);
                     }
                 }
 

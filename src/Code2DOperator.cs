@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 
 using Calculators;
-using WinSight;
 
 namespace Operators
 {

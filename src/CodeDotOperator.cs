@@ -211,7 +211,7 @@ namespace Operators
                 {
                     backImg = "light";
                 }
-                HOperatorSet.DotsImage(grayImg, ref grayImg, 5, backImg, 2);
+                HOperatorSet.DotsImage(grayImg, out grayImg, 5, backImg, 2);
                 if (reRotate == "0")
                 {
                     rotateCount = 1;
@@ -253,9 +253,9 @@ namespace Operators
                     HOperatorSet.ClosingRectangle1(dilParsRect, out erosionRect, closing, closing); //闭运算，形状包含文字的最小闭合多边形
                                                                                                      //闭合文字的孔洞，
                     HOperatorSet.GenRectangle2(out dilParsRect, closing, closing, new HTuple(45).TupleRad(), closing / 2, 0);
-                    HOperatorSet.Closing(erosionRect, dilParsRect, ref erosionRect);
+                    HOperatorSet.Closing(erosionRect, dilParsRect, out erosionRect);
                     HOperatorSet.GenRectangle2(out dilParsRect, closing, closing, new HTuple(135).TupleRad(), closing / 2, 0);
-                    HOperatorSet.Closing(erosionRect, dilParsRect, ref erosionRect);
+                    HOperatorSet.Closing(erosionRect, dilParsRect, out erosionRect);
 
                     HalconUtils.TraceDebug(window, erosionRect, time, false, "fill");
 
@@ -263,7 +263,7 @@ namespace Operators
 
                     // Wide connected blocks are split into separate characters at about the width
                     // set by gray; 20 is the search range for the cut.
-                    HOperatorSet.PartitionDynamic(rectRegions, ref rectRegions, gray, 20);
+                    HOperatorSet.PartitionDynamic(rectRegions, out rectRegions, gray, 20);
 
                     if (dotDel)
                     {
@@ -291,8 +291,8 @@ namespace Operators
 
                     // The classifier file is loaded from the ocr folder next to the working
                     // directory, named after the chosen library.
-                    HOperatorSet.ReadOcrClassMlp(".\\ocr\\" + codeLib + ".omc", ref font);
-                    HOperatorSet.DoOcrMultiClassMlp(selectRegions, imgSelect, font, ref resultOcr1, ref confidence1);
+                    HOperatorSet.ReadOcrClassMlp(".\\ocr\\" + codeLib + ".omc", out font);
+                    HOperatorSet.DoOcrMultiClassMlp(selectRegions, imgSelect, font, out resultOcr1, out confidence1);
                     HalconUtils.TraceDebug(window, imgSelect, 0, true, "default");
                     HalconUtils.TraceDebug(window, selectRegions, time, false, "fill");
 

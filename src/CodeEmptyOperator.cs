@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Calculators;
-using Utils.ExtendMethod;
 using System.Windows.Forms;
 
 namespace Operators
@@ -231,9 +230,9 @@ namespace Operators
                 string OcrStr = "";
                 HOperatorSet.CopyObj(ROI, out EmptyRegion, 1, 1);
                 HOperatorSet.ReduceDomain(Image, EmptyRegion, out ImageGray);
-                this.HalconUtils.ImageToGray(ImageGray,out ImageGray
+                HalconUtils.ImageToGray(ImageGray,out ImageGray
                     );
-                this.HalconUtils.TraceDebug(window, ImageGray, time, true, "default");
+                HalconUtils.TraceDebug(window, ImageGray, time, true, "default");
                 // A black background is inverted so the characters always fall in the dark range
                 // of the 0 to gray threshold.
                 if (background == "黑色")
@@ -261,7 +260,7 @@ namespace Operators
                         if (!firstRecognize)
                         {
                             int angle = Convert.ToInt32(reRotate);
-                            this.HalconUtils.ImageRotate(ImageGray, EmptyRegion, out ImageGray, angle);
+                            HalconUtils.ImageRotate(ImageGray, EmptyRegion, out ImageGray, angle);
                         }
                         // With re-rotation the fixed rectangle row1,column1 to row2,column2
                         // replaces the loaded region, so it must still hold the text after
@@ -272,11 +271,11 @@ namespace Operators
                     {
                         Roi1 = ROI;
                     }
-                    this.HalconUtils.ImageRotate(ImageGray, Roi1, out rotateTextRegion, rotateText);
-                    this.HalconUtils.TraceDebug(window, rotateTextRegion, time / 2, true, "default");
+                    HalconUtils.ImageRotate(ImageGray, Roi1, out rotateTextRegion, rotateText);
+                    HalconUtils.TraceDebug(window, rotateTextRegion, time / 2, true, "default");
                     
                     HOperatorSet.Threshold(rotateTextRegion, out rect, 0, gray);
-                    this.HalconUtils.TraceDebug(window, rect, time, false, "fill");
+                    HalconUtils.TraceDebug(window, rect, time, false, "fill");
                     // Edge gluing keeps only the bright parts whose area is at least 70 percent of
                     // the largest and treats what lies outside them as text.
                     if (guleSide)
@@ -284,21 +283,21 @@ namespace Operators
                         HOperatorSet.Complement(rect, out regionFill);
                         HOperatorSet.ClosingRectangle1(regionFill, out regionOpening, 4, 4);
                         HOperatorSet.Connection(regionOpening, out connectionText);
-                        this.HalconUtils.TraceDebug(window, regionOpening, time, true, "fill");
+                        HalconUtils.TraceDebug(window, regionOpening, time, true, "fill");
                         HTuple areaAll, row, column;
                         HOperatorSet.AreaCenter(connectionText, out areaAll, out row, out column);
                         HOperatorSet.SelectShape(connectionText, out connectionText, "area", "and", areaAll.TupleMax() * 0.7, areaAll.TupleMax() + 1);
                         HOperatorSet.Union1(connectionText, out connectionText);
                         HOperatorSet.DilationCircle(connectionText, out regionFill, 3);
                         HOperatorSet.Complement(regionFill, out regionOpening);
-                        this.HalconUtils.TraceDebug(window, rotateTextRegion, 0, true, "default");
-                        this.HalconUtils.TraceDebug(window, regionOpening, time, false, "fill");
+                        HalconUtils.TraceDebug(window, rotateTextRegion, 0, true, "default");
+                        HalconUtils.TraceDebug(window, regionOpening, time, false, "fill");
                     }
                     else
                     {
                         HOperatorSet.ErosionCircle(rect, out regionFill, 1);
                         HOperatorSet.FillUp(rect, out regionFill);
-                        this.HalconUtils.TraceDebug(window, regionFill, time, false, "fill");
+                        HalconUtils.TraceDebug(window, regionFill, time, false, "fill");
                         HOperatorSet.OpeningRectangle1(regionFill, out regionOpening, 3, 3);
                         HOperatorSet.Connection(regionOpening, out connectionText);
                         HTuple areaAll, row, column;
@@ -316,11 +315,11 @@ namespace Operators
                         HOperatorSet.SelectShape(connectionText, out connectionText, "area", "and", areaAll.TupleMin() - 1, areaAll.TupleMax() * 0.5 > areaAll.TupleMin() ? areaAll.TupleMax() * 0.4 : areaAll.TupleMin() * 1.2);//取最小,若又字,则为最大，没字为最小
 
                         HOperatorSet.ErosionCircle(connectionText, out connectionText, 2);
-                        this.HalconUtils.TraceDebug(window, connectionText, time, true, "fill");
+                        HalconUtils.TraceDebug(window, connectionText, time, true, "fill");
                         HOperatorSet.Difference(regionFill, connectionText, out rect);
                         HOperatorSet.ErosionCircle(rect, out regionOpening, 2);
-                        this.HalconUtils.TraceDebug(window, rotateTextRegion, 0, true, "default");
-                        this.HalconUtils.TraceDebug(window, regionOpening, time, true, "fill");
+                        HalconUtils.TraceDebug(window, rotateTextRegion, 0, true, "default");
+                        HalconUtils.TraceDebug(window, regionOpening, time, true, "fill");
                     }
 
                     HOperatorSet.OpeningCircle(regionOpening, out connectionText, 3);
@@ -343,9 +342,9 @@ namespace Operators
                     if (window != null)
                     {
                         HOperatorSet.ShapeTrans(regionFill, out rect, "rectangle1");
-                        this.HalconUtils.TraceDebug(window, rotateTextRegion, 0, true, "default");
-                        this.HalconUtils.TraceDebug(window, regionFill, 0, false, "fill");
-                        this.HalconUtils.TraceDebug(window, rect, time, false, "margin");
+                        HalconUtils.TraceDebug(window, rotateTextRegion, 0, true, "default");
+                        HalconUtils.TraceDebug(window, regionFill, 0, false, "fill");
+                        HalconUtils.TraceDebug(window, rect, time, false, "margin");
                     }
 
 
@@ -361,9 +360,9 @@ namespace Operators
                     }
 
 
-                    this.HalconUtils.TraceDebug(window, Image, 0, true, "default");
-                    this.HalconUtils.TraceDebug(window, OcrStr, 10, 10, 0 , false);
-                    this.HalconUtils.TraceDebug(window, regionFill, time, false, "fill");
+                    HalconUtils.TraceDebug(window, Image, 0, true, "default");
+                    HalconUtils.TraceDebug(window, OcrStr, 10, 10, 0 , false);
+                    HalconUtils.TraceDebug(window, regionFill, time, false, "fill");
 
                     // A mismatch uses up one try; when all are used up the last read text is
                     // recorded anyway.

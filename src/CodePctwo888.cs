@@ -6,7 +6,6 @@ namespace Operators
   using System;
   using Calculators;
   using System.Drawing;
-  using OperatorUtils;
   /// <summary>
   /// Operator that reads printed digits in this font. It thresholds bright strokes, keeps the first
   /// near-rectangular field, can rotate it by 180 degrees, removes the frame and runs an MLP OCR

@@ -111,9 +111,10 @@ namespace Operators
             get { return CalcTimeSW.ElapsedMilliseconds; }
         }
 
+        protected string help = "通过选择计算类别切换算子，保存后重新打开可转换到对应的算子。";
         public virtual string Help
         {
-            get { return "通过选择计算类别切换算子，保存后重新打开可转换到对应的算子。"; }
+            get { return help; }
         }
         public string Error
         {
@@ -267,6 +268,13 @@ namespace Operators
             {
                 return null;
             }
+        }
+        //失败时标出的区域：当前选择的ROI，没有时为空
+        protected HObject TakeErrorRegion()
+        {
+            HObject reg = LoadROI(selectReg, GlobalVars);
+            if (reg == null) HOperatorSet.GenEmptyObj(out reg);
+            return reg;
         }
         //加载ROI 区域
         protected HObject LoadROI(int RoiTypeIndex, int Y, int X, int H, int W, int R)
@@ -530,13 +538,14 @@ namespace Operators
             Result.type = "error";
             Result.outText = String.Format("算子\"{0}\"计算失败", Name);
         }
-        protected void RecordResult(double measure, bool result, string type, string outText, HObject region)
+        protected void RecordResult(double measure, bool result, string type, string outText, HObject regTemp)
         {
             Result.name = Name;
+            Result.type = type;
             Result.measure = measure;
             Result.quality = result;
             Result.outText = outText;
-            Result.reg = region;
+            Result.reg = regTemp;
             Result.regColor = Result.quality == true ? "green" : "red";
         }
     }

@@ -716,6 +716,7 @@ namespace Operators
             this.button2.TabIndex = 25;
             this.button2.Text = "保存";
             this.button2.UseVisualStyleBackColor = true;
+            this.button2.Click += new EventHandler(this.button2_Click);
             // 
             // button1
             // 

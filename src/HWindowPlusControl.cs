@@ -650,7 +650,7 @@ namespace Operators
         /// <param name="color">字符颜色</param>
         /// <param name="hv_Box">是否显示背景框</param>
         /// <param name="windowBased">坐标是否以窗口为基准</param>
-        public void dispMessage(string str, int x, int y,string color,  bool hv_Box, bool windowBased)
+        public void dispMessage(string str, int x, int y,string color,  bool hv_Box = false, bool windowBased = true)
         {
 
             // Local control variables 

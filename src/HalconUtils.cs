@@ -232,7 +232,7 @@ namespace Operators
         }
 
         //debug程序追踪
-        public static void TraceDebug(HWindowPlusControl window, HObject obj, int time, bool isClear, string draw = "default")
+        public static void TraceDebug(HWindowPlusControl window, HObject obj, int time, bool isClear = false, string draw = "default")
         {
             if (window == null)
             {
@@ -610,7 +610,7 @@ namespace Operators
                         bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly,
                                         System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                     // Bitmap memory stores 24-bit pixels as blue, green, red, hence "bgr".
-                    HOperatorSet.GenImageInterleaved(ref image, BitmapData.Scan0, "bgr", bitmap.Width,
+                    HOperatorSet.GenImageInterleaved(out image, BitmapData.Scan0, "bgr", bitmap.Width,
                                                      bitmap.Height, -1, "byte", 0, 0, 0, 0, -1, 0);
                     bitmap.UnlockBits(BitmapData);
                 }
@@ -621,7 +621,7 @@ namespace Operators
                                         System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
                     // An 8-bit indexed bitmap is taken as gray values, and its palette is not
                     // applied.
-                    HOperatorSet.GenImage1(ref image, "byte", bitmap.Width, bitmap.Height, BitmapData.Scan0);
+                    HOperatorSet.GenImage1(out image, "byte", bitmap.Width, bitmap.Height, BitmapData.Scan0);
                     bitmap.UnlockBits(BitmapData);
                 }
                 else if (bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format32bppArgb)
@@ -629,7 +629,7 @@ namespace Operators
                     System.Drawing.Imaging.BitmapData BitmapData =
                         bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
                     // "bgrx" skips the fourth byte, so alpha is dropped.
-                    HOperatorSet.GenImageInterleaved(ref image, BitmapData.Scan0, "bgrx", bitmap.Width,
+                    HOperatorSet.GenImageInterleaved(out image, BitmapData.Scan0, "bgrx", bitmap.Width,
                                                      bitmap.Height, 0, "byte", 0, 0, 0, 0, -1, 0);
                     bitmap.UnlockBits(BitmapData);
                 }
@@ -637,7 +637,7 @@ namespace Operators
                 {
                     System.Drawing.Imaging.BitmapData BitmapData =
                         bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
-                    HOperatorSet.GenImageInterleaved(ref image, BitmapData.Scan0, "bgr555", bitmap.Width,
+                    HOperatorSet.GenImageInterleaved(out image, BitmapData.Scan0, "bgr555", bitmap.Width,
                                                      bitmap.Height, 0, "byte", 0, 0, 0, 0, -1, 0);
                     bitmap.UnlockBits(BitmapData);
                 }
@@ -645,7 +645,7 @@ namespace Operators
                 {
                     System.Drawing.Imaging.BitmapData BitmapData =
                         bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
-                    HOperatorSet.GenImageInterleaved(ref image, BitmapData.Scan0, "bgr5551", bitmap.Width,
+                    HOperatorSet.GenImageInterleaved(out image, BitmapData.Scan0, "bgr5551", bitmap.Width,
                                                      bitmap.Height, 0, "byte", 0, 0, 0, 0, -1, 0);
                     bitmap.UnlockBits(BitmapData);
                 }
@@ -653,7 +653,7 @@ namespace Operators
                 {
                     System.Drawing.Imaging.BitmapData BitmapData =
                         bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
-                    HOperatorSet.GenImageInterleaved(ref image, BitmapData.Scan0, "bgr565", bitmap.Width,
+                    HOperatorSet.GenImageInterleaved(out image, BitmapData.Scan0, "bgr565", bitmap.Width,
                                                      bitmap.Height, 0, "byte", 0, 0, 0, 0, -1, 0);
                     bitmap.UnlockBits(BitmapData);
                 }
@@ -661,7 +661,7 @@ namespace Operators
                 {
                     System.Drawing.Imaging.BitmapData BitmapData =
                         bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
-                    HOperatorSet.GenImageInterleaved(ref image, BitmapData.Scan0, "bgr48", bitmap.Width,
+                    HOperatorSet.GenImageInterleaved(out image, BitmapData.Scan0, "bgr48", bitmap.Width,
                                                      bitmap.Height, 0, "byte", 0, 0, 0, 0, -1, 0);
                     bitmap.UnlockBits(BitmapData);
                 }
@@ -669,7 +669,7 @@ namespace Operators
                 {
                     System.Drawing.Imaging.BitmapData BitmapData =
                         bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
-                    HOperatorSet.GenImageInterleaved(ref image, BitmapData.Scan0, "bgr64", bitmap.Width,
+                    HOperatorSet.GenImageInterleaved(out image, BitmapData.Scan0, "bgr64", bitmap.Width,
                                                      bitmap.Height, 0, "byte", 0, 0, 0, 0, -1, 0);
                     bitmap.UnlockBits(BitmapData);
                 }
@@ -678,7 +678,7 @@ namespace Operators
                     // Formats not listed above are read as 3-byte bgr.
                     System.Drawing.Imaging.BitmapData BitmapData =
                         bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
-                    HOperatorSet.GenImageInterleaved(ref image, BitmapData.Scan0, "bgr", bitmap.Width,
+                    HOperatorSet.GenImageInterleaved(out image, BitmapData.Scan0, "bgr", bitmap.Width,
                                                      bitmap.Height, 0, "byte", 0, 0, 0, 0, -1, 0);
                     bitmap.UnlockBits(BitmapData);
                 }

@@ -176,12 +176,12 @@ namespace Operators
 
                     if (window != null)
                     {
-                        HOperatorSet.GenCrossContourXld(ref eroRect, poCenCol, poCenRow, 6, 0.785398);
+                        HOperatorSet.GenCrossContourXld(out eroRect, poCenCol, poCenRow, 6, 0.785398);
                         HalconUtils.TraceDebug(window, eroRect, time, false);
                     }
                     // Image rows are mapped to entered row values and image columns to entered
                     // column values, each image dot paired with the real point at the same index.
-                    HOperatorSet.VectorToHomMat2d(poCenRow, poCenCol, poRow, poCol, ref hom_mat2d);
+                    HOperatorSet.VectorToHomMat2d(poCenRow, poCenCol, poRow, poCol, out hom_mat2d);
                     // The transform is stored under this operator's Name so other steps can look
                     // it up.
                     GlobalVars.calibList[Name] = hom_mat2d;

@@ -240,7 +240,7 @@ namespace Operators
                         HTuple Area = 0, Row1 = 0, Column1 = 0;
                         HOperatorSet.AreaCenter(FitPointRegion, out Area, out Row1, out Column1);
                         HObject _cross = null;
-                        HOperatorSet.GenCrossContourXld(ref _cross, Row1, Column1, 20, new HTuple(45).TupleRad());
+                        HOperatorSet.GenCrossContourXld(out _cross, Row1, Column1, 20, new HTuple(45).TupleRad());
                         HalconUtils.TraceDebug(window, inputObj, 10, true);
                         HalconUtils.TraceDebug(window, _cross, 10, false);
                         HalconUtils.TraceDebug(window, FitPointRegion, time, false);
@@ -341,7 +341,7 @@ namespace Operators
                     if (window != null)
                     {
                         HObject _cross = null;
-                        HOperatorSet.GenCrossContourXld(ref _cross, Row1, Column1, 20, new HTuple(45).TupleRad());
+                        HOperatorSet.GenCrossContourXld(out _cross, Row1, Column1, 20, new HTuple(45).TupleRad());
 
                         HalconUtils.TraceDebug(window, inputObj, 10, true);
                         HalconUtils.TraceDebug(window, _cross, 10, false);

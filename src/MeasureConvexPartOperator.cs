@@ -226,25 +226,25 @@ namespace Operators
                     // than openPara. Closing instead fills dents. The erosion of erison rows then
                     // trims the smoothed edge, so the difference also keeps that strip.
                     HOperatorSet.OpeningRectangle1(FillRegion, out ConnectedRegion, openPara, 1);
-                    HOperatorSet.ErosionRectangle1(ConnectedRegion, ref ConnectedRegion, 1, erison);
+                    HOperatorSet.ErosionRectangle1(ConnectedRegion, out ConnectedRegion, 1, erison);
                     
                 }
                 else if (convexType == "上下凹陷")
                 {
                     HOperatorSet.ClosingRectangle1(FillRegion, out ConnectedRegion, openPara, 1);
-                    HOperatorSet.ErosionRectangle1(ConnectedRegion, ref ConnectedRegion, 1, erison);
+                    HOperatorSet.ErosionRectangle1(ConnectedRegion, out ConnectedRegion, 1, erison);
 
                 }
                 else if (convexType == "左右凸起")
                 {
                     HOperatorSet.OpeningRectangle1(FillRegion, out ConnectedRegion, 1, openPara);
-                    HOperatorSet.ErosionRectangle1(ConnectedRegion, ref ConnectedRegion, erison, 1);
+                    HOperatorSet.ErosionRectangle1(ConnectedRegion, out ConnectedRegion, erison, 1);
 
                 }
                 else if (convexType == "左右凹陷")
                 {
                     HOperatorSet.ClosingRectangle1(FillRegion, out ConnectedRegion, 1, openPara);
-                    HOperatorSet.ErosionRectangle1(ConnectedRegion, ref ConnectedRegion, erison, 1);
+                    HOperatorSet.ErosionRectangle1(ConnectedRegion, out ConnectedRegion, erison, 1);
 
                 }
                 else

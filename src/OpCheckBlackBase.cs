@@ -327,7 +327,7 @@ namespace Operators
 
                 return;
             }
-            catch (HException HDevExpDefaultException)
+            catch (CalculatorException HDevExpDefaultException)
             {
                 ho_ImageReduced.Dispose();
                 ho_Region1.Dispose();

@@ -1,6 +1,5 @@
 using Calculators;
 
-using Operators.Utils;
 
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Calculators;
 
-using Operators.Utils;
 
 using System;
 using System.Collections.Generic;
@@ -224,7 +223,7 @@ namespace Operators
 
                 return;
             }
-            catch (HException HDevExpDefaultException)
+            catch (CalculatorException HDevExpDefaultException)
             {
                 // Temporaries are released before rethrowing. ho_Region is an output and stays
                 // with the caller.

@@ -300,7 +300,7 @@ namespace Operators
 
                 return;
             }
-            catch (HException HDevExpDefaultException)
+            catch (CalculatorException HDevExpDefaultException)
             {
                 ho_ReduceDomain.Dispose();
                 ho_Emphasize.Dispose();

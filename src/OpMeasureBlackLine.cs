@@ -113,7 +113,7 @@ namespace Operators
                 HOperatorSet.CopyObj(ro1, out ro, 1, 1);
                 measure_black_line(CutImage,ro,out HObject ho_Region, index1, index2, out hv_Distance);
 
-                HalconUtils.TraceDebug(window, CutImage, 10, blur: true);
+                HalconUtils.TraceDebug(window, CutImage, 10, isClear: true);
                 HalconUtils.TraceDebug(window, ho_Region, time);
                 // Distance in pixels is scaled as distance * field + transform, as in the other
                 // measuring steps.
@@ -288,7 +288,7 @@ namespace Operators
 
                 return;
             }
-            catch (HException HDevExpDefaultException)
+            catch (CalculatorException HDevExpDefaultException)
             {
                 ho_ImageToBeScale.Dispose();
                 ho_ImageScaled.Dispose();

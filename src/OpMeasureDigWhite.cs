@@ -299,7 +299,7 @@ namespace Operators
 
                 return;
             }
-            catch (HException HDevExpDefaultException)
+            catch (CalculatorException HDevExpDefaultException)
             {
                 ho_ImageReduced.Dispose();
                 ho_Image_Emph.Dispose();

@@ -220,7 +220,7 @@ namespace Operators
 
                 // The calibration matrix is read from disk on every call and maps image (column,
                 // row) to world (x, y). Every millimetre value below depends on it.
-                HOperatorSet.ReadTuple("G:/1公司/项目/项目图片/钢筋/测试/cheshi.tup", ref hv_HomMat2D);
+                HOperatorSet.ReadTuple("G:/1公司/项目/项目图片/钢筋/测试/cheshi.tup", out hv_HomMat2D);
                 #endregion
 
                 #region  自己算子代码
@@ -278,7 +278,7 @@ namespace Operators
                         500, 999999);
                     HOperatorSet.FillUp(ho_SelectedRegions5, out ho_RegionFillUp2);
 
-                    HOperatorSet.Boundary(ho_RegionFillUp2, ref ho_ObjectSelected4, "inner");
+                    HOperatorSet.Boundary(ho_RegionFillUp2, out ho_ObjectSelected4, "inner");
 
                     //截取钢筋   ↓
                     HOperatorSet.SmallestRectangle2(ho_ObjectSelected4, out hv_Row1, out hv_Column1, out hv_Phi1, out hv_Length11, out hv_Length21);
@@ -302,12 +302,12 @@ namespace Operators
 
                     //获取外边界
                     HOperatorSet.OpeningCircle(ho_RegionFillUp2, out ho_OpenedRegion1, 5);
-                    HOperatorSet.Boundary(ho_OpenedRegion1, ref ho_Boundary1, "inner");
+                    HOperatorSet.Boundary(ho_OpenedRegion1, out ho_Boundary1, "inner");
                     HOperatorSet.SmallestRectangle1(ho_OpenedRegion1, out hv_Row11, out hv_Column11, out hv_Row21, out hv_Column21);
 
                     //把外边界 转换成外部区域
                     HOperatorSet.GenRectangle1(out ho_Rectangle6, hv_Row11, hv_Column11, hv_Row21, hv_Column21);
-                    HOperatorSet.Boundary(ho_Rectangle6, ref ho_Boundary2, "inner");
+                    HOperatorSet.Boundary(ho_Rectangle6, out ho_Boundary2, "inner");
                     // Only the parts of the outline that touch its bounding box survive, which
                     // gives the extreme points at both ends of the bar.
                     HOperatorSet.Intersection(ho_Boundary1, ho_Boundary2, out ho_RegionIntersection2);
@@ -320,11 +320,11 @@ namespace Operators
                     HOperatorSet.CountObj(ho_SortedRegions3, out hv_Count1);
                     HOperatorSet.SelectObj(ho_SortedRegions3, out ho_SelectedRegions6, 1);
                     HOperatorSet.AreaCenter(ho_SelectedRegions6, out hv_AreaFirst1, out hv_RowFirst1, out hv_ColumnFirst1);
-                    HOperatorSet.GenCrossContourXld(ref ho_Cross1, hv_RowFirst1, hv_ColumnFirst1, 10, hv_Phi1);
+                    HOperatorSet.GenCrossContourXld(out ho_Cross1, hv_RowFirst1, hv_ColumnFirst1, 10, hv_Phi1);
 
                     HOperatorSet.SelectObj(ho_SortedRegions3, out ho_SelectedRegions7, hv_Count1);
                     HOperatorSet.AreaCenter(ho_SelectedRegions7, out hv_AreaLast1, out hv_RowLast1, out hv_ColumnLast1);
-                    HOperatorSet.GenCrossContourXld(ref ho_Cross2, hv_RowLast1, hv_ColumnLast1, 10, hv_Phi1);
+                    HOperatorSet.GenCrossContourXld(out ho_Cross2, hv_RowLast1, hv_ColumnLast1, 10, hv_Phi1);
 
                     if (HDevWindowStack.IsOpen())
                         HOperatorSet.DispObj(ho_RegionFillUp2, HDevWindowStack.GetActive());
@@ -333,10 +333,10 @@ namespace Operators
                     // the bar. For example, a 40 px diameter gives radius 14. Its end points,
                     // found the same way as above, are the inner end points.
                     HOperatorSet.OpeningCircle(ho_RegionFillUp2, out ho_OpenedRegion3, (hv_Diameter - 12) / 2);
-                    HOperatorSet.Boundary(ho_OpenedRegion3, ref ho_Boundary3, "inner");
+                    HOperatorSet.Boundary(ho_OpenedRegion3, out ho_Boundary3, "inner");
                     HOperatorSet.SmallestRectangle1(ho_Boundary3, out hv_Row12, out hv_Column12, out hv_Row22, out hv_Column22);
                     HOperatorSet.GenRectangle1(out ho_Rectangle7, hv_Row12, hv_Column12, hv_Row22, hv_Column22);
-                    HOperatorSet.Boundary(ho_Rectangle7, ref ho_Rectangle9, "inner");
+                    HOperatorSet.Boundary(ho_Rectangle7, out ho_Rectangle9, "inner");
                     HOperatorSet.Intersection(ho_Boundary3, ho_Rectangle9, out ho_RegionIntersection5);
                     HOperatorSet.Connection(ho_RegionIntersection5, out ho_ConnectedRegions6);
                     HOperatorSet.SortRegion(ho_ConnectedRegions6, out ho_SortedRegions4, "first_point", "true",
@@ -344,12 +344,12 @@ namespace Operators
                     HOperatorSet.CountObj(ho_SortedRegions4, out hv_Count2);
                     HOperatorSet.SelectObj(ho_SortedRegions4, out ho_SelectedRegions9, 1);
                     HOperatorSet.AreaCenter(ho_SelectedRegions9, out hv_AreaFirst2, out hv_RowFirst2, out hv_ColumnFirst2);
-                    HOperatorSet.GenCrossContourXld(ref ho_Cross3, hv_RowFirst2, hv_ColumnFirst2,
+                    HOperatorSet.GenCrossContourXld(out ho_Cross3, hv_RowFirst2, hv_ColumnFirst2,
                         10, hv_Phi1);
 
                     HOperatorSet.SelectObj(ho_SortedRegions4, out ho_SelectedRegions10, hv_Count2);
                     HOperatorSet.AreaCenter(ho_SelectedRegions10, out hv_AreaLast2, out hv_RowLast2, out hv_ColumnLast2);
-                    HOperatorSet.GenCrossContourXld(ref ho_Cross4, hv_RowLast2, hv_ColumnLast2, 10,
+                    HOperatorSet.GenCrossContourXld(out ho_Cross4, hv_RowLast2, hv_ColumnLast2, 10,
                         hv_Phi1);
 
                     ////////测量尺寸
@@ -366,7 +366,7 @@ namespace Operators
 
 
 
-                    HOperatorSet.ReadTuple("G:/1公司/项目/项目图片/钢筋/测试/meid.tup", ref hv_Scale);
+                    HOperatorSet.ReadTuple("G:/1公司/项目/项目图片/钢筋/测试/meid.tup", out hv_Scale);
                     // End correction: half of the pixel gap between the outer and inner end points
                     // at each end, converted with the scale. For example, gaps of 20 px and 20 px
                     // with scale 0.5 give 5 + 5 = 10 mm. The scale file is read again for every
@@ -386,7 +386,7 @@ namespace Operators
                     // The region is shifted down by Diameter / 2 - 9 rows and intersected with
                     // itself. Only the band where both copies overlap remains, which thins the bar
                     // before the skeleton is taken.
-                    HOperatorSet.MoveRegion(ho_OpenedRegion7, ref ho_RegionMoved1, hv_Diameter / 2 - 9,
+                    HOperatorSet.MoveRegion(ho_OpenedRegion7, out ho_RegionMoved1, hv_Diameter / 2 - 9,
                         0);
                     HOperatorSet.Intersection(ho_RegionMoved1, ho_OpenedRegion7, out ho_OpenedRegion2);
 
@@ -394,17 +394,17 @@ namespace Operators
                     // The large closing radius bridges gaps along the bar, so the skeleton comes
                     // out as one connected line.
                     HOperatorSet.ClosingCircle(ho_OpenedRegion8, out ho_OpenedRegion9, 250);
-                    HOperatorSet.Skeleton(ho_OpenedRegion9, ref ho_Skeleton2);
-                    HOperatorSet.GenContoursSkeletonXld(ho_Skeleton2, ref ho_Contours3, 1, "filter");
-                    HOperatorSet.SplitSkeletonLines(ho_Skeleton2, 5, ref hv_RowBegin1, ref hv_ColBegin1,
-                        ref hv_RowEnd1, ref hv_ColEnd1);
+                    HOperatorSet.Skeleton(ho_OpenedRegion9, out ho_Skeleton2);
+                    HOperatorSet.GenContoursSkeletonXld(ho_Skeleton2, out ho_Contours3, 1, "filter");
+                    HOperatorSet.SplitSkeletonLines(ho_Skeleton2, 5, out hv_RowBegin1, out hv_ColBegin1,
+                        out hv_RowEnd1, out hv_ColEnd1);
                     // The polygon starts at the first segment's begin point and then follows every
                     // segment's end point. This assumes the skeleton pieces are ordered end to
                     // end.
-                    HOperatorSet.GenContourPolygonXld(ref ho_Contours4, ((hv_RowBegin1.TupleSelect(
+                    HOperatorSet.GenContourPolygonXld(out ho_Contours4, ((hv_RowBegin1.TupleSelect(
                         0))).TupleConcat(hv_RowEnd1), ((hv_ColBegin1.TupleSelect(0))).TupleConcat(
                         hv_ColEnd1));
-                    HOperatorSet.SegmentContoursXld(ho_Contours4, ref ho_SegmentedContours, "lines_circles",
+                    HOperatorSet.SegmentContoursXld(ho_Contours4, out ho_SegmentedContours, "lines_circles",
                         5, 4, 2);
                     HOperatorSet.CountObj(ho_SegmentedContours, out hv_SegmentCount);
                     hv_Seg1 = new HTuple();
@@ -418,8 +418,8 @@ namespace Operators
                     for (; hv_j.Continue(end_val200, step_val200); hv_j = hv_j.TupleAdd(step_val200))
                     {
                         HOperatorSet.SelectObj(ho_SegmentedContours, out ho_ObjectSelected, hv_j);
-                        HOperatorSet.GetContourXld(ho_ObjectSelected, ref hv_RowC05, ref hv_ColumnC05);
-                        HOperatorSet.GenCrossContourXld(ref ho_ContCircle, hv_RowC05, hv_ColumnC05, 16,
+                        HOperatorSet.GetContourXld(ho_ObjectSelected, out hv_RowC05, out hv_ColumnC05);
+                        HOperatorSet.GenCrossContourXld(out ho_ContCircle, hv_RowC05, hv_ColumnC05, 16,
                             hv_Phi1);
                         // AffineTransPoint2d returns x then y, so RowC06 holds world x and
                         // ColumnC06 holds world y. Both are swapped in the same way, so the
@@ -435,7 +435,7 @@ namespace Operators
                             )) - 1), hv_ColumnC06.TupleSelectRange(1, (new HTuple(hv_RowC05.TupleLength()
                             )) - 1), out hv_distance);
 
-                        HOperatorSet.ConcatObj(ho_Cross5, ho_ObjectSelected, ref ho_RegionConcat);
+                        HOperatorSet.ConcatObj(ho_Cross5, ho_ObjectSelected, out ho_RegionConcat);
                         ho_Cross5 = ho_RegionConcat;
 
                         hv_Seg1 = hv_Seg1.TupleConcat(hv_distance.TupleSum());

@@ -167,8 +167,8 @@ namespace Operators
                     HOperatorSet.ReduceDomain(ho_Image, ho_Circle, out ho_ImageReduced);
                     // Keeps the dark part of the drawn circle, using an automatically chosen
                     // threshold. Fill-up then closes holes so the whole mark becomes one blob.
-                    HOperatorSet.BinaryThreshold(ho_ImageReduced, ref ho_Region, "max_separability",
-                        "dark", ref hv_UsedThreshold);
+                    HOperatorSet.BinaryThreshold(ho_ImageReduced, out ho_Region, "max_separability",
+                        "dark", out hv_UsedThreshold);
                     HOperatorSet.FillUp(ho_Region, out ho_RegionFillUp);
                     HOperatorSet.Connection(ho_RegionFillUp, out ho_ConnectedRegions);
                     HOperatorSet.SelectShape(ho_ConnectedRegions, out ho_SelectedRegions, "area",
@@ -178,7 +178,7 @@ namespace Operators
                     // dark-spot search.
                     HOperatorSet.ErosionCircle(ho_SelectedRegions, out ho_RegionErosion, 3.5);
                     HOperatorSet.ReduceDomain(ho_ImageReduced, ho_RegionErosion, out ho_ImageReduced1);
-                    HOperatorSet.MeanImage(ho_ImageReduced1, ref ho_ImageMean, 9, 9);
+                    HOperatorSet.MeanImage(ho_ImageReduced1, out ho_ImageMean, 9, 9);
                     // Keeps pixels at least 5 grey levels darker than their 9x9 mean. Only blobs
                     // with an area of 100 to 300 and an outer radius of 10 to 30 count as the mark
                     // centre.
@@ -199,7 +199,7 @@ namespace Operators
                     hv_Columns = hv_Columns.TupleConcat(hv_Column);
                 }
 
-                HOperatorSet.GenCrossContourXld(ref ho_Cross, hv_Rows, hv_Columns, 60, 0.785398);
+                HOperatorSet.GenCrossContourXld(out ho_Cross, hv_Rows, hv_Columns, 60, 0.785398);
                 if (HDevWindowStack.IsOpen())
                 {
                     HOperatorSet.DispObj(ho_Image, HDevWindowStack.GetActive());
@@ -212,7 +212,7 @@ namespace Operators
                 // Maps image (row, column) to world coordinates. The world grid spacing is 90
                 // units, so for example mark 4 (the centre) maps to (90, 90).
                 HOperatorSet.VectorToHomMat2d(hv_Rows, hv_Columns, hv_RowWorld, hv_ColumnWorld,
-                    ref hv_HomMat2D);
+                    out hv_HomMat2D);
                 HOperatorSet.WriteTuple(hv_HomMat2D, "G:/1公司/项目/项目图片/钢筋/测试/jiu.tup");
 
                 //像素尺寸

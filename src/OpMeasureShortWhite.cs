@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Forms;
-using SmartCalculators;
 using Utils;
 using Calculators;
 
@@ -111,7 +110,7 @@ namespace Operators
         /// <summary>
         /// Finds bright band areas, takes the bounding rectangle of the largest leftover part, and
         /// returns that rectangle's column span in pixels. All intermediate objects are disposed on
-        /// both success and HALCON failure. Any HException is rethrown.
+        /// both success and HALCON failure. Any CalculatorException is rethrown.
         /// </summary>
         public void measure_short_white(HObject ho_Image, HObject ho_ROI_0, out HObject ho_Region,
            out HTuple hv_Distance)
@@ -271,7 +270,7 @@ namespace Operators
                 return;
             }
 
-            catch (HException HDevExpDefaultException)
+            catch (CalculatorException HDevExpDefaultException)
             {
                 ho_Reduced.Dispose();
                 ho_RegionOpening.Dispose();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Forms;
-using SmartCalculators;
 using Utils;
 using Calculators;
 
@@ -295,7 +294,7 @@ namespace Operators
 
 
             }
-            catch (HException HDevExpDefaultException)
+            catch (CalculatorException HDevExpDefaultException)
             {
                 ho_ConnectedRegions.Dispose();
                 ho_SortedRegions.Dispose();

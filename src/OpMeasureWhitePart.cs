@@ -83,7 +83,7 @@ namespace Operators
 
                 measure_white_part(ho_Image, ho_imageTmp, out ho_imageDebug, out hv_lengthMin);
 
-                this.HalconUtils.TraceDebug(window, ho_imageDebug, time, false, "default");
+                HalconUtils.TraceDebug(window, ho_imageDebug, time, false, "default");
 
                 // The pixel width is turned into the reported value linearly, e.g. 412 px with
                 // field 0.05 and transform 1.2 gives 412 * 0.05 + 1.2 = 21.8.
@@ -311,7 +311,7 @@ namespace Operators
 
                 return;
             }
-            catch (HException HDevExpDefaultException)
+            catch (CalculatorException HDevExpDefaultException)
             {
                 ho_ImageReduced.Dispose();
                 ho_fabao_emphasize.Dispose();

@@ -5,7 +5,6 @@ namespace Operators
   using System.Windows.Forms;
   using System;
   using Calculators;
-  using OperatorUtils;
   /// <summary>
   /// Reads one-dimensional barcodes of any type inside the loaded region. It can invert the image
   /// for a dark background, boost blurred edges and accept very small bars.

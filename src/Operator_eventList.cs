@@ -101,6 +101,10 @@ namespace Operators
             mList.Append(4, new PreVarThresholdOperator());
             mList.Append(4, new PreChannelTreatOperator());
             mList.Append(4, new PreTreatBurrClearOperator());
+            mList.Append(4, new PreUSBPaint1Operator());
+            mList.Append(4, new PreUSBPaint2Operator());
+            mList.Append(4, new PreUSBPaintPin1Operator());
+            mList.Append(4, new PreUSBPaintPin2Operator());
 
             mList.Append(5, new CheckCirCornerOperator());
             mList.Append(5, new CheckLineOperator());
@@ -110,6 +114,7 @@ namespace Operators
             mList.Append(5, new CheckButtonFlawOperator());
             mList.Append(5, new OpCheckBlackBase());
             mList.Append(5, new OpCheckWriteSocket());
+            mList.Append(5, new OpCheckDegree());
 
             mList.Append(6, new MeasureSobelFitOperator());
             mList.Append(6, new MeasurePosOperator());

@@ -20,6 +20,7 @@ namespace Operators
             // closes.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            OperatorFactory.FactoryCreateMethod();
             Application.Run(new FrmOperator(new BasedOperator()));
         }
     }
