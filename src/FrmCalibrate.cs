@@ -26,6 +26,10 @@ namespace Operators
         /// </summary>
         private HObject dots;
         private HTuple dotRows, dotCols;
+        /// <summary>
+        /// Top row and right column of each dot, where its number is written.
+        /// </summary>
+        private HTuple dotTops, dotRights;
 
         private double[] calibPoint;
 
@@ -106,6 +110,8 @@ namespace Operators
                 }
                 HOperatorSet.SortRegion(selected, out sorted, "character", "true", "row");
                 HOperatorSet.AreaCenter(sorted, out area, out dotRows, out dotCols);
+                HTuple lefts, bottoms;
+                HOperatorSet.SmallestRectangle1(sorted, out dotTops, out lefts, out bottoms, out dotRights);
             }
             catch (CalculatorException ex)
             {
@@ -147,7 +153,8 @@ namespace Operators
                 HOperatorSet.SetColor(win, i == selected ? "red" : "green");
                 HOperatorSet.SetLineWidth(win, i == selected ? 3 : 2);
                 HOperatorSet.DispRegion(dots.CopyObj(i + 1, 1), win);
-                HOperatorSet.SetTposition(win, dotRows[i].D, dotCols[i].D);
+                // Right of the dot, level with its top, so the number does not cover it.
+                HOperatorSet.SetTposition(win, dotTops[i].D, dotRights[i].D + 3);
                 HOperatorSet.WriteString(win, (i + 1).ToString());
             }
             // Back to the look set by InitWindow.

@@ -493,6 +493,10 @@ namespace Operators
                     SetNud(nudX[3], r2.D - r1.D);
                 }
             }
+            catch (Exception ex)
+            {
+                lbError.Text = ex.Message;
+            }
             finally
             {
                 loading = false;
@@ -645,21 +649,21 @@ namespace Operators
             this.lbResult = new Label();
             this.lbResult.Name = "lbResult";
             this.lbResult.Location = new Point(50, 9);
-            this.lbResult.Size = new Size(360, 86);
+            this.lbResult.Size = new Size(340, 86);
             this.lbResult.Font = new Font("微软雅黑", 10F);
             this.pnlResult.Controls.Add(this.lbResult);
-            AddLabel(pnlResult, "错误", 420, 6, 40);
+            AddLabel(pnlResult, "错误", 400, 6, 40);
             this.lbError = new Label();
             this.lbError.Name = "lbError";
-            this.lbError.Location = new Point(462, 9);
-            this.lbError.Size = new Size(200, 56);
+            this.lbError.Location = new Point(442, 9);
+            this.lbError.Size = new Size(192, 56);
             this.lbError.ForeColor = Color.Red;
             this.pnlResult.Controls.Add(this.lbError);
-            AddLabel(pnlResult, "耗时", 420, 68, 40);
+            AddLabel(pnlResult, "耗时", 400, 68, 40);
             this.lbTime = new Label();
             this.lbTime.Name = "lbTime";
-            this.lbTime.Location = new Point(462, 71);
-            this.lbTime.Size = new Size(200, 20);
+            this.lbTime.Location = new Point(442, 71);
+            this.lbTime.Size = new Size(192, 20);
             this.pnlResult.Controls.Add(this.lbTime);
 
             // 基本设置
@@ -767,7 +771,14 @@ namespace Operators
             this.picHelp = new PictureBox();
             this.picHelp.Location = new Point(6, 6);
             this.picHelp.Size = new Size(16, 16);
-            this.picHelp.Image = Properties.Resources.help;
+            try
+            {
+                this.picHelp.Image = Properties.Resources.help;
+            }
+            catch (Exception)
+            {
+                // The icon is decoration only; a host without the resource reader still opens.
+            }
             this.pnlHelp.Controls.Add(this.picHelp);
             AddLabel(pnlHelp, "帮助", 26, 3, 60);
             this.tbHelp = new TextBox();
