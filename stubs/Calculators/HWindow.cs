@@ -41,6 +41,8 @@ namespace Calculators
         internal double TextRow, TextCol;
         internal string MouseShape = "default";
         internal Color Background;
+        /// <summary>Colour of a host's area that the bitmap does not cover.</summary>
+        internal Color Outside = Color.Black;
         internal int LastImageWidth, LastImageHeight;
 
         /// <summary>The interactive drawing in progress (Draw* operators), if any.</summary>
@@ -169,12 +171,21 @@ namespace Calculators
                 catch (InvalidOperationException) { }
                 return;
             }
-            host.Invalidate();
-            host.Update();
+            // Painted at once (Invalidate/Update may paint only later), so the change is visible even when the
+            // caller blocks the UI thread afterwards.
+            if (!host.Visible || host.ClientSize.Width <= 0 || host.ClientSize.Height <= 0) return;
+            using (Graphics g = host.CreateGraphics())
+            {
+                PaintOn(g, host.ClientSize);
+                g.Flush(FlushIntention.Sync);
+            }
+            // Under X11 the drawing requests may wait in the client's output buffer; a call that needs the
+            // server's answer sends them.
+            host.PointToScreen(Point.Empty);
         }
 
         /// <summary>Paints the shown content onto a host's surface.</summary>
-        internal void PaintOn(Graphics g, Size client, Color outside)
+        internal void PaintOn(Graphics g, Size client)
         {
             int w, h;
             lock (Sync)
@@ -187,7 +198,7 @@ namespace Calculators
                 g.DrawImageUnscaled(front, 0, 0);
                 w = front.Width; h = front.Height;
             }
-            using (Brush b = new SolidBrush(outside))
+            using (Brush b = new SolidBrush(Outside))
             {
                 if (client.Width > w) g.FillRectangle(b, w, 0, client.Width - w, client.Height);
                 if (client.Height > h) g.FillRectangle(b, 0, h, Math.Min(w, client.Width), client.Height - h);
