@@ -553,10 +553,11 @@ namespace Operators
             if (type == "" || mode == "" || (type == op.calc.Type && mode == op.calc.Mode))
                 return;
             // SavePara has just written the old class into the pack, so the choice is set after
-            // it. Positional parameters of the old class mean nothing to the new one.
+            // it. Positional parameters of the old class mean nothing to the new one, which starts
+            // from its own defaults.
             op.pack.Type = type;
             op.pack.Mode = mode;
-            op.pack.Paras = new List<object>();
+            op.pack.Paras = ((ICalculator)Activator.CreateInstance(OperatorFactory.GetMethod(type, mode))).GetParameters();
             DetachParas();
             op.LoadPara();
             op.SavePara();

@@ -7,8 +7,9 @@
 // - AffineTransRegion / AffineTransImage sample pixel centres (nearest neighbour for regions, bilinear or
 //   nearest neighbour for images), with the library's convention for regions and images that the
 //   transformation origin is the upper left corner of the upper left pixel.
-// - SelectShape knows the simple features (area, row, column, width, height, row1, column1, row2,
-//   column2); other feature names throw CalculatorException.NotYet.
+// - SelectShape knows the features area, row, column, width, height, row1, column1, row2, column2 and, through
+//   the region operators (Ops.Region.cs), circularity, rectangularity, convexity, outer_radius, roundness,
+//   compactness and bulkiness; other feature names throw CalculatorException.NotYet.
 // - GenContourRegionXld knows the mode "border" (outer boundary through the boundary pixel centres).
 using System;
 using System.Collections.Generic;
@@ -824,6 +825,20 @@ namespace Calculators
                     r.Box(out r1, out c1, out r2, out c2); return r2;
                 case "column2":
                     r.Box(out r1, out c1, out r2, out c2); return c2;
+                case "circularity":
+                    return RegionKit.Circularity(r);
+                case "rectangularity":
+                    return RegionKit.Rectangularity(r);
+                case "convexity":
+                    return RegionKit.Convexity(r);
+                case "outer_radius":
+                    return RegionKit.OuterRadius(r);
+                case "roundness":
+                    return RegionKit.Roundness(r);
+                case "compactness":
+                    return RegionKit.Compactness(r);
+                case "bulkiness":
+                    return RegionKit.Bulkiness(r);
                 default:
                     throw CalculatorException.NotYet("SelectShape feature '" + feature + "'");
             }
