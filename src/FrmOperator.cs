@@ -385,14 +385,14 @@ namespace Operators
             overlay = reg;
             overlayColor = string.IsNullOrEmpty(color) ? "red" : color;
             if (reg != null)
-                window.dispReg(reg, false, overlayColor, 2);
+                window.dispObj(reg, false, overlayColor, 2);
         }
 
         private void window_OnWindowImageDisplay(object sender, EventArgs e)
         {
             // Zoom and pan redraw the image only; the region is drawn again on top.
             if (overlay != null)
-                window.dispReg(overlay, false, overlayColor, 2);
+                window.dispObj(overlay, false, overlayColor, 2);
         }
 
         #endregion 图像显示
