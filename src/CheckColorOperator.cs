@@ -85,8 +85,9 @@ namespace Operators
                     HObject mImage = LoadPic(selectImage, ImagePath).Clone();
                     HObject roi = LoadROI(selectReg, GlobalVars);
                     // Restricting the image to the selected region keeps the colour picker from
-                    // sampling pixels outside the area that will be inspected.
-                    HOperatorSet.ReduceDomain(mImage, roi, out mImage);
+                    // sampling pixels outside the area that will be inspected; without a region
+                    // the whole image is shown, as Calculate uses it.
+                    if (roi != null) HOperatorSet.ReduceDomain(mImage, roi, out mImage);
                     FrmGetColor frm = new FrmGetColor(mImage, r1, r2, g1, g2, b1, b2, model);
                     if (frm.ShowDialog() == DialogResult.OK)
                     {
@@ -96,9 +97,8 @@ namespace Operators
                         g2 = frm.GH;
                         b1 = frm.BL;
                         b2 = frm.BH;
-                        // The mode is only ever switched to hsv here. Accepting the dialog in RGB
-                        // leaves an earlier hsv setting in place.
-                        if (frm.isHsv) model = "hsv";
+                        // The mode follows the dialog's HSV box.
+                        model = frm.isHsv ? "hsv" : "rgb";
                     }
                     frm.Dispose();
                 }

@@ -339,6 +339,8 @@ namespace Operators
                 nudRC.Value = Convert.ToDecimal(r.I);
                 nudGC.Value = Convert.ToDecimal(g.I);
                 nudBC.Value = Convert.ToDecimal(b.I);
+                // Set here too: a box whose value does not change raises no ValueChanged.
+                this.r = r.I; this.g = g.I; this.b = b.I;
                 flush = true;
                 selectColorRegion();
                 select = false;

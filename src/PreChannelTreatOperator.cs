@@ -115,9 +115,9 @@ namespace Operators
                 
                 else if(channel== "红色通道提取")
                     HOperatorSet.ScaleImage(channel1, out regionReduc, (red == 0) ? 0 : 1, red);
-                else if (channel == "蓝色通道提取")
-                    HOperatorSet.ScaleImage(channel2, out regionReduc,  (green == 0) ? 0 : 1, green);
                 else if (channel == "绿色通道提取")
+                    HOperatorSet.ScaleImage(channel2, out regionReduc,  (green == 0) ? 0 : 1, green);
+                else if (channel == "蓝色通道提取")
                     HOperatorSet.ScaleImage(channel3, out regionReduc,   (blue == 0) ? 0 : 1, blue);
                 HalconUtils.TraceDebug(window, regionReduc, time, true);
                 if (window == null)
