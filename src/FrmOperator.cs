@@ -766,6 +766,8 @@ namespace Operators
             this.pnlParas = new Panel();
             this.pnlParas.Name = "pnlParas";
             this.pnlParas.Dock = DockStyle.Fill;
+            // The operator's own buttons (e.g. a dialog on the chosen image) read the settings on screen.
+            this.pnlParas.Enter += (s, e) => CopyToCalc();
             this.pnlHelp = new Panel();
             this.pnlHelp.Dock = DockStyle.Bottom;
             this.pnlHelp.Size = new Size(320, 120);

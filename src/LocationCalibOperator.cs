@@ -47,8 +47,9 @@ namespace Operators
             }));
             paras.addParameter("创建标定方案", new EventHandler((sender, e) =>
             {
-                HObject src = LoadPic(selectImage, ImagePath);
-                HOperatorSet.ReduceDomain(src, LoadROI(selectReg,GlobalVars), out src);
+                // LoadAll gives the whole image when no region is drawn, as the calculation does.
+                LoadAll(out HObject src, out HObject roi);
+                HOperatorSet.ReduceDomain(src, roi, out src);
                 // The dialog only opens when the plate image yields exactly nine dots, so the
                 // entered points can later pair one-to-one with the found dots.
                 if (check9Points())

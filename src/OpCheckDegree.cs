@@ -200,7 +200,7 @@ namespace Operators
                     HOperatorSet.CloseWindow(HDevWindowStack.Pop());
 
                 mCalcImage.Dispose();
-                HOperatorSet.ReadImage(out mCalcImage,"F:/图1.png");
+                HOperatorSet.CopyObj(srcImg, out mCalcImage, 1, -1);
                 mCalcRegion.Dispose();
             	// Keeps rows 75..400 and columns 0..400, so w and h are the size of that crop.
             	HOperatorSet.CropRectangle1(mCalcImage, out mCalcRegion, 75, 0, 400, 400);
@@ -256,6 +256,10 @@ namespace Operators
             		HOperatorSet.DistancePl(Row, Column, foreImg.TupleSelect(lineIndex), backImg.TupleSelect(lineIndex), ErrReg.TupleSelect(lineIndex), tolErrReg.TupleSelect(lineIndex), out HTuple distance);
             		dis = dis.TupleConcat(distance);
             	}
+            	// The three angles in degrees are the result; the part is shown where it lies in the
+            	// loaded image (the crop starts at row 75).
+            	HOperatorSet.MoveRegion(pReg, out HObject partReg, 75, 0);
+            	RecordResult(true, angleAll0_1.D.ToString("F2") + "," + angleAll0_2.D.ToString("F2") + "," + angleAll1_2.D.ToString("F2"), partReg);
 
                 mCalcImage.Dispose();
                 mCalcRegion.Dispose();

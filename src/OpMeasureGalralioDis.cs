@@ -112,7 +112,7 @@ namespace Operators
             HObject ho_OpenedRegion8 = null, ho_OpenedRegion9 = null, ho_Skeleton2 = null;
             HObject ho_Contours3 = null, ho_Contours4 = null, ho_SegmentedContours = null;
             HObject ho_Cross5 = null, ho_ObjectSelected = null, ho_ContCircle = null;
-            HObject ho_RegionConcat = null;
+            HObject ho_RegionConcat = null, ho_Bar1 = null;
             // Local control variables
             HTuple hv_HomMat2D = null, hv_Index = new HTuple();
             HTuple hv_number = new HTuple(), hv_Row = new HTuple(), hv_Column = new HTuple();
@@ -203,6 +203,7 @@ namespace Operators
             HOperatorSet.GenEmptyObj(out ho_Cross5);
             HOperatorSet.GenEmptyObj(out ho_ObjectSelected);
             HOperatorSet.GenEmptyObj(out ho_ContCircle);
+            HOperatorSet.GenEmptyObj(out ho_Bar1);
            
             try
             {
@@ -218,9 +219,10 @@ namespace Operators
                 LoadAll(out HObject image, out HObject model);
 
 
-                // The calibration matrix is read from disk on every call and maps image (column,
-                // row) to world (x, y). Every millimetre value below depends on it.
-                HOperatorSet.ReadTuple("G:/1公司/项目/项目图片/钢筋/测试/cheshi.tup", out hv_HomMat2D);
+                // The calibration matrix written by the nine-point step (九点标定) is read from the
+                // workspace on every call and maps image (column, row) to world (x, y). Every
+                // millimetre value below depends on it.
+                HOperatorSet.ReadTuple(GlobalVars.WorkSpace + "\\jiu.tup", out hv_HomMat2D);
                 #endregion
 
                 #region  自己算子代码
@@ -366,7 +368,7 @@ namespace Operators
 
 
 
-                    HOperatorSet.ReadTuple("G:/1公司/项目/项目图片/钢筋/测试/meid.tup", out hv_Scale);
+                    HOperatorSet.ReadTuple(GlobalVars.WorkSpace + "\\mjiu.tup", out hv_Scale);
                     // End correction: half of the pixel gap between the outer and inner end points
                     // at each end, converted with the scale. For example, gaps of 20 px and 20 px
                     // with scale 0.5 give 5 + 5 = 10 mm. The scale file is read again for every
@@ -449,6 +451,7 @@ namespace Operators
                     if ((int)(new HTuple(hv_i.TupleEqual(1))) != 0)
                     {
                         hv_junsu_1 = hv_num.Clone();
+                        ho_Bar1 = ho_OpenedRegion8;
                     }
                     if ((int)(new HTuple(hv_i.TupleEqual(2))) != 0)
                     {
@@ -477,20 +480,25 @@ namespace Operators
                 if (HDevWindowStack.IsOpen())
                     HOperatorSet.SetColor(HDevWindowStack.GetActive(), "green");
 
-                HOperatorSet.SetTposition(window.HalconWindow, 200, 200);
-                HOperatorSet.WriteString(window.HalconWindow, "第一跟长度为：" + hv_junsu_1 + " mm");
-                HOperatorSet.SetTposition(window.HalconWindow, 350, 200);
-                HOperatorSet.WriteString(window.HalconWindow, "第二跟长度为：" + hv_junsu_2 + " mm");
-                HOperatorSet.SetTposition(window.HalconWindow, 500, 200);
-                HOperatorSet.WriteString(window.HalconWindow, "第三跟长度为：" + hv_junsu_3 + " mm");
-                HOperatorSet.SetTposition(window.HalconWindow, 650, 200);
-                HOperatorSet.WriteString(window.HalconWindow, "第四跟长度为：" + hv_junsu_4 + " mm");
-                HOperatorSet.SetTposition(window.HalconWindow, 800, 200);
-                HOperatorSet.WriteString(window.HalconWindow, "第五跟长度为：" + hv_junsu_5 + " mm");
-                // The five values are joined with '#' and become part of the screenshot file name.
-                hv_text01_1 = ((hv_junsu_1 + "#") + hv_junsu_2 + "#") + hv_junsu_3 + "#" + hv_junsu_4 + "#" + hv_junsu_5 + "#";
-                text = (hv_text01_1 + "texted").S;
-                HOperatorSet.DumpWindow(window.HalconWindow, "bmp", "G:/1公司/项目/项目图片/钢筋/图片/截图/" + text + hv_Index.TupleString("01"));
+                // The lengths are written on the window and saved as a screenshot only when a
+                // window is shown; unattended runs only record the result.
+                if (window != null)
+                {
+                    HOperatorSet.SetTposition(window.HalconWindow, 200, 200);
+                    HOperatorSet.WriteString(window.HalconWindow, "第一跟长度为：" + hv_junsu_1 + " mm");
+                    HOperatorSet.SetTposition(window.HalconWindow, 350, 200);
+                    HOperatorSet.WriteString(window.HalconWindow, "第二跟长度为：" + hv_junsu_2 + " mm");
+                    HOperatorSet.SetTposition(window.HalconWindow, 500, 200);
+                    HOperatorSet.WriteString(window.HalconWindow, "第三跟长度为：" + hv_junsu_3 + " mm");
+                    HOperatorSet.SetTposition(window.HalconWindow, 650, 200);
+                    HOperatorSet.WriteString(window.HalconWindow, "第四跟长度为：" + hv_junsu_4 + " mm");
+                    HOperatorSet.SetTposition(window.HalconWindow, 800, 200);
+                    HOperatorSet.WriteString(window.HalconWindow, "第五跟长度为：" + hv_junsu_5 + " mm");
+                    // The five values are joined with '#' and become part of the screenshot file name.
+                    hv_text01_1 = ((hv_junsu_1 + "#") + hv_junsu_2 + "#") + hv_junsu_3 + "#" + hv_junsu_4 + "#" + hv_junsu_5 + "#";
+                    text = (hv_text01_1 + "texted").S;
+                    HOperatorSet.DumpWindow(window.HalconWindow, "bmp", GlobalVars.WorkSpace + "\\" + text + hv_Index.TupleString("01"));
+                }
 
 
 
@@ -498,7 +506,7 @@ namespace Operators
                 #region 算子写值
 
                 //写值里面有图片 还有具体的值  值必须全部是double，图片是HObject.否则写值不正确
-                RecordResult(hv_junsu_1.D, ho_OpenedRegion8);
+                RecordResult(hv_junsu_1.D, ho_Bar1);
                 #endregion
             }
             catch (Exception ex)

@@ -6,8 +6,8 @@ namespace Operators
 {
     /// <summary>
     /// Calibration step: the user draws nine circles, one per target mark, and the step writes a 2D
-    /// homography and a pixel size to tuple files. It takes no parameters, so GetParameters always
-    /// returns an empty list.
+    /// homography and a pixel size to tuple files in the workspace (read by 德阳钢筋长度测量) and
+    /// records the pixel size. It takes no parameters, so GetParameters always returns an empty list.
     /// </summary>
     internal class OpMeasureGalralioDisJiu : EmptyOperator
         , ICalculator, ICloneable
@@ -213,7 +213,7 @@ namespace Operators
                 // units, so for example mark 4 (the centre) maps to (90, 90).
                 HOperatorSet.VectorToHomMat2d(hv_Rows, hv_Columns, hv_RowWorld, hv_ColumnWorld,
                     out hv_HomMat2D);
-                HOperatorSet.WriteTuple(hv_HomMat2D, "G:/1公司/项目/项目图片/钢筋/测试/jiu.tup");
+                HOperatorSet.WriteTuple(hv_HomMat2D, GlobalVars.WorkSpace + "\\jiu.tup");
 
                 //像素尺寸
                 HOperatorSet.DistancePp(hv_Rows.TupleSelect(3), hv_Columns.TupleSelect(3),
@@ -222,7 +222,10 @@ namespace Operators
                 // pixel size is therefore 180 divided by their pixel distance; for example, 600
                 // pixels gives 0.3 units per pixel.
                 hv_PixelSize = new HTuple(180) / hv_Distance;
-                HOperatorSet.WriteTuple(hv_PixelSize, "G:/1公司/项目/项目图片/钢筋/测试/mjiu.tup");
+                HOperatorSet.WriteTuple(hv_PixelSize, GlobalVars.WorkSpace + "\\mjiu.tup");
+                // The crosses at the found marks, as a region, are the result region.
+                HOperatorSet.GenRegionContourXld(ho_Cross, out HObject ho_CrossRegion, "margin");
+                RecordResult(hv_PixelSize.D, ho_CrossRegion);
 
                 #endregion
             }

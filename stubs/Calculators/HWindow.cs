@@ -597,7 +597,7 @@ namespace Calculators
         }
 
         /// <summary>Writes the window's content to a file. Device: "bmp", "png", "jpeg" (optionally "jpeg 90"),
-        /// "jpg", "tiff", "gif"; the extension is appended when the name has none.</summary>
+        /// "jpg", "tiff", "gif"; the extension is appended unless the name ends with it.</summary>
         internal void DumpFile(string device, string fileName)
         {
             CheckOpen();
@@ -616,7 +616,8 @@ namespace Calculators
                 case "gif": format = ImageFormat.Gif; ext = ".gif"; break;
                 default: throw new CalculatorException("DumpWindow: unsupported device '" + device + "'");
             }
-            if (Path.GetExtension(fileName) == "") fileName += ext;
+            if (Path.DirectorySeparatorChar == '/') fileName = fileName.Replace('\\', '/');
+            if (!fileName.EndsWith(ext, StringComparison.OrdinalIgnoreCase)) fileName += ext;
             string dir = Path.GetDirectoryName(Path.GetFullPath(fileName));
             if (!Directory.Exists(dir)) throw new CalculatorException("DumpWindow: cannot write '" + fileName + "': the folder does not exist");
             lock (Sync)
