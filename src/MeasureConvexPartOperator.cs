@@ -257,8 +257,10 @@ namespace Operators
 
                 HalconUtils.TraceDebug(window, FillRegion, time, true, "fill");
 
-                // What the smoothing removed or added is the bump or dent itself.
-                HOperatorSet.Difference(FillRegion, ConnectedRegion, out HObject DifferenceRegion);
+                // What the opening removed is the bump; what the closing added is the dent.
+                HObject DifferenceRegion;
+                if (convexType.Contains("凹陷")) HOperatorSet.Difference(ConnectedRegion, FillRegion, out DifferenceRegion);
+                else HOperatorSet.Difference(FillRegion, ConnectedRegion, out DifferenceRegion);
                 HalconUtils.TraceDebug(window, DifferenceRegion, time, true, "fill");
 
 

@@ -169,7 +169,7 @@ namespace Operators
                         for (int i = 0; i < size; i++)
                         {
                             HObject region = regions.CopyObj(i + 1, 1);
-                            HOperatorSet.Union2(result, region, out result);
+                            HOperatorSet.Union2(region, result, out result);
 
                             GlobalVars.RoiList[Name + "-" + names[i]] = region;
                         }
