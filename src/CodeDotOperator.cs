@@ -292,7 +292,7 @@ namespace Operators
                     // The classifier file is loaded from the ocr folder next to the working
                     // directory, named after the chosen library.
                     HOperatorSet.ReadOcrClassMlp(".\\ocr\\" + codeLib + ".omc", out font);
-                    HOperatorSet.DoOcrMultiClassMlp(selectRegions, imgSelect, font, out resultOcr1, out confidence1);
+                    HOperatorSet.DoOcrMultiClassMlp(selectRegions, partRegions, font, out resultOcr1, out confidence1);
                     HalconUtils.TraceDebug(window, imgSelect, 0, true, "default");
                     HalconUtils.TraceDebug(window, selectRegions, time, false, "fill");
 

@@ -378,7 +378,7 @@ namespace Operators
                     }
                 }
 
-                this.RecordResult(OcrStr, Image);
+                this.RecordResult(OcrStr, ROI);
 
 
             }

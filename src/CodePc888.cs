@@ -218,6 +218,7 @@ namespace Operators
 
                  //图片加载
                     HObject _hoImageTemp, _hoTempHobject;
+                string text;
                 LoadAll(out _hoImageTemp,out _hoTempHobject);
                 ho_image = _hoImageTemp;
                 ho_Image.Dispose();
@@ -226,7 +227,8 @@ namespace Operators
                 //
                 //3. 3. 找轮廓（FindShapeModel，ReadShapeModel，第一个参数是检测的图像，第二个参数是该图像对应的模型.
                 //
-                HOperatorSet.ReadShapeModel("G:/1公司/项目/项目图片/pc测字符/图/model_0.shm", out hv_ModelID);
+                // The model is written by a LocationModelOperator named model_0 into the work space.
+                HOperatorSet.ReadShapeModel(GlobalVars.WorkSpace + "\\model_0.shm", out hv_ModelID);
                 ho_ModelContours.Dispose();
                 HOperatorSet.GetShapeModelContours(out ho_ModelContours, hv_ModelID, 1);
                 // Searches the full 0 to 360 degree range with a minimum score of 0.5, no limit on
@@ -393,20 +395,24 @@ namespace Operators
                     if ((int)(new HTuple(hv_Class1.TupleEqual(hv_Model1_COUNT))) != 0)
                     {
                         HalconUtils.TraceDebug(window, ho_SortRegion, time,false,"fill");
-                        HOperatorSet.SetTposition(window.HalconWindow, 200, 200);
-                        HOperatorSet.WriteString(window.HalconWindow, hv_Class1);
+                        text = string.Concat(hv_Class1.ToSArr());
                     }
                     else
                     {
-                        HOperatorSet.SetTposition(window.HalconWindow, 200, 200);
-                        HOperatorSet.WriteString(window.HalconWindow, "NG");
+                        text = "NG";
                     }
                 }
                 else
                 {
-                    HOperatorSet.SetTposition(window.HalconWindow, 200, 200);
-                    HOperatorSet.WriteString(window.HalconWindow, "错误");
+                    text = "错误";
                 }
+                // The text is shown when there is a window and is always recorded as the result.
+                if (window != null)
+                {
+                    HOperatorSet.SetTposition(window.HalconWindow, 200, 200);
+                    HOperatorSet.WriteString(window.HalconWindow, text);
+                }
+                RecordResult(text, _hoTempHobject);
 
                 // These disposals run only when no exception is thrown. On the exception path, the
                 // finally block forces a garbage collection instead.

@@ -333,10 +333,14 @@ namespace Operators
         {
           HOperatorSet.DispObj(SortedRegions, HDevWindowStack.GetActive());
         }
-        //设置识别结果的显示位置
-        HOperatorSet.SetTposition(hv_ModelID, 200, 200);
-        //显示识别结果
-        HOperatorSet.WriteString(hv_ModelID, hv_Number);
+        if (window != null)
+        {
+          //设置识别结果的显示位置
+          HOperatorSet.SetTposition(window.HalconWindow, 200, 200);
+          //显示识别结果
+          HOperatorSet.WriteString(window.HalconWindow, hv_Number);
+        }
+        RecordResult(string.Concat(hv_Number.ToSArr()), y);
         Image.Dispose();
         image.Dispose();
         ImageGray.Dispose();
