@@ -3,7 +3,7 @@
 // - ThresholdSubPix: marching squares over the pixel centres of the domain, linear interpolation on the
 //   pixel edges; contours that meet the domain border stay open.
 // - LinesGauss: Hessian of the Gaussian-smoothed image; a line point is a pixel where the first derivative
-//   across the line vanishes inside the pixel; hysteresis with Low/High on the second derivative; points are
+//   across the line vanishes inside the pixel (or just beyond it, the nearer of two neighbours kept); hysteresis with Low/High on the second derivative; points are
 //   linked through 8-neighbouring pixels along the line. Widths are not extracted, junctions not completed.
 // - The measure object is held as an HObject (as its caller holds it); 'bicubic' samples bilinearly.
 //   MeasurePos averages the grey values across the rectangle at steps of one pixel, smooths the profile with a
@@ -327,6 +327,7 @@ namespace Calculators
             double[] str = new double[bw * bh], pr = new double[bw * bh], pc = new double[bw * bh];
             double[] nR = new double[bw * bh], nC = new double[bw * bh];
             bool[] cand = new bool[bw * bh];
+            double[] off = new double[bw * bh];
             bool[] dom = DomainMask(img);
             for (int y = br1; y <= br2; y++)
                 for (int x = 0; x < bw; x++)
@@ -342,10 +343,25 @@ namespace Calculators
                     double len = Math.Sqrt(nr * nr + nc * nc);
                     if (len == 0) { nr = 1; nc = 0; } else { nr /= len; nc /= len; }
                     double t = -(nr * gr + nc * gc) / lam, or = t * nr, oc = t * nc;
-                    if (or < -0.5 || or >= 0.5 || oc < -0.5 || oc >= 0.5) continue;
+                    // a little beyond half a pixel: on a line of even width the estimate of both middle pixels
+                    // overshoots 0.5; of two neighbours across the line the nearer one is kept below
+                    if (Math.Abs(or) > 0.6 || Math.Abs(oc) > 0.6) continue;
                     int i = (y - br1) * bw + x;
                     cand[i] = true; str[i] = Math.Abs(lam); pr[i] = y + or; pc[i] = bc1 + x + oc; nR[i] = nr; nC[i] = nc;
+                    off[i] = Math.Max(Math.Abs(or), Math.Abs(oc));
                 }
+            bool[] first = (bool[])cand.Clone();
+            for (int i = 0; i < bw * bh; i++)
+            {
+                if (!first[i]) continue;
+                int dy = (int)Math.Round(nR[i]), dx = (int)Math.Round(nC[i]);
+                for (int sg = -1; sg <= 1; sg += 2)
+                {
+                    int y = i / bw + sg * dy, x = i % bw + sg * dx, j = y * bw + x;
+                    if (y >= 0 && x >= 0 && y < bh && x < bw && first[j] && (off[j] < off[i] || (off[j] == off[i] && j < i)))
+                        cand[i] = false;
+                }
+            }
             // hysteresis: keep the 8-connected groups of candidates that hold a point above High
             Region cands = Region.FromMask(cand, bw, bh);
             bool[] keep = new bool[bw * bh];

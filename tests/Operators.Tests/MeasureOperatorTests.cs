@@ -139,6 +139,10 @@ namespace Operators.Tests
 
             // light lines on this image: none, so the sum is 0
             Measured(Run("缺陷检测", "线段检测", image, new List<object> { 0, 255, 1.5, 3.0, 8.0, "light", 20, 2 }), 0, 0, true);
+
+            // a line of even width (4 px) is found once, over its whole length
+            string wide = Gray(300, 200, (r, c) => In(r, c, 98, 40, 101, 259) ? 20 : 230);
+            Measured(Run("缺陷检测", "线段检测", wide, new List<object> { 0, 255, 1.5, 3.0, 8.0, "dark", 20, 2 }, 0, 500), 219, 5, true);
         }
 
         // ------------------------------------------------------------------ measuring operators
