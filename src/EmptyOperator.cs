@@ -215,7 +215,7 @@ namespace Operators
         { }
 
         //加载选择的图像链表中的图像
-        protected HObject LoadPic(string name, string Path = "")
+        protected internal HObject LoadPic(string name, string Path = "")
         {
             try
             {

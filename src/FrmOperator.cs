@@ -291,38 +291,6 @@ namespace Operators
         #region 图像显示
 
         /// <summary>
-        /// 按图像来源读取图像，规则与算子的 LoadPic 相同；读不到时为 null
-        /// </summary>
-        private HObject LoadPicture(string name, string path)
-        {
-            try
-            {
-                HObject img;
-                if (name == "本地图片")
-                {
-                    if (!File.Exists(path))
-                        return null;
-                    HOperatorSet.ReadImage(out img, path);
-                    return img;
-                }
-                else if (name.Contains("相机") && name.Contains("图片"))
-                {
-                    int index = Convert.ToInt32(name.Substring(2, 1));
-                    return GlobalVars.CurrentImage[index - 1];
-                }
-                else if (name == "无")
-                {
-                    return null;
-                }
-                return GlobalVars.ImageList[name];
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
-
-        /// <summary>
         /// 显示当前选择的图像，并预览自绘区域
         /// </summary>
         private void ShowImage()
@@ -334,7 +302,8 @@ namespace Operators
         private void LoadImage()
         {
             overlay = null;
-            HObject img = LoadPicture(cbImage.Text, tbImagePath.Text);
+            // The same sources as the operator reads (EmptyOperator.LoadPic).
+            HObject img = op.calc is EmptyOperator calc ? calc.LoadPic(cbImage.Text, tbImagePath.Text) : null;
             if (img == null || img.CountObj() == 0)
             {
                 // clear() disposes the displayed image, which is always the form's own copy.

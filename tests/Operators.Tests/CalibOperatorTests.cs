@@ -15,28 +15,6 @@ namespace Operators.Tests
     /// <summary>Nine-point calibration, the bar-length measure with its calibration step, and the angle check.</summary>
     public class CalibOperatorTests
     {
-        /// <summary>An 8-bit grey PNG whose pixel (row, col) has the value gray(row, col).</summary>
-        static string Gray(string dir, string name, int w, int h, Func<int, int, int> gray)
-        {
-            string path = Path.Combine(dir, name);
-            using (Bitmap bmp = new Bitmap(w, h, PixelFormat.Format8bppIndexed))
-            {
-                ColorPalette pal = bmp.Palette;
-                for (int i = 0; i < pal.Entries.Length; i++) pal.Entries[i] = Color.FromArgb(i, i, i);
-                bmp.Palette = pal;
-                BitmapData bd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
-                byte[] line = new byte[bd.Stride];
-                for (int r = 0; r < h; r++)
-                {
-                    for (int c = 0; c < w; c++) line[c] = (byte)gray(r, c);
-                    Marshal.Copy(line, 0, IntPtr.Add(bd.Scan0, r * bd.Stride), bd.Stride);
-                }
-                bmp.UnlockBits(bd);
-                bmp.Save(path, ImageFormat.Png);
-            }
-            return path;
-        }
-
         /// <summary>Distance of (r, c) from the segment (r1, c1)-(r2, c2).</summary>
         static double Seg(double r, double c, double r1, double c1, double r2, double c2)
         {
@@ -62,7 +40,7 @@ namespace Operators.Tests
         /// <summary>White plate with black discs of radius 15 at rows {90,240,390} x cols {170,320,470}.</summary>
         static string Plate(string dir, int dots)
         {
-            return Gray(dir, "plate" + dots + ".png", 640, 480, (r, c) =>
+            return TestKit.Gray(dir, "plate" + dots + ".png", 640, 480, (r, c) =>
             {
                 for (int i = 0; i < dots; i++)
                     if (Math.Pow(r - 90 - 150 * (i / 3), 2) + Math.Pow(c - 170 - 150 * (i % 3), 2) <= 225) return 0;
@@ -93,7 +71,7 @@ namespace Operators.Tests
             for (int i = 0; i < 6; i++) Assert.Equal(expected[i], hom[i], 6);
 
             // a bright 300 x 100 block measured left to right through the calibration: 15 px = 1 mm
-            string block = Gray(dir, "block.png", 640, 480, (r, c) => r >= 100 && r <= 199 && c >= 100 && c <= 399 ? 200 : 0);
+            string block = TestKit.Gray(dir, "block.png", 640, 480, (r, c) => r >= 100 && r <= 199 && c >= 100 && c <= 399 ? 200 : 0);
             BasedOperator measure = Step("尺寸测量", "边缘拟合测量", "block-width", block,
                 new List<object> { "矩形", 5, 100, "左右边", 0.0 });
             measure.pack.selectCalib = "plate-calib";
@@ -158,7 +136,7 @@ namespace Operators.Tests
         public void NinePointStepWritesTheTuplesTheBarMeasureReads()
         {
             // nine grey discs (radius 40) with a dark ring (radius 10..12) at their centres, rows/cols {200,400,600}
-            string plate = Gray(TestKit.TempDir(), "marks.png", 800, 800, (r, c) =>
+            string plate = TestKit.Gray(TestKit.TempDir(), "marks.png", 800, 800, (r, c) =>
             {
                 double d = Math.Sqrt(Math.Pow(r - 200 * Math.Round(r / 200.0), 2) + Math.Pow(c - 200 * Math.Round(c / 200.0), 2));
                 bool mark = r > 100 && r < 700 && c > 100 && c < 700;
@@ -211,7 +189,7 @@ namespace Operators.Tests
         /// 400..1099.</summary>
         static string Bars()
         {
-            return Gray(TestKit.TempDir(), "bars.png", 1400, 1100, (r, c) =>
+            return TestKit.Gray(TestKit.TempDir(), "bars.png", 1400, 1100, (r, c) =>
                 Seg(r, c, 320, 320, 320, 879) <= 20.5 || Seg(r, c, 720, 420, 720, 1079) <= 20.5 ? 40 : 200);
         }
 
@@ -266,7 +244,7 @@ namespace Operators.Tests
         {
             // a spot on the left and a part of three strokes (9 px wide): up, right, then down-left at 60 degrees
             double r3 = 100 + 200 * Math.Sin(Math.PI / 3), c3 = 370 - 200 * Math.Cos(Math.PI / 3);
-            string image = Gray(TestKit.TempDir(), "angles.png", 480, 440, (r, c) =>
+            string image = TestKit.Gray(TestKit.TempDir(), "angles.png", 480, 440, (r, c) =>
                 Math.Pow(r - 240, 2) + Math.Pow(c - 40, 2) <= 100 || Seg(r, c, 380, 110, 100, 110) <= 4.5
                 || Seg(r, c, 100, 110, 100, 370) <= 4.5 || Seg(r, c, 100, 370, r3, c3) <= 4.5 ? 0 : 255);
             BasedOperator check = Step("缺陷检测", "度数或弧度测量", "angles", image,
@@ -286,7 +264,7 @@ namespace Operators.Tests
             Assert.Equal(384, r2.I);
 
             // two strokes give only two lines: the run records the error
-            check.pack.imagePath = Gray(TestKit.TempDir(), "two.png", 480, 440, (r, c) =>
+            check.pack.imagePath = TestKit.Gray(TestKit.TempDir(), "two.png", 480, 440, (r, c) =>
                 Math.Pow(r - 240, 2) + Math.Pow(c - 40, 2) <= 100 || Seg(r, c, 380, 110, 100, 110) <= 4.5
                 || Seg(r, c, 100, 110, 100, 370) <= 4.5 ? 0 : 255);
             check.LoadPara();

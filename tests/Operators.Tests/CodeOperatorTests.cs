@@ -54,29 +54,15 @@ namespace Operators.Tests
         /// <summary>A grey (8-bit palette) PNG of background 'back' with what 'paint' draws.</summary>
         static string Grey(string name, int w, int h, int back, Action<Graphics> paint)
         {
-            string path = Path.Combine(TestKit.TempDir(), name);
             using (Bitmap rgb = new Bitmap(w, h))
-            using (Bitmap grey = new Bitmap(w, h, PixelFormat.Format8bppIndexed))
             {
                 using (Graphics g = Graphics.FromImage(rgb))
                 {
                     g.Clear(Color.FromArgb(back, back, back));
                     paint(g);
                 }
-                ColorPalette pal = grey.Palette;
-                for (int i = 0; i < 256; i++) pal.Entries[i] = Color.FromArgb(i, i, i);
-                grey.Palette = pal;
-                BitmapData d = grey.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
-                byte[] row = new byte[d.Stride];
-                for (int y = 0; y < h; y++)
-                {
-                    for (int x = 0; x < w; x++) row[x] = rgb.GetPixel(x, y).R;
-                    Marshal.Copy(row, 0, d.Scan0 + y * d.Stride, d.Stride);
-                }
-                grey.UnlockBits(d);
-                grey.Save(path, ImageFormat.Png);
+                return TestKit.Gray(TestKit.TempDir(), name, w, h, (r, c) => rgb.GetPixel(c, r).R);
             }
-            return path;
         }
 
         static Brush Ink(int grey)

@@ -16,23 +16,7 @@ namespace Operators.Tests
         /// <summary>An 8-bit grey PNG whose pixel (row, col) has the value gray(row, col).</summary>
         static string Gray(int w, int h, Func<int, int, int> gray)
         {
-            string path = Path.Combine(TestKit.TempDir(), "gray.png");
-            using (Bitmap bmp = new Bitmap(w, h, PixelFormat.Format8bppIndexed))
-            {
-                ColorPalette pal = bmp.Palette;
-                for (int i = 0; i < pal.Entries.Length; i++) pal.Entries[i] = Color.FromArgb(i, i, i);
-                bmp.Palette = pal;
-                BitmapData bd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
-                byte[] line = new byte[bd.Stride];
-                for (int r = 0; r < h; r++)
-                {
-                    for (int c = 0; c < w; c++) line[c] = (byte)gray(r, c);
-                    Marshal.Copy(line, 0, IntPtr.Add(bd.Scan0, r * bd.Stride), bd.Stride);
-                }
-                bmp.UnlockBits(bd);
-                bmp.Save(path, ImageFormat.Png);
-            }
-            return path;
+            return TestKit.Gray(TestKit.TempDir(), "gray.png", w, h, gray);
         }
 
         static bool In(int r, int c, int r1, int c1, int r2, int c2)

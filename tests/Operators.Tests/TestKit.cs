@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 using Operators;
 
 namespace Operators.Tests
@@ -37,6 +39,28 @@ namespace Operators.Tests
                 foreach (int[] r in rects)
                     g.FillRectangle(Brushes.White, r[1], r[0], r[3], r[2]);
                 bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            return path;
+        }
+
+        /// <summary>An 8-bit grey PNG whose pixel (row, col) has the value gray(row, col).</summary>
+        public static string Gray(string dir, string name, int w, int h, Func<int, int, int> gray)
+        {
+            string path = Path.Combine(dir, name);
+            using (Bitmap bmp = new Bitmap(w, h, PixelFormat.Format8bppIndexed))
+            {
+                ColorPalette pal = bmp.Palette;
+                for (int i = 0; i < pal.Entries.Length; i++) pal.Entries[i] = Color.FromArgb(i, i, i);
+                bmp.Palette = pal;
+                BitmapData bd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
+                byte[] line = new byte[bd.Stride];
+                for (int r = 0; r < h; r++)
+                {
+                    for (int c = 0; c < w; c++) line[c] = (byte)gray(r, c);
+                    Marshal.Copy(line, 0, IntPtr.Add(bd.Scan0, r * bd.Stride), bd.Stride);
+                }
+                bmp.UnlockBits(bd);
+                bmp.Save(path, ImageFormat.Png);
             }
             return path;
         }
