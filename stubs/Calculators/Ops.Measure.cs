@@ -154,14 +154,15 @@ namespace Calculators
             double[] cr = new double[n], cc = new double[n];
             for (int i = 0; i < n; i++) parts[i].Center(out cr[i], out cc[i]);
             Region[] merged = parts.ToArray();
+            Region alongRow = Region.Rect(0, -gap, 0, gap), alongCol = Region.Rect(-gap, 0, gap, 0);
             for (int i = 0; i < n; i++)
                 for (int j = i + 1; j < n; j++)
                 {
                     if (Math.Abs(cr[i] - cr[j]) > mr || Math.Abs(cc[i] - cc[j]) > mc) continue;
                     // the row and column gaps of at most 'gap' pixels between the two parts; adjacent when
                     // filling them joins the parts
-                    Region bridge = MeasureCalc.Dilate(parts[i], 0, gap).Intersect(MeasureCalc.Dilate(parts[j], 0, gap))
-                        .Union(MeasureCalc.Dilate(parts[i], gap, 0).Intersect(MeasureCalc.Dilate(parts[j], gap, 0)));
+                    Region bridge = RegionKit.Dilate(parts[i], alongRow).Intersect(RegionKit.Dilate(parts[j], alongRow))
+                        .Union(RegionKit.Dilate(parts[i], alongCol).Intersect(RegionKit.Dilate(parts[j], alongCol)));
                     if (bridge.IsEmpty || parts[i].Union(parts[j]).Union(bridge).Components(true).Count > 1) continue;
                     int gi = group[i], gj = group[j];
                     for (int k = 0; k < n; k++) if (group[k] == gj) group[k] = gi;
@@ -218,15 +219,6 @@ namespace Calculators
                 for (int k = -rad; k <= rad; k++)
                     res[i] += w[k + rad] * p[Math.Max(0, Math.Min(p.Length - 1, i + k))];
             return res;
-        }
-
-        /// <summary>Dilation by a rectangle reaching dr rows and dc columns to each side.</summary>
-        public static Region Dilate(Region r, int dr, int dc)
-        {
-            List<Run> runs = new List<Run>();
-            foreach (Run run in r.Runs)
-                for (int y = run.Row - dr; y <= run.Row + dr; y++) runs.Add(new Run(y, run.C1 - dc, run.C2 + dc));
-            return new Region(runs);
         }
 
         static bool[] DomainMask(Img img)
