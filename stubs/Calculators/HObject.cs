@@ -29,9 +29,10 @@ namespace Calculators
             return Items.Count;
         }
 
-        /// <summary>Index is 1-based; num == -1 copies to the end.</summary>
+        /// <summary>Index is 1-based; num == -1 copies to the end. An empty input gives an empty tuple.</summary>
         public HObject CopyObj(int index, int num)
         {
+            if (Items.Count == 0) return new HObject();
             if (index < 1 || index > Items.Count)
                 throw new CalculatorException("CopyObj: index " + index + " out of range");
             int count = num < 0 ? Items.Count - index + 1 : Math.Min(num, Items.Count - index + 1);

@@ -75,6 +75,11 @@ namespace Operators.Tests
             Assert.Equal("", narrow.Error);
             Assert.False(narrow.Result.quality);
             Assert.Equal("缺陷检测", narrow.Result.type);
+
+            ICalculator absent = Run("缺陷检测", "黑色底座有无检测", Gray(800, 500, (r, c) => 100), null);
+            Assert.Equal("", absent.Error);
+            Assert.False(absent.Result.quality);
+            Assert.Equal("缺陷检测", absent.Result.type);
         }
 
         [Fact]
@@ -91,6 +96,11 @@ namespace Operators.Tests
                 Gray(400, 400, (r, c) => In(r, c, 75, 100, 324, 129) || In(r, c, 75, 270, 324, 299) ? 200 : 50), null);
             Assert.False(two.Result.quality);
             Assert.Equal(2, two.Result.reg.CountObj());
+
+            ICalculator absent = Run("缺陷检测", "白色插座有无检测", Gray(400, 400, (r, c) => 50), null);
+            Assert.Equal("", absent.Error);
+            Assert.False(absent.Result.quality);
+            Assert.Equal("缺陷检测", absent.Result.type);
         }
 
         [Fact]
