@@ -68,7 +68,12 @@ namespace Operators
 
         public override void SetParameters(List<Object> para)
         {
-            
+            if (para.Count > 1)
+            {
+                codeLib = Convert.ToString(para[0]);
+                reRotate = Convert.ToString(para[1]);
+            }
+            createParaGroup();
         }
 
         public CodePc888()

@@ -51,12 +51,15 @@ namespace Operators
       return result;
     }
 
-    /// <summary>
-    /// Empty body, so saved parameters are never applied and the constructor defaults stay in
-    /// effect.
-    /// </summary>
     public override void SetParameters(List<object> para)
     {
+      if (para.Count > 2)
+      {
+        codeLib = Convert.ToString(para[0]);
+        reRotate = Convert.ToString(para[1]);
+        background = Convert.ToString(para[2]);
+      }
+      createParaGroup();
     }
 
     private string reRotate;
