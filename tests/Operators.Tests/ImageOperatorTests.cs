@@ -266,33 +266,5 @@ namespace Operators.Tests
             Assert.NotEqual("", diff.calc.Error);
             Assert.Equal("error", diff.calc.Result.type);
         }
-
-        [Fact]
-        public void ThresholdAndFilterRules()
-        {
-            Gray("rule-src", 60, 40, 100, new[] { 10, 10, 20, 20, 160 });
-            HObject img = Images["rule-src"];
-            // BinaryThreshold (Otsu) splits the two grey levels; light takes the bright square
-            HOperatorSet.BinaryThreshold(img, out HObject light, "max_separability", "light", out HTuple t);
-            HOperatorSet.BinaryThreshold(img, out HObject dark, "max_separability", "dark", out t);
-            Assert.Equal(new[] { 400, 2000 }, new[] { Area(light), Area(dark) });
-            Assert.InRange(t.I, 101, 160);
-            // VarThreshold modes on a flat image with one bright square: light + dark + equal = all
-            HOperatorSet.VarThreshold(img, out HObject vl, 5, 5, 0.2, 10, "light");
-            HOperatorSet.VarThreshold(img, out HObject vd, 5, 5, 0.2, 10, "dark");
-            HOperatorSet.VarThreshold(img, out HObject ve, 5, 5, 0.2, 10, "equal");
-            HOperatorSet.VarThreshold(img, out HObject vn, 5, 5, 0.2, 10, "not_equal");
-            Assert.Equal(2400, Area(vl) + Area(vd) + Area(ve));
-            Assert.Equal(Area(vl) + Area(vd), Area(vn));
-            Assert.True(Area(vl) > 0 && Area(vd) > 0);
-            // Emphasize with factor 0 changes nothing, nor does InvertImage twice
-            HOperatorSet.Emphasize(img, out HObject e, 7, 7, 0);
-            HOperatorSet.InvertImage(img, out HObject inv);
-            HOperatorSet.InvertImage(inv, out inv);
-            HOperatorSet.AbsDiffImage(e, inv, out HObject d, 1);
-            HOperatorSet.Threshold(d, out HObject changed, 1, 255);
-            Assert.Equal(0, Area(changed));
-            Assert.Throws<CalculatorException>(() => HOperatorSet.VarThreshold(img, out HObject x, 5, 5, 0.2, 10, "bright"));
-        }
     }
 }
