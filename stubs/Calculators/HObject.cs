@@ -434,11 +434,10 @@ namespace Calculators
             return Channels[ch][row * Width + col];
         }
 
-        /// <summary>Stores a value, rounded and clipped for a byte image.</summary>
+        /// <summary>Stores a value, rounded and clipped to the range of a byte or int2 image.</summary>
         public double Fit(double v)
         {
-            if (Type == "byte") return v < 0 ? 0 : v > 255 ? 255 : Math.Round(v);
-            return v;
+            return ImageOps.Fit(Type, v);
         }
 
         /// <summary>Same size, type and domain, fresh channel data.</summary>

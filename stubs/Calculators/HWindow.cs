@@ -625,21 +625,13 @@ namespace Calculators
                 using (Bitmap copy = new Bitmap(work.Width, work.Height, PixelFormat.Format24bppRgb))
                 {
                     using (Graphics g = Graphics.FromImage(copy)) g.DrawImageUnscaled(work, 0, 0);
+                    int quality;
+                    if (format == ImageFormat.Jpeg && parts.Length > 1
+                        && !int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out quality))
+                        throw new CalculatorException("DumpWindow: wrong jpeg quality '" + parts[1] + "'");
                     try
                     {
-                        if (format == ImageFormat.Jpeg && parts.Length > 1)
-                        {
-                            int quality;
-                            if (!int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out quality))
-                                throw new CalculatorException("DumpWindow: wrong jpeg quality '" + parts[1] + "'");
-                            ImageCodecInfo codec = Array.Find(ImageCodecInfo.GetImageEncoders(), e => e.FormatID == ImageFormat.Jpeg.Guid);
-                            using (EncoderParameters ps = new EncoderParameters(1))
-                            {
-                                ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
-                                copy.Save(fileName, codec, ps);
-                            }
-                        }
-                        else copy.Save(fileName, format);
+                        BasicImageFiles.Save(copy, fileName, format, parts);
                     }
                     catch (ExternalException ex)
                     {

@@ -1256,23 +1256,29 @@ namespace Calculators
                 finally { bmp.UnlockBits(bd); }
                 try
                 {
-                    int quality;
-                    if (imf.Equals(ImageFormat.Jpeg) && parts.Length > 1 && int.TryParse(parts[1], out quality))
-                    {
-                        ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
-                        using (EncoderParameters ps = new EncoderParameters(1))
-                        {
-                            ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
-                            bmp.Save(fileName, codec, ps);
-                        }
-                    }
-                    else bmp.Save(fileName, imf);
+                    Save(bmp, fileName, imf, parts);
                 }
                 catch (Exception e)
                 {
                     throw new CalculatorException("WriteImage: could not write '" + fileName + "': " + e.Message);
                 }
             }
+        }
+
+        /// <summary>Saves a bitmap in the format; for JPEG a number after the format name ("jpeg 80") is the quality.</summary>
+        internal static void Save(Bitmap bmp, string fileName, ImageFormat format, string[] parts)
+        {
+            int quality;
+            if (format.Equals(ImageFormat.Jpeg) && parts.Length > 1 && int.TryParse(parts[1], out quality))
+            {
+                ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+                using (EncoderParameters ps = new EncoderParameters(1))
+                {
+                    ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+                    bmp.Save(fileName, codec, ps);
+                }
+            }
+            else bmp.Save(fileName, format);
         }
 
         /// <summary>An uncompressed 8-bit grey TIFF (one strip, BlackIsZero).</summary>
