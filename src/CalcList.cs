@@ -222,7 +222,7 @@ namespace Operators
           //  执行流程中整个算子链，执行完成返回equalTarget
         public bool CalcMethods()
         {
-            bool equalTragte = true;    //  判定目标
+            bool equalTarget = true;    //  判定目标
 
 
             resultList.Clear();
@@ -311,7 +311,7 @@ namespace Operators
                     catch (Exception)
                     {
                         notCalcIf = true;
-                        equalTragte = false;
+                        equalTarget = false;
                     }
                     continue;
                 }
@@ -322,15 +322,15 @@ namespace Operators
                     // Only operators that report a result affect the overall verdict. Any
                     // exception makes the whole run fail, but the run continues.
                     if (op.HasResult)
-                        equalTragte = equalTragte && op.calc.Result.quality;
+                        equalTarget = equalTarget && op.calc.Result.quality;
                 }
                 catch (Exception)
                 {
-                    equalTragte = false;
+                    equalTarget = false;
                 }
             }
-            isQualify = equalTragte;
-            return equalTragte;
+            isQualify = equalTarget;
+            return equalTarget;
         }
 
        
