@@ -222,8 +222,7 @@ namespace Operators
                 HOperatorSet.GenEmptyObj(out HObject hImage);
                 if (name == "本地图片")
                 {
-                    string filepath = Path;
-                    HOperatorSet.ReadImage(out hImage, filepath);
+                    HOperatorSet.ReadImage(out hImage, Path);
                     return hImage;
                 }
                 else if (name.Contains("相机") && name.Contains("图片"))
