@@ -31,7 +31,7 @@ namespace Operators
             // Eight image slots, each starting as an empty HALCON object so readers never meet
             // null.
             CurrentImage = new HObject[8];
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < CurrentImage.Length; i++)
             {
                 HOperatorSet.GenEmptyObj(out CurrentImage[i]);
             }
