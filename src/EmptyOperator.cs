@@ -321,8 +321,7 @@ namespace Operators
                             // same matrix brings it back into the model's frame and keeps the
                             // input image size.
                             HOperatorSet.HomMat2dInvert(model[2], out HTuple homMat2d);
-                            HOperatorSet.AffineTransImage(img, out HObject hImg, homMat2d, "constant", "false");
-                            newImg = hImg;
+                            HOperatorSet.AffineTransImage(img, out newImg, homMat2d, "constant", "false");
                             break;
                     }
                 }
