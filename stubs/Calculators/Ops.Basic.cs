@@ -869,8 +869,8 @@ namespace Calculators
             int sy = region.Runs[0].Row - r0, sx = region.Runs[0].C1 - c0;
             List<double> rows = new List<double>(), cols = new List<double>();
             rows.Add(sy + r0); cols.Add(sx + c0);
-            int py = sy, px = sx, back = 4; // the pixel to the west of the start is background
             const int startBack = 4;
+            int py = sy, px = sx, back = startBack; // the pixel to the west of the start is background
             long limit = 4 * region.Area + 16;
             for (long step = 0; step < limit; step++)
             {
