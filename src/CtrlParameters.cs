@@ -90,7 +90,7 @@ namespace Operators
             };
 
             //设置Textbox的事件响应函数，使其改变该值同时改变Trackbar值
-            Number.Validating += Number_Validated;
+            Number.Validating += Number_Validating;
             // Runs only when Validating was not cancelled, so the text here has already parsed as
             // an int.
             Number.Validated += (sender, e) =>
@@ -190,7 +190,7 @@ namespace Operators
             };
 
             //设置Numeric的事件响应函数，使其改变该值同时改变Trackbar值
-            Nud.Validating += Number_Validated;
+            Nud.Validating += Number_Validating;
             Nud.Validated += (sender, e) =>
             {
                 // Decimal times int stays decimal, and Convert.ToInt32 rounds it to the slider's
@@ -397,7 +397,7 @@ namespace Operators
         /// OverflowException it cancels, so focus stays and Validated never runs. Only exact
         /// TextBox or NumericUpDown types are checked.
         /// </summary>
-        private void Number_Validated(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Number_Validating(object sender, System.ComponentModel.CancelEventArgs e)
         {
             try
             {
