@@ -675,9 +675,8 @@ namespace Operators
             HTuple hv_Row = new HTuple(y);
             HTuple hv_Column = new HTuple(x);
             HTuple hv_String = new HTuple(str);
-            // The color parameter is stored under the name hv_CoordSystem. It is used below as the
-            // per-line text colour list.
-            HTuple hv_CoordSystem = new HTuple(color);
+            // The colour is used below as the per-line text colour list.
+            HTuple hv_Color = new HTuple(color);
             HOperatorSet.GetRgb(hv_WindowHandle, out hv_Red, out hv_Green, out hv_Blue);
             HOperatorSet.GetPart(hv_WindowHandle, out hv_Row1Part, out hv_Column1Part, out hv_Row2Part,
                 out hv_Column2Part);
@@ -699,9 +698,9 @@ namespace Operators
 
             }
             // Check value of the color
-            if ((int)new HTuple(hv_CoordSystem.TupleEqual(new HTuple())) != 0)
+            if ((int)new HTuple(hv_Color.TupleEqual(new HTuple())) != 0)
             {
-                hv_CoordSystem = "";
+                hv_Color = "";
             }
 
             //数据设置
@@ -837,7 +836,7 @@ namespace Operators
             {
                 // Colors cycle through the list by line index. "" or "auto" means the window's
                 // original RGB.
-                hv_CurrentColor =hv_CoordSystem.TupleSelect(hv_Index % (new HTuple(hv_CoordSystem.TupleLength())));
+                hv_CurrentColor =hv_Color.TupleSelect(hv_Index % (new HTuple(hv_Color.TupleLength())));
                 if ((int)(((new HTuple(hv_CurrentColor.TupleNotEqual(""))).TupleAnd(new HTuple(hv_CurrentColor.TupleNotEqual("auto"))))) != 0)
                 {
                     HOperatorSet.SetColor(hv_WindowHandle, hv_CurrentColor);
