@@ -340,26 +340,25 @@ namespace Operators
                 HTuple _height, _width;
 
                 HOperatorSet.GetImageSize(image, out _width, out _height);
-                // Zheight is the horizontal factor (control width over image width) and Zwidth the
-                // vertical one; the names are swapped relative to what they measure. The smaller
-                // factor is the one that fits the whole image.
-                double Zheight = (double)Width / (double)_width.I;
-                double Zwidth = (double)Height / (double)_height.I;
+                // Zwidth is the horizontal factor (control width over image width) and Zheight the
+                // vertical one. The smaller factor is the one that fits the whole image.
+                double Zwidth = (double)Width / (double)_width.I;
+                double Zheight = (double)Height / (double)_height.I;
                 // When the horizontal factor is larger the height is the limiting side: the part
                 // keeps the full image height and is widened to the control's aspect ratio.
                 // Example: a 640x480 image in an 800x300 control gives 1.25 and 0.625, so the part
                 // is 1280x480.
-                if (Zheight > Zwidth)
+                if (Zwidth > Zheight)
                 {
 
-                    _part.Width = Convert.ToInt32(Width / Zwidth);
+                    _part.Width = Convert.ToInt32(Width / Zheight);
                     _part.Height = Convert.ToInt32(_height.I);
 
                 }
                 else
                 {
                     _part.Width = Convert.ToInt32(_width.I);
-                    _part.Height = Convert.ToInt32(Height / Zheight);
+                    _part.Height = Convert.ToInt32(Height / Zwidth);
                 }
                 // partH and partV are the slack left over after fitting, in image pixels. Exactly
                 // one of them is zero, because the fitting side is copied from the image size.
