@@ -224,39 +224,37 @@ namespace Operators
         /// <returns></returns>
         HTuple[] getMousePositionRGB(double mouseX, double mouseY)
         {
-            HTuple _row, _col;
-            HTuple _gray = 0, _red = 0, _blue = 0;
-            // The mouse X is stored in _row and mouse Y in _col, and these are later passed to
-            // GetGrayval as row=_col and column=_row. The two swaps cancel out. The mapping scales
-            // by window size over part size, using the window pixels from DumpWindowImage rather
-            // than the source image.
-            _row = (int)(mouseX - ImagePart.X) * Width / ImagePart.Width;
-            _col = (int)(mouseY - ImagePart.Y) * Height / ImagePart.Height;
+            HTuple _col, _row;
+            HTuple _red = 0, _green = 0, _blue = 0;
+            // The mapping scales by window size over part size, using the window pixels from
+            // DumpWindowImage rather than the source image.
+            _col = (int)(mouseX - ImagePart.X) * Width / ImagePart.Width;
+            _row = (int)(mouseY - ImagePart.Y) * Height / ImagePart.Height;
 
             // The range check is exclusive at 0 and inclusive at Width/Height, so the first row
             // and column are never sampled.
-            if (_row <= Width && _col <= Height && _row > 0 && _col > 0)
+            if (_col <= Width && _row <= Height && _col > 0 && _row > 0)
             {
-                HObject _image = null;
-                HOperatorSet.DumpWindowImage(out _image, HalconWindow);
-                if (_image != null && _image.CountObj() > 0)
+                HObject _dump = null;
+                HOperatorSet.DumpWindowImage(out _dump, HalconWindow);
+                if (_dump != null && _dump.CountObj() > 0)
                 {
-                    HOperatorSet.GetGrayval(_image, _col, _row, out _gray);
+                    HOperatorSet.GetGrayval(_dump, _row, _col, out _red);
                     // A three-channel dump returns one value per channel, read here as R, G, B. A
                     // single-channel image repeats its gray value for all three.
-                    if (_gray.Length == 3)
+                    if (_red.Length == 3)
                     {
-                        _red = _gray[1];
-                        _blue = _gray[2];
-                        _gray = _gray[0];
+                        _green = _red[1];
+                        _blue = _red[2];
+                        _red = _red[0];
                     }
                     else
                     {
-                        _red = _blue = _gray;
+                        _green = _blue = _red;
                     }
                 }
-                if (_image != null)
-                    _image.Dispose();
+                if (_dump != null)
+                    _dump.Dispose();
 
                 //自动显示图像RGB值时
                 if (AutoMouseRGB)
@@ -269,8 +267,8 @@ namespace Operators
                     dispMessage(string.Format("({0},{1})\nR:{2} G:{3} B:{4}", 
                         Convert.ToInt32(mouseX).ToString(), 
                         Convert.ToInt32(mouseY).ToString(),
-                        _gray.I.ToString("000"), 
                         _red.I.ToString("000"), 
+                        _green.I.ToString("000"), 
                         _blue.I.ToString("000")),
                         _mess_X, _mess_Y, "black", true, true);
                 }    
@@ -278,7 +276,7 @@ namespace Operators
             }
             // If the point is outside the window or the dump is empty, all three channels come
             // back as 0.
-            return new HTuple[3] { _gray, _red, _blue };
+            return new HTuple[3] { _red, _green, _blue };
         }
         /// <summary>
         /// 返回当前鼠标位置的RGB值
