@@ -46,27 +46,27 @@ namespace Operators
                     return;
                 }
                 Rectangle rectangle = new Rectangle();
-                double mType = 0;
+                double ratio = 0;
                 HTuple width, height;
                 HOperatorSet.GetImageSize(image, out width, out height);
                 // The image part keeps the window's aspect ratio. The smaller of the two
                 // window/image ratios fits the whole image, and the other side of the part is
                 // stretched to fill the window. Example: a 2000x1000 image in a 640x480 window
-                // gives num1 = 0.32 and num2 = 0.48, so the part is 2000 wide and 480 / 0.32 =
+                // gives ratioX = 0.32 and ratioY = 0.48, so the part is 2000 wide and 480 / 0.32 =
                 // 1500 high.
-                double num1 = ((double)ctrlWindow.Width) / (width.I);
-                double num2 = ((double)ctrlWindow.Height) / (height.I);
-                if (num1 > num2)
+                double ratioX = ((double)ctrlWindow.Width) / (width.I);
+                double ratioY = ((double)ctrlWindow.Height) / (height.I);
+                if (ratioX > ratioY)
                 {
-                    mType = num2;
-                    rectangle.Width = (int)(ctrlWindow.Width / mType);
+                    ratio = ratioY;
+                    rectangle.Width = (int)(ctrlWindow.Width / ratio);
                     rectangle.Height = (int)height;
                 }
                 else
                 {
-                    mType = num1;
+                    ratio = ratioX;
                     rectangle.Width = (int)width;
-                    rectangle.Height = (int)(ctrlWindow.Height / mType);
+                    rectangle.Height = (int)(ctrlWindow.Height / ratio);
                 }
                 // The part starts at 0,0, so the image sits in the top left corner and any unused
                 // area is at the right or bottom.
@@ -128,13 +128,13 @@ namespace Operators
             // This factor turns window pixel offsets into image part coordinates, so text keeps
             // the same on-screen place at any zoom. Example: a part 2000 wide in a 640-pixel
             // window gives 3.125, so x = 30 becomes row 93.75.
-            double type = ctrlWindow.ImagePart.Width / (1.0 * ctrlWindow.Width);
+            double imgScale = ctrlWindow.ImagePart.Width / (1.0 * ctrlWindow.Width);
             string[] strs = str.Split('\n');
             for (int i = 0; i < strs.Length; i++)
             {
                 // The first position argument is the row, so x moves the text down and y moves it
                 // right. Each line after a '\n' goes fontSize window pixels lower.
-                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, (x + i * fontSize) * type, y * type);//显示文字区域
+                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, (x + i * fontSize) * imgScale, y * imgScale);//显示文字区域
                 HOperatorSet.WriteString(ctrlWindow.HalconWindow, strs[i]);              //显示文字内容
             }
         }
@@ -155,24 +155,21 @@ namespace Operators
             HOperatorSet.SetFont(ctrlWindow.HalconWindow, string.Format("-{0}-{1}-", "mono", 12)); //设置字符形式 
             if (isClear)
                 HOperatorSet.ClearWindow(ctrlWindow.HalconWindow);
-            HTuple X, Y, Width, Height;
-            // The outputs are row1, column1, row2 and column2, in that order, whatever the
-            // variable names say. So X is the top row, Y the left column and Height the right
-            // column.
-            HOperatorSet.SmallestRectangle1(obj, out X, out Y, out Width, out Height);
-            double type = ctrlWindow.ImagePart.Width / (1.0 * ctrlWindow.Width);
+            HTuple upperLeftRow, upperLeftCol, lowerRightRow, lowerRightCol;
+            HOperatorSet.SmallestRectangle1(obj, out upperLeftRow, out upperLeftCol, out lowerRightRow, out lowerRightCol);
+            double imgScale = ctrlWindow.ImagePart.Width / (1.0 * ctrlWindow.Width);
             obj.DispObj(ctrlWindow.HalconWindow);
             // Any other value of local draws the region without text.
             if (local == "upper_left")
             {
                 // The text starts 15 window pixels above the region's top row, scaled into image
                 // coordinates.
-                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, X - 15 * type, Y);//显示文字区域
+                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, upperLeftRow - 15 * imgScale, upperLeftCol);//显示文字区域
                 HOperatorSet.WriteString(ctrlWindow.HalconWindow, str);
             }
             else if (local == "upper_right")
             {
-                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, X - 15 * type, Height);//显示文字区域
+                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, upperLeftRow - 15 * imgScale, lowerRightCol);//显示文字区域
                 HOperatorSet.WriteString(ctrlWindow.HalconWindow, str);
             }
         }
