@@ -397,7 +397,7 @@ namespace Operators
         /// OverflowException it cancels, so focus stays and Validated never runs. Only exact
         /// TextBox or NumericUpDown types are checked.
         /// </summary>
-        private void Number_Validating(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Number_Validating(object sender, CancelEventArgs e)
         {
             try
             {

@@ -24,7 +24,7 @@ namespace Operators
         /// </summary>
         private bool flush;//刷新界面
         private HTuple channels;
-        private Calculators.HObject color;
+        private HObject color;
 
         /// <summary>
         /// Filled only by the save button, as centre minus and plus tolerance. Unlike the preview,
@@ -61,7 +61,7 @@ namespace Operators
         /// 构造函数一，加载背景
         /// </summary>
         /// <param name="img"></param>
-        public FrmGetColor(Calculators.HObject img)
+        public FrmGetColor(HObject img)
         {
             InitializeComponent();
 
@@ -87,7 +87,7 @@ namespace Operators
         /// <param name="b1">B上界</param>
         /// <param name="b2">B下界</param>
         /// <param name="model">颜色模式，默认RGB</param>
-        public FrmGetColor(Calculators.HObject img, int r1, int r2, int g1, int g2, int b1, int b2, string model)
+        public FrmGetColor(HObject img, int r1, int r2, int g1, int g2, int b1, int b2, string model)
         {
             InitializeComponent();
             window.InitWindow("blue", "fill", 1);

@@ -1,5 +1,4 @@
 using Calculators;
-using Hal = Calculators;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -34,7 +33,7 @@ namespace Operators
         private double mouseX;
         private double mouseY;
 
-        private Hal.HObject _image; // 界面显示的图像
+        private HObject _image; // 界面显示的图像
 
         // InitWindow()'s defaults, so dispReg and dispObj restore valid settings before any InitWindow.
         private string defaultColor = "blue";
@@ -320,7 +319,7 @@ namespace Operators
         /// <param name="image">显示的图像</param>
         /// <param name="isClear">是否清空窗口</param>
         /// <param name="isReset">是否调整显示图像大小到控件窗体大小</param>
-        public void dispImage(Hal.HObject image, bool isClear, bool isReset=true)
+        public void dispImage(HObject image, bool isClear, bool isReset=true)
         {         
             if (image == null || image.CountObj() == 0)
             {
@@ -419,7 +418,7 @@ namespace Operators
         /// </summary>
         /// <param name="image">显示的图像</param>
         /// <param name="part">显示部分(左上角,图像比例不随控件窗体放大缩小)</param>
-        public void dispImage(Hal.HObject image, Rectangle part)
+        public void dispImage(HObject image, Rectangle part)
         {         
             if (image == null || image.CountObj() == 0)
             {
@@ -444,7 +443,7 @@ namespace Operators
         /// 显示对象
         /// </summary>
         /// <param name="region"></param>
-        public void dispReg(Hal.HObject region)
+        public void dispReg(HObject region)
         {
             if (region == null || !(region.CountObj() > 0))
             {

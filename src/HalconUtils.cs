@@ -76,7 +76,7 @@ namespace Operators
                 HOperatorSet.DispObj(image, ctrlWindow.HalconWindow);          //显示图片
 
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 HalconUtils.DisplayStr(ctrlWindow, "Disp Image error", 30, 10, true);
             }
@@ -105,7 +105,7 @@ namespace Operators
                     HOperatorSet.ClearWindow(ctrlWindow.HalconWindow);
                 HOperatorSet.DispRegion(reg, ctrlWindow.HalconWindow);      //显示区域
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 DisplayStr(ctrlWindow, "Disp reg error!", 30, 10,false);
             }
@@ -277,7 +277,7 @@ namespace Operators
                 HOperatorSet.WriteImage(img, System.IO.Path.GetExtension(path).Replace(".", ""), 0, path);
                 return true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 return false;
             }
@@ -588,13 +588,13 @@ namespace Operators
         /// </summary>
         /// <param name="bitmap">convert bitmap</param>
         /// <returns></returns>
-        public static HObject ConvertToHalcon(System.Drawing.Bitmap bitmap)
+        public static HObject ConvertToHalcon(Bitmap bitmap)
         {
             if (bitmap == null)
             {
                 return null;
             }
-            System.Drawing.Rectangle rect = new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height);
+            Rectangle rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
             HObject image;
             HOperatorSet.GenEmptyObj(out image);
             try
