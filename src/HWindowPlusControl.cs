@@ -760,7 +760,7 @@ namespace Operators
                     }
                     catch (CalculatorException hvexception)
                     {
-                        ((CalculatorException)hvexception).ToHTuple(out hv_Exception);
+                        hvexception.ToHTuple(out hv_Exception);
                         hv_Exception = "Wrong value of control parameter Box[1] (must be a \'true\', \'false\', or a valid color string)";
                         throw new CalculatorException(hv_Exception);
                     }
@@ -776,7 +776,7 @@ namespace Operators
                 }
                 catch (CalculatorException hvexception)
                 {
-                    ((CalculatorException)hvexception).ToHTuple(out hv_Exception);
+                    hvexception.ToHTuple(out hv_Exception);
                     hv_Exception = "Wrong value of control parameter Box[0] (must be a \'true\', \'false\', or a valid color string)";
                     throw new CalculatorException(hv_Exception);
                 }
