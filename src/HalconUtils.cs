@@ -373,7 +373,7 @@ namespace Operators
         {
             // R, G and B start as V, so a colour with zero saturation comes out gray with every
             // channel equal to V.
-            R = B = G = V = V;
+            R = B = G = V;
             // H goes from 0..255 back to whole degrees, so hue is rounded to 1 degree before it is
             // split into sectors.
             H = (H * 360 / 255.0).TupleRound();
