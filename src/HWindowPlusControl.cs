@@ -1,5 +1,4 @@
 using Calculators;
-using Hal = Calculators;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -34,7 +33,7 @@ namespace Operators
         private double mouseX;
         private double mouseY;
 
-        private Hal.HObject _image; // 界面显示的图像
+        private HObject _image; // 界面显示的图像
 
         // InitWindow()'s defaults, so dispReg and dispObj restore valid settings before any InitWindow.
         private string defaultColor = "blue";
@@ -224,39 +223,37 @@ namespace Operators
         /// <returns></returns>
         HTuple[] getMousePositionRGB(double mouseX, double mouseY)
         {
-            HTuple _row, _col;
-            HTuple _gray = 0, _red = 0, _blue = 0;
-            // The mouse X is stored in _row and mouse Y in _col, and these are later passed to
-            // GetGrayval as row=_col and column=_row. The two swaps cancel out. The mapping scales
-            // by window size over part size, using the window pixels from DumpWindowImage rather
-            // than the source image.
-            _row = (int)(mouseX - ImagePart.X) * Width / ImagePart.Width;
-            _col = (int)(mouseY - ImagePart.Y) * Height / ImagePart.Height;
+            HTuple _col, _row;
+            HTuple _red = 0, _green = 0, _blue = 0;
+            // The mapping scales by window size over part size, using the window pixels from
+            // DumpWindowImage rather than the source image.
+            _col = (int)(mouseX - ImagePart.X) * Width / ImagePart.Width;
+            _row = (int)(mouseY - ImagePart.Y) * Height / ImagePart.Height;
 
             // The range check is exclusive at 0 and inclusive at Width/Height, so the first row
             // and column are never sampled.
-            if (_row <= Width && _col <= Height && _row > 0 && _col > 0)
+            if (_col <= Width && _row <= Height && _col > 0 && _row > 0)
             {
-                HObject _image = null;
-                HOperatorSet.DumpWindowImage(out _image, HalconWindow);
-                if (_image != null && _image.CountObj() > 0)
+                HObject _dump = null;
+                HOperatorSet.DumpWindowImage(out _dump, HalconWindow);
+                if (_dump != null && _dump.CountObj() > 0)
                 {
-                    HOperatorSet.GetGrayval(_image, _col, _row, out _gray);
+                    HOperatorSet.GetGrayval(_dump, _row, _col, out _red);
                     // A three-channel dump returns one value per channel, read here as R, G, B. A
                     // single-channel image repeats its gray value for all three.
-                    if (_gray.Length == 3)
+                    if (_red.Length == 3)
                     {
-                        _red = _gray[1];
-                        _blue = _gray[2];
-                        _gray = _gray[0];
+                        _green = _red[1];
+                        _blue = _red[2];
+                        _red = _red[0];
                     }
                     else
                     {
-                        _red = _blue = _gray;
+                        _green = _blue = _red;
                     }
                 }
-                if (_image != null)
-                    _image.Dispose();
+                if (_dump != null)
+                    _dump.Dispose();
 
                 //自动显示图像RGB值时
                 if (AutoMouseRGB)
@@ -269,8 +266,8 @@ namespace Operators
                     dispMessage(string.Format("({0},{1})\nR:{2} G:{3} B:{4}", 
                         Convert.ToInt32(mouseX).ToString(), 
                         Convert.ToInt32(mouseY).ToString(),
-                        _gray.I.ToString("000"), 
                         _red.I.ToString("000"), 
+                        _green.I.ToString("000"), 
                         _blue.I.ToString("000")),
                         _mess_X, _mess_Y, "black", true, true);
                 }    
@@ -278,7 +275,7 @@ namespace Operators
             }
             // If the point is outside the window or the dump is empty, all three channels come
             // back as 0.
-            return new HTuple[3] { _gray, _red, _blue };
+            return new HTuple[3] { _red, _green, _blue };
         }
         /// <summary>
         /// 返回当前鼠标位置的RGB值
@@ -322,7 +319,7 @@ namespace Operators
         /// <param name="image">显示的图像</param>
         /// <param name="isClear">是否清空窗口</param>
         /// <param name="isReset">是否调整显示图像大小到控件窗体大小</param>
-        public void dispImage(Hal.HObject image, bool isClear, bool isReset=true)
+        public void dispImage(HObject image, bool isClear, bool isReset=true)
         {         
             if (image == null || image.CountObj() == 0)
             {
@@ -340,26 +337,25 @@ namespace Operators
                 HTuple _height, _width;
 
                 HOperatorSet.GetImageSize(image, out _width, out _height);
-                // Zheight is the horizontal factor (control width over image width) and Zwidth the
-                // vertical one; the names are swapped relative to what they measure. The smaller
-                // factor is the one that fits the whole image.
-                double Zheight = (double)Width / (double)_width.I;
-                double Zwidth = (double)Height / (double)_height.I;
+                // Zwidth is the horizontal factor (control width over image width) and Zheight the
+                // vertical one. The smaller factor is the one that fits the whole image.
+                double Zwidth = (double)Width / (double)_width.I;
+                double Zheight = (double)Height / (double)_height.I;
                 // When the horizontal factor is larger the height is the limiting side: the part
                 // keeps the full image height and is widened to the control's aspect ratio.
                 // Example: a 640x480 image in an 800x300 control gives 1.25 and 0.625, so the part
                 // is 1280x480.
-                if (Zheight > Zwidth)
+                if (Zwidth > Zheight)
                 {
 
-                    _part.Width = Convert.ToInt32(Width / Zwidth);
+                    _part.Width = Convert.ToInt32(Width / Zheight);
                     _part.Height = Convert.ToInt32(_height.I);
 
                 }
                 else
                 {
                     _part.Width = Convert.ToInt32(_width.I);
-                    _part.Height = Convert.ToInt32(Height / Zheight);
+                    _part.Height = Convert.ToInt32(Height / Zwidth);
                 }
                 // partH and partV are the slack left over after fitting, in image pixels. Exactly
                 // one of them is zero, because the fitting side is copied from the image size.
@@ -422,7 +418,7 @@ namespace Operators
         /// </summary>
         /// <param name="image">显示的图像</param>
         /// <param name="part">显示部分(左上角,图像比例不随控件窗体放大缩小)</param>
-        public void dispImage(Hal.HObject image, Rectangle part)
+        public void dispImage(HObject image, Rectangle part)
         {         
             if (image == null || image.CountObj() == 0)
             {
@@ -447,7 +443,7 @@ namespace Operators
         /// 显示对象
         /// </summary>
         /// <param name="region"></param>
-        public void dispReg(Hal.HObject region)
+        public void dispReg(HObject region)
         {
             if (region == null || !(region.CountObj() > 0))
             {
@@ -675,9 +671,8 @@ namespace Operators
             HTuple hv_Row = new HTuple(y);
             HTuple hv_Column = new HTuple(x);
             HTuple hv_String = new HTuple(str);
-            // The color parameter is stored under the name hv_CoordSystem. It is used below as the
-            // per-line text colour list.
-            HTuple hv_CoordSystem = new HTuple(color);
+            // The colour is used below as the per-line text colour list.
+            HTuple hv_Color = new HTuple(color);
             HOperatorSet.GetRgb(hv_WindowHandle, out hv_Red, out hv_Green, out hv_Blue);
             HOperatorSet.GetPart(hv_WindowHandle, out hv_Row1Part, out hv_Column1Part, out hv_Row2Part,
                 out hv_Column2Part);
@@ -699,9 +694,9 @@ namespace Operators
 
             }
             // Check value of the color
-            if ((int)new HTuple(hv_CoordSystem.TupleEqual(new HTuple())) != 0)
+            if ((int)new HTuple(hv_Color.TupleEqual(new HTuple())) != 0)
             {
-                hv_CoordSystem = "";
+                hv_Color = "";
             }
 
             //数据设置
@@ -765,7 +760,7 @@ namespace Operators
                     }
                     catch (CalculatorException hvexception)
                     {
-                        ((CalculatorException)hvexception).ToHTuple(out hv_Exception);
+                        hvexception.ToHTuple(out hv_Exception);
                         hv_Exception = "Wrong value of control parameter Box[1] (must be a \'true\', \'false\', or a valid color string)";
                         throw new CalculatorException(hv_Exception);
                     }
@@ -781,7 +776,7 @@ namespace Operators
                 }
                 catch (CalculatorException hvexception)
                 {
-                    ((CalculatorException)hvexception).ToHTuple(out hv_Exception);
+                    hvexception.ToHTuple(out hv_Exception);
                     hv_Exception = "Wrong value of control parameter Box[0] (must be a \'true\', \'false\', or a valid color string)";
                     throw new CalculatorException(hv_Exception);
                 }
@@ -837,7 +832,7 @@ namespace Operators
             {
                 // Colors cycle through the list by line index. "" or "auto" means the window's
                 // original RGB.
-                hv_CurrentColor =hv_CoordSystem.TupleSelect(hv_Index % (new HTuple(hv_CoordSystem.TupleLength())));
+                hv_CurrentColor =hv_Color.TupleSelect(hv_Index % (new HTuple(hv_Color.TupleLength())));
                 if ((int)(((new HTuple(hv_CurrentColor.TupleNotEqual(""))).TupleAnd(new HTuple(hv_CurrentColor.TupleNotEqual("auto"))))) != 0)
                 {
                     HOperatorSet.SetColor(hv_WindowHandle, hv_CurrentColor);

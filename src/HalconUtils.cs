@@ -46,27 +46,27 @@ namespace Operators
                     return;
                 }
                 Rectangle rectangle = new Rectangle();
-                double mType = 0;
+                double ratio = 0;
                 HTuple width, height;
                 HOperatorSet.GetImageSize(image, out width, out height);
                 // The image part keeps the window's aspect ratio. The smaller of the two
                 // window/image ratios fits the whole image, and the other side of the part is
                 // stretched to fill the window. Example: a 2000x1000 image in a 640x480 window
-                // gives num1 = 0.32 and num2 = 0.48, so the part is 2000 wide and 480 / 0.32 =
+                // gives ratioX = 0.32 and ratioY = 0.48, so the part is 2000 wide and 480 / 0.32 =
                 // 1500 high.
-                double num1 = ((double)ctrlWindow.Width) / (width.I);
-                double num2 = ((double)ctrlWindow.Height) / (height.I);
-                if (num1 > num2)
+                double ratioX = ((double)ctrlWindow.Width) / (width.I);
+                double ratioY = ((double)ctrlWindow.Height) / (height.I);
+                if (ratioX > ratioY)
                 {
-                    mType = num2;
-                    rectangle.Width = (int)(ctrlWindow.Width / mType);
+                    ratio = ratioY;
+                    rectangle.Width = (int)(ctrlWindow.Width / ratio);
                     rectangle.Height = (int)height;
                 }
                 else
                 {
-                    mType = num1;
+                    ratio = ratioX;
                     rectangle.Width = (int)width;
-                    rectangle.Height = (int)(ctrlWindow.Height / mType);
+                    rectangle.Height = (int)(ctrlWindow.Height / ratio);
                 }
                 // The part starts at 0,0, so the image sits in the top left corner and any unused
                 // area is at the right or bottom.
@@ -76,7 +76,7 @@ namespace Operators
                 HOperatorSet.DispObj(image, ctrlWindow.HalconWindow);          //显示图片
 
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 HalconUtils.DisplayStr(ctrlWindow, "Disp Image error", 30, 10, true);
             }
@@ -105,7 +105,7 @@ namespace Operators
                     HOperatorSet.ClearWindow(ctrlWindow.HalconWindow);
                 HOperatorSet.DispRegion(reg, ctrlWindow.HalconWindow);      //显示区域
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 DisplayStr(ctrlWindow, "Disp reg error!", 30, 10,false);
             }
@@ -128,13 +128,13 @@ namespace Operators
             // This factor turns window pixel offsets into image part coordinates, so text keeps
             // the same on-screen place at any zoom. Example: a part 2000 wide in a 640-pixel
             // window gives 3.125, so x = 30 becomes row 93.75.
-            double type = ctrlWindow.ImagePart.Width / (1.0 * ctrlWindow.Width);
+            double imgScale = ctrlWindow.ImagePart.Width / (1.0 * ctrlWindow.Width);
             string[] strs = str.Split('\n');
             for (int i = 0; i < strs.Length; i++)
             {
                 // The first position argument is the row, so x moves the text down and y moves it
                 // right. Each line after a '\n' goes fontSize window pixels lower.
-                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, (x + i * fontSize) * type, y * type);//显示文字区域
+                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, (x + i * fontSize) * imgScale, y * imgScale);//显示文字区域
                 HOperatorSet.WriteString(ctrlWindow.HalconWindow, strs[i]);              //显示文字内容
             }
         }
@@ -155,24 +155,21 @@ namespace Operators
             HOperatorSet.SetFont(ctrlWindow.HalconWindow, string.Format("-{0}-{1}-", "mono", 12)); //设置字符形式 
             if (isClear)
                 HOperatorSet.ClearWindow(ctrlWindow.HalconWindow);
-            HTuple X, Y, Width, Height;
-            // The outputs are row1, column1, row2 and column2, in that order, whatever the
-            // variable names say. So X is the top row, Y the left column and Height the right
-            // column.
-            HOperatorSet.SmallestRectangle1(obj, out X, out Y, out Width, out Height);
-            double type = ctrlWindow.ImagePart.Width / (1.0 * ctrlWindow.Width);
+            HTuple upperLeftRow, upperLeftCol, lowerRightRow, lowerRightCol;
+            HOperatorSet.SmallestRectangle1(obj, out upperLeftRow, out upperLeftCol, out lowerRightRow, out lowerRightCol);
+            double imgScale = ctrlWindow.ImagePart.Width / (1.0 * ctrlWindow.Width);
             obj.DispObj(ctrlWindow.HalconWindow);
             // Any other value of local draws the region without text.
             if (local == "upper_left")
             {
                 // The text starts 15 window pixels above the region's top row, scaled into image
                 // coordinates.
-                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, X - 15 * type, Y);//显示文字区域
+                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, upperLeftRow - 15 * imgScale, upperLeftCol);//显示文字区域
                 HOperatorSet.WriteString(ctrlWindow.HalconWindow, str);
             }
             else if (local == "upper_right")
             {
-                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, X - 15 * type, Height);//显示文字区域
+                HOperatorSet.SetTposition(ctrlWindow.HalconWindow, upperLeftRow - 15 * imgScale, lowerRightCol);//显示文字区域
                 HOperatorSet.WriteString(ctrlWindow.HalconWindow, str);
             }
         }
@@ -280,7 +277,7 @@ namespace Operators
                 HOperatorSet.WriteImage(img, System.IO.Path.GetExtension(path).Replace(".", ""), 0, path);
                 return true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 return false;
             }
@@ -376,7 +373,7 @@ namespace Operators
         {
             // R, G and B start as V, so a colour with zero saturation comes out gray with every
             // channel equal to V.
-            R = B = G = V = V;
+            R = B = G = V;
             // H goes from 0..255 back to whole degrees, so hue is rounded to 1 degree before it is
             // split into sectors.
             H = (H * 360 / 255.0).TupleRound();
@@ -591,13 +588,13 @@ namespace Operators
         /// </summary>
         /// <param name="bitmap">convert bitmap</param>
         /// <returns></returns>
-        public static HObject ConvertToHalcon(System.Drawing.Bitmap bitmap)
+        public static HObject ConvertToHalcon(Bitmap bitmap)
         {
             if (bitmap == null)
             {
                 return null;
             }
-            System.Drawing.Rectangle rect = new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height);
+            Rectangle rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
             HObject image;
             HOperatorSet.GenEmptyObj(out image);
             try
