@@ -178,7 +178,7 @@ namespace Operators
             HTuple hv_RCenter = null, hv_CCenter = null;
             HTuple hv_Area = null, hv_Row = null, hv_Column = null;
             HTuple hv_Angle = null, hv_Score = null, hv_Model = null;
-            HTuple hv_Distance = new HTuple(), hv_HomMat2D = new HTuple();
+            HTuple hv_Distance = new HTuple(), hv_VariationModelID = new HTuple();
             HTuple hv_Area1 = new HTuple(), hv_Row1 = new HTuple(), hv_Column1 = new HTuple();
 
             // Initialize local and output iconic variables 
@@ -219,13 +219,13 @@ namespace Operators
                 if ((int)(hv_Distance.TupleLess(hv_distance)) != 0)
                 {
                     //读取差异模板
-                    HOperatorSet.ReadVariationModel(hv_difName, out hv_HomMat2D);
+                    HOperatorSet.ReadVariationModel(hv_difName, out hv_VariationModelID);
                     //获得与差异模板相比的差异
                     ho_Difference.Dispose();
                     // The image is not aligned to the found pose first, so only shifts below the
                     // distance threshold reach this comparison.
-                    HOperatorSet.CompareVariationModel(ho_Image, out ho_Difference, hv_HomMat2D);
-                    HOperatorSet.ClearVariationModel(hv_HomMat2D);
+                    HOperatorSet.CompareVariationModel(ho_Image, out ho_Difference, hv_VariationModelID);
+                    HOperatorSet.ClearVariationModel(hv_VariationModelID);
                     //去噪
                     ho_ImageAdd.Dispose();
                     // Radius 1 opening drops single pixel speckle before the area is measured.
@@ -284,7 +284,7 @@ namespace Operators
             // Local control variables 
 
             HTuple hv_RCenter = null, hv_CCenter = null;
-            HTuple hv_Area = null, hv_Angle = null, hv_HomMat2DIdentity = null;
+            HTuple hv_Area = null, hv_Angle = null, hv_HomMat2D = null;
             HTuple hv_i = null;
 
             // Initialize local and output iconic variables 
@@ -380,21 +380,21 @@ namespace Operators
             if ((int)(new HTuple(hv_Angle.TupleGreater(90))) != 0)
             {
                 HOperatorSet.VectorAngleToRigid(hv_RCenter, hv_CCenter, (hv_Angle.TupleRad()
-                    ), 1000, 1300, ((new HTuple(180)).TupleRad()), out hv_HomMat2DIdentity);
+                    ), 1000, 1300, ((new HTuple(180)).TupleRad()), out hv_HomMat2D);
             }
             else
             {
                 HOperatorSet.VectorAngleToRigid(hv_RCenter, hv_CCenter, (hv_Angle.TupleRad()
-                    ), 1000, 1300, ((new HTuple(0)).TupleRad()), out hv_HomMat2DIdentity);
+                    ), 1000, 1300, ((new HTuple(0)).TupleRad()), out hv_HomMat2D);
             }
 
             ho_TransRegion.Dispose();
-            HOperatorSet.AffineTransRegion(ho_RegionTransformed, out ho_TransRegion, hv_HomMat2DIdentity,
+            HOperatorSet.AffineTransRegion(ho_RegionTransformed, out ho_TransRegion, hv_HomMat2D,
                 "nearest_neighbor");
             ho_Region.Dispose();
             ho_Region = ho_TransRegion.CopyObj(1, -1);
             ho_ImageAffinTrans.Dispose();
-            HOperatorSet.AffineTransImage(ho_Image, out ho_ImageAffinTrans, hv_HomMat2DIdentity,
+            HOperatorSet.AffineTransImage(ho_Image, out ho_ImageAffinTrans, hv_HomMat2D,
                 "constant", "false");
             ho_Images.Dispose();
             ho_Images = ho_ImageAffinTrans.CopyObj(1, -1);
@@ -519,19 +519,19 @@ namespace Operators
                     string nameStart = selectReg.Substring(0, selectReg.IndexOf('-'));
                     //遍历加载区域，找到正方形区域，对应选择哪一个模板
                     HObject regs = this.LoadROI(nameStart, GlobalVars);
-                    HObject regSplit, differenceObjs, hv_object;
-                    HOperatorSet.Connection(regs, out differenceObjs);
-                    int num = differenceObjs.CountObj();
+                    HObject regSplit, regParts, difference;
+                    HOperatorSet.Connection(regs, out regParts);
+                    int num = regParts.CountObj();
                     int select = -1;
                     // A stored part matches when removing the current ROI leaves no piece of 5
                     // pixels or more, i.e. the ROI covers that part.
                     for (int i = 0; i < num; i++)
                     {
-                        HOperatorSet.SelectObj(differenceObjs, out regSplit, i+1);
-                        HOperatorSet.Difference(regSplit, ho_ROI_0, out hv_object);
-                        HOperatorSet.SelectShape(hv_object, out hv_object, "area",
+                        HOperatorSet.SelectObj(regParts, out regSplit, i+1);
+                        HOperatorSet.Difference(regSplit, ho_ROI_0, out difference);
+                        HOperatorSet.SelectShape(difference, out difference, "area",
                              "and", 5, 99999999);
-                        if (hv_object.CountObj() == 0)
+                        if (difference.CountObj() == 0)
                         {
                             select = i;
                             break;
@@ -542,8 +542,8 @@ namespace Operators
                     if (select == -1)
                         throw new Exception("没有创建该区域的模板");
                     HTuple hv_Index;
-                    HObject ho_ModelContours;
-                    surveyed_ocr_area(ho_ROI_0, ho_ImageAffinTrans, out ho_ModelContours
+                    HObject ho_FlawRegion;
+                    surveyed_ocr_area(ho_ROI_0, ho_ImageAffinTrans, out ho_FlawRegion
                         , this.minShift, path, path + select.ToString(), this.minArea, out hv_Index);
                     RecordResult(hv_Index.I == 1, "", ho_ROI_0);
                 }
