@@ -97,8 +97,8 @@ namespace Operators {
             HObject ho_Region1, ho_Region2, ho_OuterRegion, ho_RegionDifference2;
             HObject ho_xld, ho_SelectedXld, ho_MeasureRect, ho_RotatedRect, ho_Intersection, ho_LostRegions;
             HTuple hv_Row, hv_Column, hv_Radius, hv_HomMat2DIdentity, hv_HomMat2DRotate;
-            HTuple hv_DistanceMin, hv_DistanceMax, hv_testMaxRadius, hv_pNum;
-            HTuple voc_AreaCenter1, voc_Row1, voc_Column1;
+            HTuple hv_DistanceMin, hv_DistanceMax, hv_MaxDepth, hv_Depth;
+            HTuple hv_Area, hv_Row1, hv_Column1;
             try {
                 if (window == null) {
                     CalcTimeSW = new Stopwatch();
@@ -129,22 +129,22 @@ namespace Operators {
 
                 //缺角检测
                 if (circleMode == "标准圆圆周检测") {
-                    int pNum, maxNum;
+                    int pNum, halfHeight;
                     //只能360度整除
                     pNum = 360 / step;
-                    maxNum = 0;
+                    halfHeight = 0;
                     HOperatorSet.SmallestCircle(ho_CirRegion, out hv_Row, out hv_Column, out hv_Radius);
 
                     // Half-height of the sampling strip, equal to the arc length of one step. For
                     // example, radius 100 and step 50 (7 steps) give ceil(89.76) = 90, so the strip
                     // is 180 px tall. It runs from the centre to 10 px beyond the left rim.
-                    maxNum = (int)Math.Ceiling(2 * Math.PI * hv_Radius.D / pNum);
-                    HOperatorSet.GenRectangle1(out ho_MeasureRect, hv_Row - maxNum, hv_Column - hv_Radius - 10,
-                        hv_Row + maxNum, hv_Column);
+                    halfHeight = (int)Math.Ceiling(2 * Math.PI * hv_Radius.D / pNum);
+                    HOperatorSet.GenRectangle1(out ho_MeasureRect, hv_Row - halfHeight, hv_Column - hv_Radius - 10,
+                        hv_Row + halfHeight, hv_Column);
 
                     HOperatorSet.HomMat2dIdentity(out hv_HomMat2DIdentity);
                     HOperatorSet.GenEmptyObj(out ho_LostRegions);
-                    hv_testMaxRadius = 0;
+                    hv_MaxDepth = 0;
 
                     for (int i = 0; i < pNum; i++) {
                         // The step/2 shift uses integer division, so step 50 starts each sector at
@@ -159,18 +159,18 @@ namespace Operators {
 
                         // The depth is the larger of the inward dent (radius minus the nearest
                         // contour point) and the outward bulge (farthest point minus radius).
-                        hv_pNum = hv_Radius - hv_DistanceMin > hv_DistanceMax - hv_Radius
+                        hv_Depth = hv_Radius - hv_DistanceMin > hv_DistanceMax - hv_Radius
                             ? hv_Radius - hv_DistanceMin : hv_DistanceMax - hv_Radius;
                         // Only sectors deeper than minLost are kept. If none qualify, the result
                         // is 0 with an empty region.
-                        if (hv_pNum > minLost) {
-                            hv_testMaxRadius = hv_pNum > hv_testMaxRadius ? hv_pNum : hv_testMaxRadius;
+                        if (hv_Depth > minLost) {
+                            hv_MaxDepth = hv_Depth > hv_MaxDepth ? hv_Depth : hv_MaxDepth;
                             HalconUtils.TraceDebug(window, ho_RotatedRect, 10, false);
                             HOperatorSet.ConcatObj(ho_LostRegions, ho_Intersection, out ho_LostRegions);
                         }
                     }
                     //计算结果
-                    RecordResult(hv_testMaxRadius.D * field + transform, ho_LostRegions);
+                    RecordResult(hv_MaxDepth.D * field + transform, ho_LostRegions);
                 }
                 //计算最大圆
                 else if (circleMode == "补正圆检测") {
@@ -183,10 +183,10 @@ namespace Operators {
                     // chips add to the area.
                     HOperatorSet.OpeningCircle(ho_RegionDifference2, out ho_Region2, 3.5);
                     HalconUtils.TraceDebug(window, ho_RegionDifference2, time, false);
-                    HOperatorSet.AreaCenter(ho_Region2, out voc_AreaCenter1, out voc_Row1, out voc_Column1);
+                    HOperatorSet.AreaCenter(ho_Region2, out hv_Area, out hv_Row1, out hv_Column1);
 
                     //计算结果
-                    RecordResult(voc_AreaCenter1.D * field + transform, ho_Region2);
+                    RecordResult(hv_Area.D * field + transform, ho_Region2);
                 }
             }
             catch (Exception err) {
