@@ -122,18 +122,18 @@ namespace Operators
                 }
 
                 //切换图片与区域。
-                HObject loadedImage, img;
-                LoadAll(out loadedImage, out img);
+                HObject loadedImage, loadedRoi;
+                LoadAll(out loadedImage, out loadedRoi);
                 //显示必要项
                 HObject roi;
-                HOperatorSet.CopyObj(img, out roi, 1, 1);
+                HOperatorSet.CopyObj(loadedRoi, out roi, 1, 1);
                 HObject reduced;
                 HOperatorSet.ReduceDomain(loadedImage, roi, out reduced);
                 //在计算前查看使用的通道数。彩色图片取得三个通道。
                 HTuple channels;
                 HOperatorSet.CountChannels(loadedImage, out channels);
                 //用于存储结果的区域
-                HObject hv, hv_Image_Red, hv_Image_Red1, hv_Image_Red2, hv_ClosingCircles;
+                HObject colorRegion, openedRegion, greenRegion, blueRegion, hv_ClosingCircles;
                 // Images with other than three channels skip the colour split and threshold the
                 // reduced image with r1/r2 alone, so the green, blue and mode settings have no
                 // effect there.
@@ -153,24 +153,24 @@ namespace Operators
                         HOperatorSet.TransFromRgb(hv_Red, hv_Green, hv_Blue, out hv_Red, out hv_Green, out hv_Blue, model);
                     }
                     //对分割得到的三通道进行颜色阈值算，得到通道中的某一区间。
-                    HOperatorSet.Threshold(hv_Red, out hv, r1, r2);
-                    HOperatorSet.Threshold(hv_Green, out hv_Image_Red1, g1, g2);
-                    HOperatorSet.Threshold(hv_Blue, out hv_Image_Red2, b1, b2);
+                    HOperatorSet.Threshold(hv_Red, out colorRegion, r1, r2);
+                    HOperatorSet.Threshold(hv_Green, out greenRegion, g1, g2);
+                    HOperatorSet.Threshold(hv_Blue, out blueRegion, b1, b2);
                     //将三个通道中对应同颜色的区域进行交运算，得到彩色图片中的目标颜色。
-                    HOperatorSet.Intersection(hv, hv_Image_Red1, out hv);
+                    HOperatorSet.Intersection(colorRegion, greenRegion, out colorRegion);
                     // A pixel survives only if it lies inside all three ranges, so one empty range
                     // leaves an empty region and an area of zero.
-                    HOperatorSet.Intersection(hv, hv_Image_Red2, out hv);
+                    HOperatorSet.Intersection(colorRegion, blueRegion, out colorRegion);
                 }
                 else
                 {
                     //以单通道进行运算
-                    HOperatorSet.Threshold(reduced, out hv, r1, r2);
+                    HOperatorSet.Threshold(reduced, out colorRegion, r1, r2);
                 }
                 //开运算去除杂讯。
-                HOperatorSet.OpeningCircle(hv, out hv_Image_Red, 2);
+                HOperatorSet.OpeningCircle(colorRegion, out openedRegion, 2);
                 //闭运算，补全缺陷内部的黑区。
-                HOperatorSet.ClosingCircle(hv_Image_Red, out hv_ClosingCircles, 3);
+                HOperatorSet.ClosingCircle(openedRegion, out hv_ClosingCircles, 3);
                 //调试模式下显示运算结果。
                 HalconUtils.TraceDebug(window, loadedImage, 0, true, "default");
                 HalconUtils.TraceDebug(window, hv_ClosingCircles, time, false, "default");
