@@ -163,11 +163,11 @@ namespace Operators
                 HTuple hv_RowStd, hv_ColumnStd, hv_phiStd;
                 HOperatorSet.SmallestRectangle2(ho_RegionStd, out hv_RowStd, out hv_ColumnStd, out hv_phiStd, out hv_Length1, out hv_Length2);
 
-                HTuple hv_HomMat2DIdentity;
+                HTuple hv_HomMat2D;
                 // Moves the test object onto the reference pose so the gray values can be compared
                 // pixel by pixel.
-                HOperatorSet.VectorAngleToRigid(hv_RowTest, hv_Column, hv_Phi, hv_RowStd, hv_ColumnStd, hv_phiStd, out hv_HomMat2DIdentity);
-                HOperatorSet.AffineTransImage(ho_ImageReducedTest, out ho_ImageAffinTrans, hv_HomMat2DIdentity, "constant", "false");
+                HOperatorSet.VectorAngleToRigid(hv_RowTest, hv_Column, hv_Phi, hv_RowStd, hv_ColumnStd, hv_phiStd, out hv_HomMat2D);
+                HOperatorSet.AffineTransImage(ho_ImageReducedTest, out ho_ImageAffinTrans, hv_HomMat2D, "constant", "false");
                 HalconUtils.TraceDebug(window, ho_ImageReducedStd, 0, true, "default");
                 HalconUtils.TraceDebug(window, ho_ImageAffinTrans, time, false,"default");
 
