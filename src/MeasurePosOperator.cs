@@ -224,38 +224,38 @@ namespace Operators
                 // SmallestRectangle2 gives Phi in (-90°, 90°]. These branches turn the profile by
                 // ±90° or 180° and swap the half-lengths so it crosses the chosen pair of edges.
                 // For example, 10° with "上下边" becomes -80° with the lengths swapped.
-                double qqq = hv_Angle.D;
+                double angle = hv_Angle.D;
                 //左右边
-                if (qqq > -90 && qqq < -45 && side == "左右边")
+                if (angle > -90 && angle < -45 && side == "左右边")
                 {
                     HTuple hv_Temp1 = hv_Length1;
                     hv_Length1 = hv_Length2;
                     hv_Length2 = hv_Temp1;
-                    qqq = qqq + 90;
+                    angle = angle + 90;
                 }
                 //上下边
-                if (qqq >= -45 && qqq <= 45 && side == "上下边")
+                if (angle >= -45 && angle <= 45 && side == "上下边")
                 {
                     HTuple hv_Temp1 = hv_Length1;
                     hv_Length1 = hv_Length2;
                     hv_Length2 = hv_Temp1;
-                    qqq = qqq - 90;
+                    angle = angle - 90;
                 }
                 //左右边
-                else if (qqq <= 90 && qqq > 45 && side == "左右边")
+                else if (angle <= 90 && angle > 45 && side == "左右边")
                 {
                     HTuple hv_Temp1 = hv_Length1;
                     hv_Length1 = hv_Length2;
                     hv_Length2 = hv_Temp1;
-                    qqq = qqq - 90;
+                    angle = angle - 90;
                 }
                 //上下边
-                else if (qqq <= 90 && qqq > 45 && side == "上下边")
+                else if (angle <= 90 && angle > 45 && side == "上下边")
                 {
-                    qqq = qqq - 180;
+                    angle = angle - 180;
                 }
 
-                HOperatorSet.TupleRad(qqq, out hv_Phi);
+                HOperatorSet.TupleRad(angle, out hv_Phi);
 
                 // The rectangle is prepared for the full image size, and nearest-neighbour
                 // sampling is used along the profile.
