@@ -175,16 +175,16 @@ namespace Operators
             if (window == null)
                 CalcTimeSW.Restart();
 
-            HObject srcImg, modelImg, mCalcImage, mCalcRegion, X1, X1_2, Y1, Y1_2, pReg, lReg;
+            HObject srcImg, modelImg, mCalcImage, mCropImage, threshReg, sortedReg, selectedReg, spotReg, pReg, lReg;
             HObject skeletonContours, segmentContours, lineContours;
-            HTuple foreImg = null, backImg = null, ErrReg = null, tolErrReg = null;
+            HTuple rowBegin = null, colBegin = null, rowEnd = null, colEnd = null;
             HTuple w = null, h = null, WindowHandle_2 = null;
             HOperatorSet.GenEmptyObj(out mCalcImage);
-            HOperatorSet.GenEmptyObj(out mCalcRegion);
-            HOperatorSet.GenEmptyObj(out X1);
-            HOperatorSet.GenEmptyObj(out X1_2);
-            HOperatorSet.GenEmptyObj(out Y1);
-            HOperatorSet.GenEmptyObj(out Y1_2);
+            HOperatorSet.GenEmptyObj(out mCropImage);
+            HOperatorSet.GenEmptyObj(out threshReg);
+            HOperatorSet.GenEmptyObj(out sortedReg);
+            HOperatorSet.GenEmptyObj(out selectedReg);
+            HOperatorSet.GenEmptyObj(out spotReg);
             HOperatorSet.GenEmptyObj(out pReg);
             HOperatorSet.GenEmptyObj(out lReg);
             HOperatorSet.GenEmptyObj(out skeletonContours);
@@ -201,41 +201,41 @@ namespace Operators
 
                 mCalcImage.Dispose();
                 HOperatorSet.CopyObj(srcImg, out mCalcImage, 1, -1);
-                mCalcRegion.Dispose();
+                mCropImage.Dispose();
             	// Keeps rows 75..400 and columns 0..400, so w and h are the size of that crop.
-            	HOperatorSet.CropRectangle1(mCalcImage, out mCalcRegion, 75, 0, 400, 400);
-            	HOperatorSet.GetImageSize(mCalcRegion, out w, out h);
+            	HOperatorSet.CropRectangle1(mCalcImage, out mCropImage, 75, 0, 400, 400);
+            	HOperatorSet.GetImageSize(mCropImage, out w, out h);
             	HOperatorSet.SetWindowAttr("background_color","black");
             	HOperatorSet.OpenWindow(0,0,w,h,0,"","",out WindowHandle_2);
             	HDevWindowStack.Push(WindowHandle_2);
             	if (HDevWindowStack.IsOpen())
-            		HOperatorSet.DispObj(mCalcRegion, HDevWindowStack.GetActive());
-                X1.Dispose();
+            		HOperatorSet.DispObj(mCropImage, HDevWindowStack.GetActive());
+                threshReg.Dispose();
             	// The panel's gray settings pick the spot and the part outline: absolute mode keeps gray
             	// grayStart..grayEnd (by default 0..112, the dark pixels); relative mode keeps pixels that
             	// differ from their radius-grayStart median by grayEnd in the direction errorDegree names.
             	if (grayType == "相对灰度")
             	{
-            		HOperatorSet.MedianImage(mCalcRegion, out HObject background, "circle", grayStart, "mirrored");
-            		HOperatorSet.MedianImage(mCalcRegion, out HObject smoothed, "circle", 1, "mirrored");
-            		HOperatorSet.DynThreshold(smoothed, background, out X1, grayEnd, errorDegree);
+            		HOperatorSet.MedianImage(mCropImage, out HObject background, "circle", grayStart, "mirrored");
+            		HOperatorSet.MedianImage(mCropImage, out HObject smoothed, "circle", 1, "mirrored");
+            		HOperatorSet.DynThreshold(smoothed, background, out threshReg, grayEnd, errorDegree);
             	}
             	else
-            		HOperatorSet.Threshold(mCalcRegion, out X1, grayStart, grayEnd);
+            		HOperatorSet.Threshold(mCropImage, out threshReg, grayStart, grayEnd);
             	// The noise setting opens the result with a circle of that radius, and parts below the
             	// minimum area are dropped.
-            	HOperatorSet.OpeningCircle(X1, out HObject opened, opening);
-                Y1.Dispose();
+            	HOperatorSet.OpeningCircle(threshReg, out HObject opened, opening);
+                selectedReg.Dispose();
             	HOperatorSet.Connection(opened, out HObject parts);
-            	HOperatorSet.SelectShape(parts, out Y1, "area", "and", minArea, 99999999);
-                X1_2.Dispose();
+            	HOperatorSet.SelectShape(parts, out selectedReg, "area", "and", minArea, 99999999);
+                sortedReg.Dispose();
             	// Sorted by column from left to right: the first region is the reference spot and
             	// the second is the part whose edges are measured.
-            	HOperatorSet.SortRegion(Y1, out X1_2, "upper_left", "true", "column");
-                Y1_2.Dispose();
-            	HOperatorSet.SelectObj(X1_2, out Y1_2, 1);
+            	HOperatorSet.SortRegion(selectedReg, out sortedReg, "upper_left", "true", "column");
+                spotReg.Dispose();
+            	HOperatorSet.SelectObj(sortedReg, out spotReg, 1);
                 pReg.Dispose();
-            	HOperatorSet.SelectObj(X1_2, out pReg, 2);
+            	HOperatorSet.SelectObj(sortedReg, out pReg, 2);
                 lReg.Dispose();
             	// Thins the part to one-pixel lines so the contours follow its edges.
             	HOperatorSet.Skeleton(pReg, out lReg);
@@ -251,22 +251,22 @@ namespace Operators
             	HOperatorSet.SelectContoursXld(segmentContours, out lineContours, "contour_length", 100, 999, -0.5, 0.5);
             	// For each line this gives its begin row, begin column, end row and end column, in
             	// that order.
-            	HOperatorSet.FitLineContourXld(lineContours, "tukey", -1, 10, 5, 2, out foreImg, out backImg, out ErrReg, out tolErrReg, out HTuple covReg, out HTuple pieMin, out HTuple pieMax);
-            	HOperatorSet.AngleLl(foreImg.TupleSelect(0), backImg.TupleSelect(0), ErrReg.TupleSelect(0), tolErrReg.TupleSelect(0), foreImg.TupleSelect(1), backImg.TupleSelect(1), ErrReg.TupleSelect(1), tolErrReg.TupleSelect(1), out HTuple angleAll0_1);
-            	HOperatorSet.AngleLl(foreImg.TupleSelect(0), backImg.TupleSelect(0), ErrReg.TupleSelect(0), tolErrReg.TupleSelect(0), foreImg.TupleSelect(2), backImg.TupleSelect(2), ErrReg.TupleSelect(2), tolErrReg.TupleSelect(2), out HTuple angleAll0_2);
-            	HOperatorSet.AngleLl(foreImg.TupleSelect(1), backImg.TupleSelect(1), ErrReg.TupleSelect(1), tolErrReg.TupleSelect(1), foreImg.TupleSelect(2), backImg.TupleSelect(2), ErrReg.TupleSelect(2), tolErrReg.TupleSelect(2), out HTuple angleAll1_2);
+            	HOperatorSet.FitLineContourXld(lineContours, "tukey", -1, 10, 5, 2, out rowBegin, out colBegin, out rowEnd, out colEnd, out HTuple nr, out HTuple nc, out HTuple lineDist);
+            	HOperatorSet.AngleLl(rowBegin.TupleSelect(0), colBegin.TupleSelect(0), rowEnd.TupleSelect(0), colEnd.TupleSelect(0), rowBegin.TupleSelect(1), colBegin.TupleSelect(1), rowEnd.TupleSelect(1), colEnd.TupleSelect(1), out HTuple angleAll0_1);
+            	HOperatorSet.AngleLl(rowBegin.TupleSelect(0), colBegin.TupleSelect(0), rowEnd.TupleSelect(0), colEnd.TupleSelect(0), rowBegin.TupleSelect(2), colBegin.TupleSelect(2), rowEnd.TupleSelect(2), colEnd.TupleSelect(2), out HTuple angleAll0_2);
+            	HOperatorSet.AngleLl(rowBegin.TupleSelect(1), colBegin.TupleSelect(1), rowEnd.TupleSelect(1), colEnd.TupleSelect(1), rowBegin.TupleSelect(2), colBegin.TupleSelect(2), rowEnd.TupleSelect(2), colEnd.TupleSelect(2), out HTuple angleAll1_2);
             	// AngleLl returns signed radians. Taking degrees and then the absolute value gives
             	// 0..180, so a result of -0.5236 becomes 30.
             	angleAll0_1 = angleAll0_1.TupleDeg().TupleAbs();
             	angleAll0_2 = angleAll0_2.TupleDeg().TupleAbs();
             	angleAll1_2 = angleAll1_2.TupleDeg().TupleAbs();
             	// The centroid of the spot is the point whose distance to each line is measured.
-            	HOperatorSet.AreaCenter(Y1_2, out HTuple Area, out HTuple Row, out HTuple Column);
+            	HOperatorSet.AreaCenter(spotReg, out HTuple Area, out HTuple Row, out HTuple Column);
             	HTuple dis = new HTuple();
             	// The distances are appended in line order, so dis[i] belongs to line i.
             	for (int lineIndex = 0; lineIndex <= 2; lineIndex++)
             	{
-            		HOperatorSet.DistancePl(Row, Column, foreImg.TupleSelect(lineIndex), backImg.TupleSelect(lineIndex), ErrReg.TupleSelect(lineIndex), tolErrReg.TupleSelect(lineIndex), out HTuple distance);
+            		HOperatorSet.DistancePl(Row, Column, rowBegin.TupleSelect(lineIndex), colBegin.TupleSelect(lineIndex), rowEnd.TupleSelect(lineIndex), colEnd.TupleSelect(lineIndex), out HTuple distance);
             		dis = dis.TupleConcat(distance);
             	}
             	// The three angles in degrees are the result; the part is shown where it lies in the
@@ -285,11 +285,11 @@ namespace Operators
                 CalcTimeSW.Stop();
                 // The intermediate objects are released on success and on failure alike.
                 mCalcImage.Dispose();
-                mCalcRegion.Dispose();
-                X1.Dispose();
-                Y1.Dispose();
-                X1_2.Dispose();
-                Y1_2.Dispose();
+                mCropImage.Dispose();
+                threshReg.Dispose();
+                selectedReg.Dispose();
+                sortedReg.Dispose();
+                spotReg.Dispose();
                 pReg.Dispose();
                 lReg.Dispose();
                 skeletonContours.Dispose();
