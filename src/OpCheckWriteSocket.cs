@@ -101,13 +101,13 @@ namespace Operators
                 LoadAll(out srcImg, out modelImg);
                 // The model image is copied and used as the search region.
                 HOperatorSet.CopyObj(modelImg, out ConReg, 1, 1);
-                has_socket(srcImg, ConReg, out HObject ImageReduced, out HTuple Index);
+                has_socket(srcImg, ConReg, out HObject SocketReg, out HTuple Index);
 
                 //创建一个额外窗口，并显示图像
-                HalconUtils.TraceDebug(window, ImageReduced, time);
+                HalconUtils.TraceDebug(window, SocketReg, time);
                 // Index is 1 only for exactly one region, so zero regions or two or more regions
                 // fail.
-                RecordResult(Index.I == 1, "", ImageReduced);
+                RecordResult(Index.I == 1, "", SocketReg);
             }
             catch (Exception e)
             {
