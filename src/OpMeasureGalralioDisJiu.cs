@@ -119,9 +119,8 @@ namespace Operators
                     CalcTimeSW.Restart();
                     #endregion
                 }
-                HObject ho_LoadedImage, ho_Roi;
-                LoadAll(out ho_LoadedImage, out ho_Roi);
-                ho_Image = ho_LoadedImage;
+                HObject ho_Roi;
+                LoadAll(out ho_Image, out ho_Roi);
 
                 #region 9点标定
 
