@@ -79,13 +79,13 @@ namespace Operators
                     CalcTimeSW.Restart();
                 }
                 HTuple Lenth;
-                HObject ROI_0, Image;
-                LoadAll(out ROI_0, out Image);
-                // The loaded image is copied before measuring, so the measurement works on its own
+                HObject Image, ROI_0;
+                LoadAll(out Image, out ROI_0);
+                // The loaded ROI is copied before measuring, so the measurement works on its own
                 // copy.
-                HOperatorSet.CopyObj(Image, out copyROI, 1, 1);
+                HOperatorSet.CopyObj(ROI_0, out copyROI, 1, 1);
                 HObject region;
-                measure_short_white(ROI_0, copyROI, out region, out Lenth);
+                measure_short_white(Image, copyROI, out region, out Lenth);
                 HalconUtils.TraceDebug(window, region, time, false);
                 // Converts pixels to calibrated length linearly. For example, 60 px with field
                 // 0.05 and transform 0.2 gives 3.2.

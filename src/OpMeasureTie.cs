@@ -77,14 +77,14 @@ namespace Operators
                 }
                 
                 HTuple distance;
-                HObject ROI_0, Image;
-                LoadAll(out ROI_0, out Image);
+                HObject Image, ROI_0;
+                LoadAll(out Image, out ROI_0);
                 HObject copyROI;
-                HOperatorSet.CopyObj(Image, out copyROI, 1, 1);
+                HOperatorSet.CopyObj(ROI_0, out copyROI, 1, 1);
                 HObject region;
-                tie_detection(ROI_0, copyROI, out region, out distance);
-                // The ROI is drawn first, so the result line is drawn on top of it.
-                HalconUtils.TraceDebug(window, ROI_0, 10, true);
+                tie_detection(Image, copyROI, out region, out distance);
+                // The image is drawn first, so the result line is drawn on top of it.
+                HalconUtils.TraceDebug(window, Image, 10, true);
                 HalconUtils.TraceDebug(window, region, time, false);
                 // Linear calibration. For example, 40 px with field 0.05 and transform 0 gives
                 // 2.0. When no single tie is found, the distance is 0, so this records just the
