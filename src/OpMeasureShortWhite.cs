@@ -133,8 +133,8 @@ namespace Operators
             HTuple hv_Length21, hv_Row2, hv_Column2, hv_Phi = new HTuple();
             HTuple hv_Length1 = new HTuple(), hv_Length2 = new HTuple();
             HTuple hv_Row11 = new HTuple(), hv_Column11 = new HTuple();
-            HTuple hv_Length12 = new HTuple();
-            HTuple hv_Length22 = new HTuple();
+            HTuple hv_Row21 = new HTuple();
+            HTuple hv_Column21 = new HTuple();
             // Initialize local and output iconic variables 
             HOperatorSet.GenEmptyObj(out ho_Region);
             HOperatorSet.GenEmptyObj(out ho_Reduced);
@@ -241,15 +241,14 @@ namespace Operators
                     70);
                 ho_RegionTrans1.Dispose();
                 HOperatorSet.ShapeTrans(ho_SelectedRegions1, out ho_RegionTrans1, "rectangle1");
-                // SmallestRectangle1 returns row1, column1, row2 and column2, so hv_Length22 holds
-                // the right column, not a length.
+                // SmallestRectangle1 returns row1, column1, row2 and column2.
                 HOperatorSet.SmallestRectangle1(ho_RegionTrans1, out hv_Row11, out hv_Column11,
-                    out hv_Length12, out hv_Length22);
+                    out hv_Row21, out hv_Column21);
 
                 ho_Region.Dispose();
                 ho_Region = ho_RegionTrans1.CopyObj(1, -1);
                 // Horizontal extent in pixels. For example, columns 120 to 180 give 60.
-                hv_Distance = hv_Length22 - hv_Column11;
+                hv_Distance = hv_Column21 - hv_Column11;
 
                 ho_Reduced.Dispose();
                 ho_RegionOpening.Dispose();
