@@ -65,8 +65,8 @@ namespace Operators
         public override void Calculate(HWindowPlusControl window = null, int time = 0)
         {
             // Local iconic variables 
-            HObject ho_imageTmp = null, ho_imageDebug;
-            HTuple hv_lengthMin = null;
+            HObject ho_roiCopy = null, ho_region;
+            HTuple hv_distance = null;
             try
             {
                 if (window == null)
@@ -79,15 +79,15 @@ namespace Operators
 
                 // The region is copied so the pipeline works on its own object and the loaded
                 // region stays untouched.
-                HOperatorSet.CopyObj(ho_ROI_0, out ho_imageTmp, 1, 1);
+                HOperatorSet.CopyObj(ho_ROI_0, out ho_roiCopy, 1, 1);
 
-                measure_white_part(ho_Image, ho_imageTmp, out ho_imageDebug, out hv_lengthMin);
+                measure_white_part(ho_Image, ho_roiCopy, out ho_region, out hv_distance);
 
-                HalconUtils.TraceDebug(window, ho_imageDebug, time, false, "default");
+                HalconUtils.TraceDebug(window, ho_region, time, false, "default");
 
                 // The pixel width is turned into the reported value linearly, e.g. 412 px with
                 // field 0.05 and transform 1.2 gives 412 * 0.05 + 1.2 = 21.8.
-                this.RecordResult((double)hv_lengthMin * field + transform, ho_imageDebug);
+                this.RecordResult((double)hv_distance * field + transform, ho_region);
             }
             catch (System.Exception e)
             {
@@ -97,7 +97,7 @@ namespace Operators
             finally
             {
                 CalcTimeSW.Stop();
-                if (ho_imageTmp != null) { ho_imageTmp.Dispose(); }
+                if (ho_roiCopy != null) { ho_roiCopy.Dispose(); }
                 // A full collection runs after every call so that the native HALCON memory held by
                 // abandoned objects is released promptly.
                 System.GC.Collect();
