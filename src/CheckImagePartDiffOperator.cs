@@ -183,8 +183,8 @@ namespace Operators
                 
                 HalconUtils.TraceDebug(window, ho_RegionOpening, time, false, "fill");
                 //显示面积
-                HTuple hv_Area, hv_x, hv_y, hv_dis;
-                HOperatorSet.AreaCenter(ho_RegionOpening, out hv_Area, out hv_x, out hv_y);
+                HTuple hv_Area, hv_RowDiff, hv_ColumnDiff, hv_dis;
+                HOperatorSet.AreaCenter(ho_RegionOpening, out hv_Area, out hv_RowDiff, out hv_ColumnDiff);
                 // Shift is the centre distance before alignment, in pixels.
                 HOperatorSet.DistancePp(hv_RowTest, hv_Column, hv_RowStd, hv_ColumnStd, out hv_dis);
                 // Area is the default measure; the two branches below replace it.
