@@ -163,11 +163,11 @@ namespace Operators
                 HTuple hv_RowStd, hv_ColumnStd, hv_phiStd;
                 HOperatorSet.SmallestRectangle2(ho_RegionStd, out hv_RowStd, out hv_ColumnStd, out hv_phiStd, out hv_Length1, out hv_Length2);
 
-                HTuple hv_HomMat2DIdentity;
+                HTuple hv_HomMat2D;
                 // Moves the test object onto the reference pose so the gray values can be compared
                 // pixel by pixel.
-                HOperatorSet.VectorAngleToRigid(hv_RowTest, hv_Column, hv_Phi, hv_RowStd, hv_ColumnStd, hv_phiStd, out hv_HomMat2DIdentity);
-                HOperatorSet.AffineTransImage(ho_ImageReducedTest, out ho_ImageAffinTrans, hv_HomMat2DIdentity, "constant", "false");
+                HOperatorSet.VectorAngleToRigid(hv_RowTest, hv_Column, hv_Phi, hv_RowStd, hv_ColumnStd, hv_phiStd, out hv_HomMat2D);
+                HOperatorSet.AffineTransImage(ho_ImageReducedTest, out ho_ImageAffinTrans, hv_HomMat2D, "constant", "false");
                 HalconUtils.TraceDebug(window, ho_ImageReducedStd, 0, true, "default");
                 HalconUtils.TraceDebug(window, ho_ImageAffinTrans, time, false,"default");
 
@@ -183,8 +183,8 @@ namespace Operators
                 
                 HalconUtils.TraceDebug(window, ho_RegionOpening, time, false, "fill");
                 //显示面积
-                HTuple hv_Area, hv_x, hv_y, hv_dis;
-                HOperatorSet.AreaCenter(ho_RegionOpening, out hv_Area, out hv_x, out hv_y);
+                HTuple hv_Area, hv_RowDiff, hv_ColumnDiff, hv_dis;
+                HOperatorSet.AreaCenter(ho_RegionOpening, out hv_Area, out hv_RowDiff, out hv_ColumnDiff);
                 // Shift is the centre distance before alignment, in pixels.
                 HOperatorSet.DistancePp(hv_RowTest, hv_Column, hv_RowStd, hv_ColumnStd, out hv_dis);
                 // Area is the default measure; the two branches below replace it.
