@@ -1,7 +1,6 @@
 namespace Operators
 {
-  using global::System.Collections.Generic;
-  using global::System.Threading;
+  using System.Collections.Generic;
   using System.Windows.Forms;
   using System;
   using Calculators;
