@@ -113,13 +113,13 @@ namespace Operators
             paras.addParameter("文字旋转", rotateText, 0, 360, 1, new EventHandler((sender, e) =>
             {
                 TrackBar tb1 = (TrackBar)sender;
-                rotateText = Convert.ToInt32(tb1.Value);
+                rotateText = tb1.Value;
 
             }));
             paras.addParameter("文字筛选", gray, 0, 300, 1, new EventHandler((sender, e) =>
             {
                 TrackBar tb1 = (TrackBar)sender;
-                gray = Convert.ToInt32(tb1.Value);
+                gray = tb1.Value;
 
             }));
             paras.addParameter("点密度", closing, 0, 15, 0.1, new EventHandler((sender, e) =>

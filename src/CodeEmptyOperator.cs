@@ -125,21 +125,21 @@ namespace Operators
                 new EventHandler((sender, e) =>
                 {
                     TrackBar tb = (TrackBar)sender;
-                    rotateText = Convert.ToInt32(tb.Value);
+                    rotateText = tb.Value;
                 }
             ));
             paras.addParameter("文字筛选", gray, 0, 255, 1,
                new EventHandler((sender, e) =>
                {
                    TrackBar tb = (TrackBar)sender;
-                   gray = Convert.ToInt32(tb.Value);
+                   gray = tb.Value;
                }
             ));
             paras.addParameter("文字大小", partition, 0, 150, 1,
                 new EventHandler((sender, e) =>
                 {
                     TrackBar tb = (TrackBar)sender;
-                    partition = Convert.ToInt32(tb.Value);
+                    partition = tb.Value;
                 }
             ));
             

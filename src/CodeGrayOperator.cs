@@ -150,19 +150,19 @@ namespace Operators
             paras.addParameter("文字旋转", rotateText, 0, 360, 1, delegate(object sender, EventArgs e)
             {
                 TrackBar b = (TrackBar)sender;
-                rotateText = Convert.ToInt32(b.Value);
+                rotateText = b.Value;
             });
 
             paras.addParameter("文字筛选", gray, 0, 255, 1, delegate(object sender, EventArgs e)
             {
                 TrackBar b = (TrackBar)sender;
-                gray = Convert.ToInt32(b.Value);
+                gray = b.Value;
             });
 
             paras.addParameter("文字大小", partition, 0, 150, 1, delegate(object sender, EventArgs e)
             {
                 TrackBar b = (TrackBar)sender;
-                partition = Convert.ToInt32(b.Value);
+                partition = b.Value;
             });
 
             paras.addParameter("标点不识别", dotDel, delegate(object sender, EventArgs e)
