@@ -93,8 +93,7 @@ namespace Operators
             {
                 // LoadModel receives its own copy of the image and overwrites mImg with its
                 // output.
-                HObject img= mImg.CopyObj(1,1);
-                LoadModel(selectModel, img, out mImg);
+                LoadModel(selectModel, mImg.CopyObj(1,1), out mImg);
             }
         }
 
@@ -103,8 +102,6 @@ namespace Operators
             HObject ModelImage;
             HObject Image;
             HTuple Result=null;
-            bool flag = false;
-            string errStr = "";
             try
             {
                 // Timing only runs for unattended runs. With a display window the stopwatch is not

@@ -222,10 +222,9 @@ namespace Operators
                     CalcTimeSW.Restart();
 
                  //图片加载
-                    HObject _hoImageTemp, _hoTempHobject;
+                    HObject _hoTempHobject;
                 string text;
-                LoadAll(out _hoImageTemp,out _hoTempHobject);
-                ho_image = _hoImageTemp;
+                LoadAll(out ho_image,out _hoTempHobject);
                 ho_Image.Dispose();
                 // Shape matching and thresholds run on a single-channel image.
                 HOperatorSet.Rgb1ToGray(ho_image, out ho_Image);

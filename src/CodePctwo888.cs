@@ -146,7 +146,6 @@ namespace Operators
           regionComplement = null,//获得背景区域
           image11111 = null,//黑白颜色
           SortedRegions = null;
-      HTuple hv_ModelID = new HTuple();
       HTuple hv_Ore = new HTuple(), hv_Area = new HTuple(), hv_Row = new HTuple(), hv_Column = new HTuple();
       HTuple hv_PoseOut = new HTuple();
       HTuple hv_OCRHandle = new HTuple(), hv_Number = new HTuple(), hv_Confidence = new HTuple();
@@ -156,9 +155,8 @@ namespace Operators
         {
           CalcTimeSW.Restart();
         }
-        HObject x, y;
-        LoadAll(out x, out y);
-        Image = x;
+        HObject y;
+        LoadAll(out Image, out y);
         HOperatorSet.GenEmptyObj(out image);
         HOperatorSet.GenEmptyObj(out ImageGray);
         HOperatorSet.GenEmptyObj(out Image1);
