@@ -106,7 +106,7 @@ namespace Operators
             {
                 // Timing only runs for unattended runs. With a display window the stopwatch is not
                 // restarted, but it is still stopped in finally.
-                if ((window) == null)
+                if (window == null)
                 {
                     CalcTimeSW.Restart();
                 }

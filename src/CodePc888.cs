@@ -372,7 +372,7 @@ namespace Operators
                         //
                         //9. 9. 用模型进行识别
                         //
-                        HOperatorSet.ReadOcrClassMlp(".\\" + @"ocr" + @"\" + codeLib + ".omc", 
+                        HOperatorSet.ReadOcrClassMlp(@".\ocr\" + codeLib + ".omc", 
                             out hv_OCRHandle);
                         // Class holds one label per region, in the sorted order, and the gray
                         // values come from ho_pentu.
