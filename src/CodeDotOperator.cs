@@ -153,11 +153,10 @@ namespace Operators
                         HObject region = LoadROI(selectReg,GlobalVars), img = LoadPic(selectImage, ImagePath);
                         if(region == null)
                         {
-                            // Without a stored ROI the full image is used; HALCON gives height
-                            // before width, so the rectangle corner is (w, h) as named here.
-                            HTuple h, w;
-                            HOperatorSet.GetImageSize(img,out h,out w);
-                            HOperatorSet.GenRectangle1(out region, 0, 0, w, h);
+                            // Without a stored ROI the full image is used.
+                            HTuple w, h;
+                            HOperatorSet.GetImageSize(img,out w,out h);
+                            HOperatorSet.GenRectangle1(out region, 0, 0, h, w);
                         }
                         HOperatorSet.ReduceDomain(img, region, out img);
                         FrmDrawRegion fdr = new FrmDrawRegion(img, BaseRegion.RegionType.RECTANGLE);

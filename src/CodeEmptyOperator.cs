@@ -175,28 +175,25 @@ namespace Operators
                     {
                         try
                         {
-                            HTuple row, column, width, height;
+                            HTuple row, column, rowEnd, columnEnd;
                             HObject imageTmp = this.LoadROI(selectReg, GlobalVars);
                             HObject image = this.LoadPic(selectImage, ImagePath);
                             if (imageTmp == null)
                             {
-                                HTuple imageHeight, imageWidth;
-                                HOperatorSet.GetImageSize(image, out imageHeight, out imageWidth);
-                                HOperatorSet.GenRectangle1(out imageTmp, 0,0, imageWidth, imageHeight);
+                                HTuple imageWidth, imageHeight;
+                                HOperatorSet.GetImageSize(image, out imageWidth, out imageHeight);
+                                HOperatorSet.GenRectangle1(out imageTmp, 0,0, imageHeight, imageWidth);
                             }
                             HOperatorSet.ReduceDomain(image, imageTmp, out image);
                             FrmDrawRegion drawer = new FrmDrawRegion(image, BaseRegion.RegionType.RECTANGLE);
                             drawer.ShowDialog();
                             HObject ROI = drawer.ROI;
                             drawer.Dispose();
-                            // The outputs named width and height are actually the lower right row
-                            // and column, so row2 and column2 take the rectangle's corner, not its
-                            // size.
-                            HOperatorSet.SmallestRectangle1(ROI, out row, out column, out width, out height);
+                            HOperatorSet.SmallestRectangle1(ROI, out row, out column, out rowEnd, out columnEnd);
                             row1 = (int)row;
-                            row2 = (int)width;
+                            row2 = (int)rowEnd;
                             column1 = (int)column;
-                            column2 = (int)height;
+                            column2 = (int)columnEnd;
 
                         }
                         catch (Exception e1)

@@ -79,14 +79,11 @@ namespace Operators
             result = new BaseResult();
             mImg = LoadPic(selectImage, ImagePath);
             mROI = LoadROI(selectReg, GlobalVars);
-            // GetImageSize returns width first and height second, so mHeight holds the width and
-            // mWidth holds the height. The rectangle therefore runs from (0,0) to row = image
-            // height, column = image width.
             if (mROI == null)
             {
-                HTuple mHeight, mWidth;
-                HOperatorSet.GetImageSize(mImg, out mHeight, out mWidth);
-                HOperatorSet.GenRectangle1(out mROI, 0, 0, mWidth, mHeight);
+                HTuple mWidth, mHeight;
+                HOperatorSet.GetImageSize(mImg, out mWidth, out mHeight);
+                HOperatorSet.GenRectangle1(out mROI, 0, 0, mHeight, mWidth);
             }
 
             if (MODEL)
