@@ -15,7 +15,7 @@ namespace Operators
         public override bool VALUE { get { return true; } }
 
         #region 私有参数
-        private int gray;
+        private int partition;
         private double closing;
         private string codeLib;
         private string background;
@@ -32,7 +32,7 @@ namespace Operators
         public override List<object> GetParameters()
         {
             List<object> objs = new List<object>();
-            objs.Add(gray);
+            objs.Add(partition);
             objs.Add(closing);
             // The list order is fixed and SetParameters reads by position, so row2 belongs at
             // index 2 and not beside row1; reordering breaks saved settings.
@@ -59,7 +59,7 @@ namespace Operators
                 // values.
                 if (para.Count > 10)
                 {
-                    gray = Convert.ToInt32(para[0]);
+                    partition = Convert.ToInt32(para[0]);
                     closing = Convert.ToDouble(para[1]);
                     row2 = Convert.ToInt32(para[2]);
                     codeLib = Convert.ToString(para[3]);
@@ -82,7 +82,7 @@ namespace Operators
 
         public CodeDotOperator()
         {
-            gray = 40;
+            partition = 40;
             closing = 4;
             codeLib = "DotPrint";
             background = "白色";
@@ -116,10 +116,10 @@ namespace Operators
                 rotateText = tb1.Value;
 
             }));
-            paras.addParameter("文字筛选", gray, 0, 300, 1, new EventHandler((sender, e) =>
+            paras.addParameter("文字筛选", partition, 0, 300, 1, new EventHandler((sender, e) =>
             {
                 TrackBar tb1 = (TrackBar)sender;
-                gray = tb1.Value;
+                partition = tb1.Value;
 
             }));
             paras.addParameter("点密度", closing, 0, 15, 0.1, new EventHandler((sender, e) =>
@@ -183,13 +183,13 @@ namespace Operators
 
         public override void Calculate(HWindowPlusControl window = null, int time = 0)
         {
-            HObject region, rectSrcRegions, erosionRect, dilParsRect, rectRegions, grayImg, partRegions, selectRegions, textRegions;
+            HObject reducedImg, rectSrcRegions, textArea, tmpRegion, rectRegions, grayImg, textImg, selectRegions, textRegions;
             HTuple
-                font = null, conbRc, poCol,
+                font = null, row, column,
                 resultOcr1 = null, confidence1 = null,
-                radius;
+                area;
             bool rotated = false;
-            string resultStr = "", backImg = "dark";
+            string resultStr = "", filterType = "dark";
             try
             {
                 if (window == null)
@@ -197,20 +197,20 @@ namespace Operators
                     CalcTimeSW.Restart();
                 }
                 int rotateCount;
-                HObject pic, imgSelect;
+                HObject roi, imgSelect;
 
-                LoadAll(out imgSelect, out pic);
+                LoadAll(out imgSelect, out roi);
 
-                HOperatorSet.CopyObj(pic, out rectSrcRegions, 1, 1);
-                HOperatorSet.ReduceDomain(imgSelect, rectSrcRegions, out region);
-                HalconUtils.ImageToGray(region, out grayImg);
+                HOperatorSet.CopyObj(roi, out rectSrcRegions, 1, 1);
+                HOperatorSet.ReduceDomain(imgSelect, rectSrcRegions, out reducedImg);
+                HalconUtils.ImageToGray(reducedImg, out grayImg);
                 // A black background means the dots are light, so DotsImage must be told to look
                 // for light dots.
                 if (background == "黑色")
                 {
-                    backImg = "light";
+                    filterType = "light";
                 }
-                HOperatorSet.DotsImage(grayImg, out grayImg, 5, backImg, 2);
+                HOperatorSet.DotsImage(grayImg, out grayImg, 5, filterType, 2);
                 if (reRotate == "0")
                 {
                     rotateCount = 1;
@@ -230,47 +230,47 @@ namespace Operators
                         if (rotated)
                         {
                             int rotateNum = Convert.ToInt32(reRotate);
-                            HalconUtils.ImageRotate(grayImg, rectSrcRegions, out region, rotateNum);
-                            grayImg = region;
+                            HalconUtils.ImageRotate(grayImg, rectSrcRegions, out reducedImg, rotateNum);
+                            grayImg = reducedImg;
                         }
-                        HOperatorSet.GenRectangle1(out erosionRect, row1, column1, row2, column2);
+                        HOperatorSet.GenRectangle1(out textArea, row1, column1, row2, column2);
                     }
                     else
                     {
                         // With no re-recognition the loaded region is used in place of a drawn
                         // text rectangle.
-                        erosionRect = pic;
+                        textArea = roi;
                     }
-                    HalconUtils.ImageRotate(grayImg, erosionRect, out partRegions, rotateText);
-                    HalconUtils.TraceDebug(window, partRegions, time, true);
+                    HalconUtils.ImageRotate(grayImg, textArea, out textImg, rotateText);
+                    HalconUtils.TraceDebug(window, textImg, time, true);
 
-                    HOperatorSet.Threshold(partRegions, out textRegions, 60, 255);
+                    HOperatorSet.Threshold(textImg, out textRegions, 60, 255);
 
-                    HOperatorSet.OpeningCircle(textRegions, out dilParsRect, 1);
+                    HOperatorSet.OpeningCircle(textRegions, out tmpRegion, 1);
                     // After a small opening removes single-pixel noise, closing merges separate
                     // dots into solid strokes; a larger closing joins dots spaced further apart.
-                    HOperatorSet.ClosingRectangle1(dilParsRect, out erosionRect, closing, closing); //闭运算，形状包含文字的最小闭合多边形
-                                                                                                     //闭合文字的孔洞，
-                    HOperatorSet.GenRectangle2(out dilParsRect, closing, closing, new HTuple(45).TupleRad(), closing / 2, 0);
-                    HOperatorSet.Closing(erosionRect, dilParsRect, out erosionRect);
-                    HOperatorSet.GenRectangle2(out dilParsRect, closing, closing, new HTuple(135).TupleRad(), closing / 2, 0);
-                    HOperatorSet.Closing(erosionRect, dilParsRect, out erosionRect);
+                    HOperatorSet.ClosingRectangle1(tmpRegion, out textArea, closing, closing); //闭运算，形状包含文字的最小闭合多边形
+                                                                                                //闭合文字的孔洞，
+                    HOperatorSet.GenRectangle2(out tmpRegion, closing, closing, new HTuple(45).TupleRad(), closing / 2, 0);
+                    HOperatorSet.Closing(textArea, tmpRegion, out textArea);
+                    HOperatorSet.GenRectangle2(out tmpRegion, closing, closing, new HTuple(135).TupleRad(), closing / 2, 0);
+                    HOperatorSet.Closing(textArea, tmpRegion, out textArea);
 
-                    HalconUtils.TraceDebug(window, erosionRect, time, false, "fill");
+                    HalconUtils.TraceDebug(window, textArea, time, false, "fill");
 
-                    HOperatorSet.Connection(erosionRect, out rectRegions);
+                    HOperatorSet.Connection(textArea, out rectRegions);
 
                     // Wide connected blocks are split into separate characters at about the width
-                    // set by gray; 20 is the search range for the cut.
-                    HOperatorSet.PartitionDynamic(rectRegions, out rectRegions, gray, 20);
+                    // set by partition; 20 is the search range for the cut.
+                    HOperatorSet.PartitionDynamic(rectRegions, out rectRegions, partition, 20);
 
                     if (dotDel)
                     {
-                        HOperatorSet.AreaCenter(rectRegions, out radius, out conbRc, out poCol);
+                        HOperatorSet.AreaCenter(rectRegions, out area, out row, out column);
                         // Keeps regions of at least 30 percent of the largest area, so small marks
                         // such as punctuation are not sent to the classifier; for a largest area
                         // of 200 the cut is 60.
-                        HOperatorSet.SelectShape(rectRegions, out rectRegions, "area", "and", radius.TupleMax() * 0.3, radius.TupleMax() + 1);
+                        HOperatorSet.SelectShape(rectRegions, out rectRegions, "area", "and", area.TupleMax() * 0.3, area.TupleMax() + 1);
                     }
                     // Intersecting with the thresholded text keeps only the original dot pixels in
                     // each character region and drops the closing fill.
@@ -291,7 +291,7 @@ namespace Operators
                     // The classifier file is loaded from the ocr folder next to the working
                     // directory, named after the chosen library.
                     HOperatorSet.ReadOcrClassMlp(".\\ocr\\" + codeLib + ".omc", out font);
-                    HOperatorSet.DoOcrMultiClassMlp(selectRegions, partRegions, font, out resultOcr1, out confidence1);
+                    HOperatorSet.DoOcrMultiClassMlp(selectRegions, textImg, font, out resultOcr1, out confidence1);
                     HOperatorSet.ClearOcrClassMlp(font);
                     HalconUtils.TraceDebug(window, imgSelect, 0, true, "default");
                     HalconUtils.TraceDebug(window, selectRegions, time, false, "fill");
@@ -315,7 +315,7 @@ namespace Operators
                         break;
                     }
                 }
-                RecordResult(resultStr, pic);
+                RecordResult(resultStr, roi);
 
             }
             catch (Exception es)
