@@ -176,15 +176,15 @@ namespace Operators
                         try
                         {
                             HTuple row, column, rowEnd, columnEnd;
-                            HObject imageTmp = this.LoadROI(selectReg, GlobalVars);
+                            HObject region = this.LoadROI(selectReg, GlobalVars);
                             HObject image = this.LoadPic(selectImage, ImagePath);
-                            if (imageTmp == null)
+                            if (region == null)
                             {
                                 HTuple imageWidth, imageHeight;
                                 HOperatorSet.GetImageSize(image, out imageWidth, out imageHeight);
-                                HOperatorSet.GenRectangle1(out imageTmp, 0,0, imageHeight, imageWidth);
+                                HOperatorSet.GenRectangle1(out region, 0,0, imageHeight, imageWidth);
                             }
-                            HOperatorSet.ReduceDomain(image, imageTmp, out image);
+                            HOperatorSet.ReduceDomain(image, region, out image);
                             FrmDrawRegion drawer = new FrmDrawRegion(image, BaseRegion.RegionType.RECTANGLE);
                             drawer.ShowDialog();
                             HObject ROI = drawer.ROI;
@@ -218,15 +218,15 @@ namespace Operators
                 HObject Image, ROI;
                 LoadAll(out Image, out ROI);
 
-                HObject ImageGray, EmptyRegion, Roi1, rect, regionFill,
+                HObject ImageGray, RoiCopy, Roi1, rect, regionFill,
                        regionOpening, rotateTextRegion, connectionText;
          
                
                 HTuple OcrHandle, Class, Confidence;
                 bool firstRecognize;
                 string OcrStr = "";
-                HOperatorSet.CopyObj(ROI, out EmptyRegion, 1, 1);
-                HOperatorSet.ReduceDomain(Image, EmptyRegion, out ImageGray);
+                HOperatorSet.CopyObj(ROI, out RoiCopy, 1, 1);
+                HOperatorSet.ReduceDomain(Image, RoiCopy, out ImageGray);
                 HalconUtils.ImageToGray(ImageGray,out ImageGray
                     );
                 HalconUtils.TraceDebug(window, ImageGray, time, true, "default");
@@ -257,7 +257,7 @@ namespace Operators
                         if (!firstRecognize)
                         {
                             int angle = Convert.ToInt32(reRotate);
-                            HalconUtils.ImageRotate(ImageGray, EmptyRegion, out ImageGray, angle);
+                            HalconUtils.ImageRotate(ImageGray, RoiCopy, out ImageGray, angle);
                         }
                         // With re-rotation the fixed rectangle row1,column1 to row2,column2
                         // replaces the loaded region, so it must still hold the text after
