@@ -41,25 +41,25 @@ namespace Operators
         public override List<object> GetParameters()
         {
             #region 保存参数
-            List<object> paras = new List<object>();
-            paras.Add(gray);
-            paras.Add(partition);
-            paras.Add(row2);
+            List<object> list = new List<object>();
+            list.Add(gray);
+            list.Add(partition);
+            list.Add(row2);
 
-            paras.Add(codeLib);
-            paras.Add(background);
-            paras.Add(reRotate);
+            list.Add(codeLib);
+            list.Add(background);
+            list.Add(reRotate);
 
-            paras.Add(column1);
-            paras.Add(column2);
+            list.Add(column1);
+            list.Add(column2);
             // The list order here is the persisted layout; SetParameters reads the same eleven
             // slots by index, so any reordering or insertion must be mirrored there.
-            paras.Add(row1);
+            list.Add(row1);
 
-            paras.Add(rotateText);
-            paras.Add(dotDel);
+            list.Add(rotateText);
+            list.Add(dotDel);
             #endregion
-            return paras;
+            return list;
         }
 
         public override void SetParameters(List<object> para)
@@ -190,7 +190,7 @@ namespace Operators
                     try
                     {
                         HTuple row11, column11, row22, column22;
-                        HObject ho;
+                        HObject drawn;
                         HObject roi = LoadROI(selectReg, GlobalVars);
                         HObject hoImage = LoadPic(selectImage, ImagePath);
 
@@ -206,12 +206,12 @@ namespace Operators
                         HOperatorSet.ReduceDomain(hoImage, roi, out hoImage);
                         FrmDrawRegion frm = new FrmDrawRegion(hoImage, BaseRegion.RegionType.RECTANGLE);
                         frm.ShowDialog();
-                        ho = frm.ROI;
+                        drawn = frm.ROI;
                         frm.Dispose();
 
                         // Only the bounding box of the drawn shape is kept, truncated to int, so
                         // any shape is stored as an axis-aligned rectangle.
-                        HOperatorSet.SmallestRectangle1(ho, out row11, out column11, out row22, out column22);
+                        HOperatorSet.SmallestRectangle1(drawn, out row11, out column11, out row22, out column22);
                         row1 = (int)row11;
                         row2 = (int)row22;
                         column1 = (int)column11;
@@ -230,7 +230,7 @@ namespace Operators
         public override void Calculate(HWindowPlusControl window = null, int time = 0)
         {
             HObject image;
-            HObject regionArea, baseRegion, smallArea, connectedRegion, openRegion, mask, gray;
+            HObject regionArea, baseRegion, smallArea, connectedRegion, openRegion, mask, grayImage;
             HTuple model;
             bool reCheck = false;
 
@@ -251,14 +251,14 @@ namespace Operators
 
                 HOperatorSet.ReduceDomain(image, baseRegion, out mask);
 
-                HalconUtils.ImageToGray(mask, out gray);
-                HalconUtils.TraceDebug(window, gray, time, true, "default");
+                HalconUtils.ImageToGray(mask, out grayImage);
+                HalconUtils.TraceDebug(window, grayImage, time, true, "default");
 
                 // Threshold below selects dark pixels, so on a black background the image is
                 // inverted to make the text dark.
                 if (background == "黑色")
                 {
-                    HOperatorSet.InvertImage(gray, out gray);
+                    HOperatorSet.InvertImage(grayImage, out grayImage);
                 }
 
                 int num;
@@ -283,10 +283,10 @@ namespace Operators
                         if (reCheck)
                         {
                             Int32 _angle = Convert.ToInt32(reRotate);
-                            HalconUtils.ImageRotate(gray, baseRegion, out mask, _angle);
-                            // The rotated result replaces gray, which is why the cumulative angle
+                            HalconUtils.ImageRotate(grayImage, baseRegion, out mask, _angle);
+                            // The rotated result replaces grayImage, which is why the cumulative angle
                             // grows by reRotate on each retry.
-                            gray = mask;
+                            grayImage = mask;
                         }
                         HOperatorSet.GenRectangle1(out regionArea, row1, column1, row2, column2);
                     }
@@ -294,12 +294,10 @@ namespace Operators
                     {
                         regionArea = image0;
                     }
-                    HalconUtils.ImageRotate(gray, regionArea, out smallArea, rotateText);
+                    HalconUtils.ImageRotate(grayImage, regionArea, out smallArea, rotateText);
                     HalconUtils.TraceDebug(window, smallArea, time / 2, true, "default");
 
-                    // this.gray is the threshold field; the local variable named gray holds the
-                    // image, so the qualifier is required.
-                    HOperatorSet.Threshold(smallArea, out mask, 0, this.gray);
+                    HOperatorSet.Threshold(smallArea, out mask, 0, gray);
                     HalconUtils.TraceDebug(window, mask, time, false, "fill");
 
                     HOperatorSet.Connection(mask, out connectedRegion);
