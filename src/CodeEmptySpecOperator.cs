@@ -31,9 +31,9 @@ namespace Operators
 
         public override List<object> GetParameters()
         {
-            List<object> paras = new List<object>();
-            paras.Add(gray);
-            return paras;
+            List<object> list = new List<object>();
+            list.Add(gray);
+            return list;
         }
 
         public override void SetParameters(List<object> para)
@@ -96,8 +96,8 @@ namespace Operators
 
         public override void Calculate(HWindowPlusControl window = null, int time = 0)
         {
-            HObject ModelImage;
-            HObject Image;
+            HObject ModelRoi;
+            HObject RoiCopy;
             HTuple Result=null;
             try
             {
@@ -109,10 +109,10 @@ namespace Operators
                 }
                 HObject Image0, ho_Rectangle2;
                 LoadAll(out Image0, out ho_Rectangle2);
-                HOperatorSet.CopyObj(ho_Rectangle2, out Image, 1, 1);
+                HOperatorSet.CopyObj(ho_Rectangle2, out RoiCopy, 1, 1);
 
                 HalconUtils.TraceDebug(window,Image0, 0, true);
-                HalconUtils.TraceDebug(window, Image, time, false);
+                HalconUtils.TraceDebug(window, RoiCopy, time, false);
 
                 HTuple hv_Angle;
                 // Estimates the text line angle, searching only between -30° and +30°. Text tilted
@@ -123,11 +123,11 @@ namespace Operators
                 // threshold limits below assume this horizontal layout.
                 HOperatorSet.RotateImage(Image0, out Image0, -hv_Angle.TupleDeg(), "constant");
 
-                metal_ocr_detection(Image0, Image, out Result);
-                ModelImage = LoadModel(selectModel, ho_Rectangle2);
+                metal_ocr_detection(Image0, RoiCopy, out Result);
+                ModelRoi = LoadModel(selectModel, ho_Rectangle2);
                 // On a string tuple, TupleSum concatenates the elements, so the recognized
                 // characters become one string in sorted order.
-                RecordResult(Result.TupleSum().S, ModelImage);
+                RecordResult(Result.TupleSum().S, ModelRoi);
             }
             catch (Exception ex)
             {
