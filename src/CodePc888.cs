@@ -109,10 +109,10 @@ namespace Operators
         }
 
         /// <summary>
-        /// Builds a two-level image from a region (ho_image) and a gray image (ho_image1). Pixels
+        /// Builds a two-level image from a region (ho_region) and a gray image (ho_image1). Pixels
         /// outside the region become 255, and pixels inside become 0.
         /// </summary>
-        public void p_pentu(HObject ho_image, HObject ho_image1, out HObject ho_pentu)
+        public void p_pentu(HObject ho_region, HObject ho_image1, out HObject ho_pentu)
         {
             // Local iconic variables 
 
@@ -124,14 +124,14 @@ namespace Operators
             HOperatorSet.GenEmptyObj(out ho_PaintRegion3);
             HOperatorSet.GenEmptyObj(out ho_PaintRegion5);
             ho_ImageInvert.Dispose();
-            HOperatorSet.Complement(ho_image, out ho_ImageInvert);
+            HOperatorSet.Complement(ho_region, out ho_ImageInvert);
             ho_PaintRegion3.Dispose();
             // Fills the complement of the region with 255 in the gray image.
             HOperatorSet.PaintRegion(ho_ImageInvert, ho_image1, out ho_PaintRegion3, 255,
                 "fill");
             ho_PaintRegion5.Dispose();
             // Fills the region itself with 0 on top of that result.
-            HOperatorSet.PaintRegion(ho_image, ho_PaintRegion3, out ho_PaintRegion5, 0, "fill");
+            HOperatorSet.PaintRegion(ho_region, ho_PaintRegion3, out ho_PaintRegion5, 0, "fill");
 
             ho_pentu.Dispose();
             // Copies all objects so the intermediate images can be disposed below.
@@ -152,8 +152,8 @@ namespace Operators
             HObject ho_TransContours=null, ho_ShapeModelRegionFilled=null;
             HObject ho_ShapeModelRegionOpened=null, ho_ShapeModelRegionFiltered=null;
             HObject ho_ShapeModelUnion=null;
-            HObject ho_regionokk1=null;
-            HObject ho_ShapeModelRegionFilled1=null, ho_RegionOpening=null;
+            HObject ho_RegionUpright=null;
+            HObject ho_ShapeModelRegionFilled1=null, ho_RegionDilation=null;
             HObject ho_ConnectedRegions=null, ho_ShapeTrans=null;
             HObject ho_RegionGrid=null, ho_RegionIntersection=null;
             HObject ho_ShapeTrans2=null, ho_RegionDifference=null, ho_RegionOpening2=null;
@@ -173,9 +173,9 @@ namespace Operators
               hv_Score = new HTuple();
             HTuple hv_Row = new HTuple(), hv_Column = new HTuple();
             HTuple
-              hv_Angle1 = new HTuple(), hv_Phi = new HTuple();
+              hv_Index = new HTuple(), hv_Phi = new HTuple();
             HTuple
-              hv_Model1_COUNT = new HTuple();
+              hv_Class2 = new HTuple();
             HTuple
               hv_HomMat2D = new HTuple();
             HTuple
@@ -196,9 +196,9 @@ namespace Operators
             HOperatorSet.GenEmptyObj(out ho_ShapeModelRegionOpened);
             HOperatorSet.GenEmptyObj(out ho_ShapeModelRegionFiltered);
             HOperatorSet.GenEmptyObj(out ho_ShapeModelUnion);
-            HOperatorSet.GenEmptyObj(out ho_regionokk1);
+            HOperatorSet.GenEmptyObj(out ho_RegionUpright);
             HOperatorSet.GenEmptyObj(out ho_ShapeModelRegionFilled1);
-            HOperatorSet.GenEmptyObj(out ho_RegionOpening);
+            HOperatorSet.GenEmptyObj(out ho_RegionDilation);
             HOperatorSet.GenEmptyObj(out ho_ConnectedRegions);
             HOperatorSet.GenEmptyObj(out ho_ShapeTrans);
             HOperatorSet.GenEmptyObj(out ho_RegionGrid);
@@ -222,9 +222,9 @@ namespace Operators
                     CalcTimeSW.Restart();
 
                  //图片加载
-                    HObject _hoTempHobject;
+                    HObject ho_ROI;
                 string text;
-                LoadAll(out ho_image,out _hoTempHobject);
+                LoadAll(out ho_image,out ho_ROI);
                 ho_Image.Dispose();
                 // Shape matching and thresholds run on a single-channel image.
                 HOperatorSet.Rgb1ToGray(ho_image, out ho_Image);
@@ -252,13 +252,13 @@ namespace Operators
                 {
                     // Runs exactly twice, once per match. Each pass segments and reads the
                     // characters around one match pose.
-                    for (hv_Angle1 = 0; (int)hv_Angle1 <= 1; hv_Angle1 = (int)hv_Angle1 + 1)
+                    for (hv_Index = 0; (int)hv_Index <= 1; hv_Index = (int)hv_Index + 1)
                     { 
                
                         //
                         //5. 5. 即使当前条件找到了两个也要创建两个不同的模型，进行匹配
                         //
-                        HOperatorSet.VectorAngleToRigid(0, 0, 0, hv_Row.TupleSelect(hv_Angle1), hv_Column.TupleSelect(hv_Angle1), hv_Angle.TupleSelect(hv_Angle1),
+                        HOperatorSet.VectorAngleToRigid(0, 0, 0, hv_Row.TupleSelect(hv_Index), hv_Column.TupleSelect(hv_Index), hv_Angle.TupleSelect(hv_Index),
                             out hv_HomMat2D2);
                         ho_TransContours.Dispose();
                         HOperatorSet.AffineTransContourXld(ho_ModelContours, out ho_TransContours, hv_HomMat2D2);
@@ -286,8 +286,8 @@ namespace Operators
                         {
                             HOperatorSet.VectorAngleToRigid(hv_Row1, hv_Column1, hv_Phi, hv_Row1, hv_Column1,
                                 ((new HTuple(0)).TupleRad()), out hv_HomMat2D);
-                            ho_regionokk1.Dispose();
-                            HOperatorSet.AffineTransRegion(ho_ShapeModelUnion, out ho_regionokk1, hv_HomMat2D,
+                            ho_RegionUpright.Dispose();
+                            HOperatorSet.AffineTransRegion(ho_ShapeModelUnion, out ho_RegionUpright, hv_HomMat2D,
                                 "nearest_neighbor");
                         }
                         // Same turn, but to 180 degrees. Only "0" and "180" can be chosen, so
@@ -296,8 +296,8 @@ namespace Operators
                         {
                             HOperatorSet.VectorAngleToRigid(hv_Row1, hv_Column1, hv_Phi, hv_Row1, hv_Column1,
                                 ((new HTuple(180)).TupleRad()), out hv_HomMat2D);
-                            ho_regionokk1.Dispose();
-                            HOperatorSet.AffineTransRegion(ho_ShapeModelUnion, out ho_regionokk1, hv_HomMat2D,
+                            ho_RegionUpright.Dispose();
+                            HOperatorSet.AffineTransRegion(ho_ShapeModelUnion, out ho_RegionUpright, hv_HomMat2D,
                                 "nearest_neighbor");
                         }
 
@@ -305,15 +305,15 @@ namespace Operators
                         //6. 6. 进行平移，膨胀，开运算，分割区域，进行字符分割找好位置
                         //
                         ho_ShapeModelRegionFilled1.Dispose();
-                        HOperatorSet.ClosingCircle(ho_regionokk1, out ho_ShapeModelRegionFilled1, 1);
+                        HOperatorSet.ClosingCircle(ho_RegionUpright, out ho_ShapeModelRegionFilled1, 1);
 
-                        ho_RegionOpening.Dispose();
+                        ho_RegionDilation.Dispose();
                         // Dilating 1 pixel wide and 20 pixels tall joins the vertically split
                         // pieces of each character without merging neighbours horizontally.
-                        HOperatorSet.DilationRectangle1(ho_regionokk1, out ho_RegionOpening, 1, 20);
+                        HOperatorSet.DilationRectangle1(ho_RegionUpright, out ho_RegionDilation, 1, 20);
 
                         ho_ConnectedRegions.Dispose();
-                        HOperatorSet.Connection(ho_RegionOpening, out ho_ConnectedRegions);
+                        HOperatorSet.Connection(ho_RegionDilation, out ho_ConnectedRegions);
                         ho_ShapeTrans.Dispose();
                         HOperatorSet.ShapeTrans(ho_ConnectedRegions, out ho_ShapeTrans, "rectangle1");
                         ho_RegionGrid.Dispose();
@@ -321,7 +321,7 @@ namespace Operators
                         // roughly frames one character.
                         HOperatorSet.PartitionRectangle(ho_ShapeTrans, out ho_RegionGrid, 40, 50);
                         ho_RegionIntersection.Dispose();
-                        HOperatorSet.Intersection(ho_RegionGrid, ho_regionokk1, out ho_RegionIntersection
+                        HOperatorSet.Intersection(ho_RegionGrid, ho_RegionUpright, out ho_RegionIntersection
                             );
                         ho_ShapeTrans2.Dispose();
                         HOperatorSet.ShapeTrans(ho_RegionIntersection, out ho_ShapeTrans2, "rectangle1");
@@ -382,22 +382,22 @@ namespace Operators
                         //
                         //10. 10. 分别保存两个模型的识别结果
                         //
-                        if ((int)(new HTuple(hv_Angle1.TupleEqual(0))) != 0)
+                        if ((int)(new HTuple(hv_Index.TupleEqual(0))) != 0)
                         {
                             // The first pass goes into hv_Class1 and the second into
-                            // hv_Model1_COUNT. The two are compared after the loop.
+                            // hv_Class2. The two are compared after the loop.
                             hv_Class1 = hv_Class.Clone();
                         }
                         else
                         {
-                            hv_Model1_COUNT = hv_Class.Clone();
+                            hv_Class2 = hv_Class.Clone();
                         }
  
                     }
 
                     //11. 两次识别结果一致则显示结果，否则显示NG
                     //
-                    if ((int)(new HTuple(hv_Class1.TupleEqual(hv_Model1_COUNT))) != 0)
+                    if ((int)(new HTuple(hv_Class1.TupleEqual(hv_Class2))) != 0)
                     {
                         HalconUtils.TraceDebug(window, ho_SortRegion, time,false,"fill");
                         text = string.Concat(hv_Class1.ToSArr());
@@ -417,7 +417,7 @@ namespace Operators
                     HOperatorSet.SetTposition(window.HalconWindow, 200, 200);
                     HOperatorSet.WriteString(window.HalconWindow, text);
                 }
-                RecordResult(text, _hoTempHobject);
+                RecordResult(text, ho_ROI);
 
                 // These disposals run only when no exception is thrown. On the exception path, the
                 // finally block forces a garbage collection instead.
@@ -429,9 +429,9 @@ namespace Operators
                 ho_ShapeModelRegionOpened.Dispose();
                 ho_ShapeModelRegionFiltered.Dispose();
                 ho_ShapeModelUnion.Dispose();
-                ho_regionokk1.Dispose();
+                ho_RegionUpright.Dispose();
                 ho_ShapeModelRegionFilled1.Dispose();
-                ho_RegionOpening.Dispose();
+                ho_RegionDilation.Dispose();
                 ho_ConnectedRegions.Dispose();
                 ho_ShapeTrans.Dispose();
                 ho_RegionGrid.Dispose();
