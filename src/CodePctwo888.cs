@@ -103,22 +103,22 @@ namespace Operators
       });
     }
     /// <summary>
-    /// Builds the OCR image. Pixels of ho_imageA are painted 250 on ho_image, then pixels of
-    /// ho_imageB are painted 0 over that result. ho_imageB is painted last, so it wins wherever the
-    /// two regions overlap. The caller owns ho_image1.
+    /// Builds the OCR image. Pixels of ho_regionA are painted 250 on ho_image, then pixels of
+    /// ho_regionB are painted 0 over that result. ho_regionB is painted last, so it wins wherever
+    /// the two regions overlap. The caller owns ho_image1.
     /// </summary>
-    public void p_pentu1(HObject ho_image, HObject ho_imageA, HObject ho_imageB,
+    public void p_pentu1(HObject ho_image, HObject ho_regionA, HObject ho_regionB,
         out HObject ho_image1)
     {
       HOperatorSet.GenEmptyObj(out ho_image1);
       HObject ho_image8;
       HOperatorSet.GenEmptyObj(out ho_image8);
 
-      //建立画布尺寸大小：imageA和ImageB的Domain完全相同
+      //建立画布尺寸大小：regionA和regionB的Domain完全相同
       ho_image8.Dispose();
-      HOperatorSet.PaintRegion(ho_imageA, ho_image, out ho_image8, 250, "fill");
+      HOperatorSet.PaintRegion(ho_regionA, ho_image, out ho_image8, 250, "fill");
       ho_image1.Dispose();
-      HOperatorSet.PaintRegion(ho_imageB, ho_image8, out ho_image1, 0, "fill");
+      HOperatorSet.PaintRegion(ho_regionB, ho_image8, out ho_image1, 0, "fill");
 
       ho_image8.Dispose();
 
@@ -127,15 +127,15 @@ namespace Operators
     public override void Calculate(HWindowPlusControl window = null, int time = 0) 
     {//默认window = null, int time = 0
       HObject Image = null,
-          image, ImageGray, Image1, Emphoto,
+          image, ImageGray, Image1, brightRegion,
           region, ConnectedRegions, SelectedRegions, Union, DilatedRegions, rectangle1;
       
       HObject ExpTmpOutVar_0;
       HObject rectangle2 = null,
           rectangleOrigin = null,
           Reduction = null,
-          inandpent = null,
-          OpeningRegion = null,
+          fieldRegion = null,
+          fieldImage = null,
           Rectangle = null,
           RectRegion = null,
           regionDifference = null,
@@ -144,7 +144,7 @@ namespace Operators
           regionOpening1 = null,
           regionUnion = null,
           regionComplement = null,//获得背景区域
-          image11111 = null,//黑白颜色
+          ocrImage = null,//黑白颜色
           SortedRegions = null;
       HTuple hv_Ore = new HTuple(), hv_Area = new HTuple(), hv_Row = new HTuple(), hv_Column = new HTuple();
       HTuple hv_PoseOut = new HTuple();
@@ -155,12 +155,12 @@ namespace Operators
         {
           CalcTimeSW.Restart();
         }
-        HObject y;
-        LoadAll(out Image, out y);
+        HObject roi;
+        LoadAll(out Image, out roi);
         HOperatorSet.GenEmptyObj(out image);
         HOperatorSet.GenEmptyObj(out ImageGray);
         HOperatorSet.GenEmptyObj(out Image1);
-        HOperatorSet.GenEmptyObj(out Emphoto);
+        HOperatorSet.GenEmptyObj(out brightRegion);
         HOperatorSet.GenEmptyObj(out region);
         HOperatorSet.GenEmptyObj(out ConnectedRegions);
         HOperatorSet.GenEmptyObj(out SelectedRegions);
@@ -170,8 +170,8 @@ namespace Operators
         HOperatorSet.GenEmptyObj(out rectangle2);
         HOperatorSet.GenEmptyObj(out rectangleOrigin);
         HOperatorSet.GenEmptyObj(out Reduction);
-        HOperatorSet.GenEmptyObj(out inandpent);
-        HOperatorSet.GenEmptyObj(out OpeningRegion);
+        HOperatorSet.GenEmptyObj(out fieldRegion);
+        HOperatorSet.GenEmptyObj(out fieldImage);
         HOperatorSet.GenEmptyObj(out Rectangle);
         HOperatorSet.GenEmptyObj(out RectRegion);
         HOperatorSet.GenEmptyObj(out regionDifference);
@@ -180,7 +180,7 @@ namespace Operators
         HOperatorSet.GenEmptyObj(out regionOpening1);
         HOperatorSet.GenEmptyObj(out regionUnion);
         HOperatorSet.GenEmptyObj(out regionComplement);
-        HOperatorSet.GenEmptyObj(out image11111);
+        HOperatorSet.GenEmptyObj(out ocrImage);
         HOperatorSet.GenEmptyObj(out SortedRegions);
         
         //将图像转换为灰度图
@@ -194,14 +194,14 @@ namespace Operators
         HOperatorSet.Emphasize(Image, out Image1, 7, 7, 9);
 
         //图像阈值分割
-        Emphoto.Dispose();
+        brightRegion.Dispose();
         // Only pixels with gray values from 200 to 255 count as character strokes, so the text
         // must be bright after emphasis.
-        HOperatorSet.Threshold(Image1, out Emphoto, 200, 255);
+        HOperatorSet.Threshold(Image1, out brightRegion, 200, 255);
 
         //区域图分区
         region.Dispose();
-        HOperatorSet.Connection(Emphoto, out region);
+        HOperatorSet.Connection(brightRegion, out region);
 
         //对完成分区的区域进行筛选
         SelectedRegions.Dispose();
@@ -232,17 +232,17 @@ namespace Operators
         Reduction.Dispose();
         HOperatorSet.FillUp(rectangleOrigin, out Reduction);
         //选取矩形区域
-        inandpent.Dispose();
+        fieldRegion.Dispose();
         // Only the first candidate is used when several rectangles pass. The HALCON object index
         // starts at 1.
-        HOperatorSet.SelectObj(Reduction, out inandpent, 1);
+        HOperatorSet.SelectObj(Reduction, out fieldRegion, 1);
         
         //将矩形区域重现到原图中
-        OpeningRegion.Dispose();
-        HOperatorSet.ReduceDomain(Image1, inandpent, out OpeningRegion);
+        fieldImage.Dispose();
+        HOperatorSet.ReduceDomain(Image1, fieldRegion, out fieldImage);
         //对区域进行阈值分割
         Rectangle.Dispose();
-        HOperatorSet.Threshold(OpeningRegion, out Rectangle, 200, 255);
+        HOperatorSet.Threshold(fieldImage, out Rectangle, 200, 255);
         //对这些区域进行分幅
         RectRegion.Dispose();
         HOperatorSet.Connection(Rectangle, out RectRegion);
@@ -263,7 +263,7 @@ namespace Operators
         {
           // Rotates about the field centre so that the text lies horizontal. With "180" it is
           // rotated a further half turn, which reads text printed upside down. Only the region is
-          // transformed, while image11111 is built from ImageGray, which is not rotated.
+          // transformed, while ocrImage is built from ImageGray, which is not rotated.
           HOperatorSet.VectorAngleToRigid(hv_Row, hv_Column, hv_Ore, hv_Row, hv_Column, new HTuple(180).TupleRad(), out hv_PoseOut);
           HOperatorSet.AffineTransRegion(regionDifference, out ExpTmpOutVar_0, hv_PoseOut, "nearest_neighbor");
           regionDifference.Dispose();
@@ -311,10 +311,10 @@ namespace Operators
         regionComplement.Dispose();
         HOperatorSet.Complement(regionOpening1, out regionComplement);
 
-        image11111.Dispose();
+        ocrImage.Dispose();
         // The character background becomes 250 and the character strokes become 0, which gives
         // dark glyphs on a uniform light field for the classifier.
-        p_pentu1(ImageGray, regionComplement, regionOpening1, out image11111);//进行区域图形填充
+        p_pentu1(ImageGray, regionComplement, regionOpening1, out ocrImage);//进行区域图形填充
 
         //将区域图进行排序
         SortedRegions.Dispose();
@@ -324,7 +324,7 @@ namespace Operators
         //建立识别模型
         HOperatorSet.ReadOcrClassMlp(new HTuple(codeLib + ".omc"), out hv_OCRHandle);
         //单个字符识别
-        HOperatorSet.DoOcrMultiClassMlp(SortedRegions, image11111, hv_OCRHandle, out hv_Number, out hv_Confidence);
+        HOperatorSet.DoOcrMultiClassMlp(SortedRegions, ocrImage, hv_OCRHandle, out hv_Number, out hv_Confidence);
         //将句柄释放
         HOperatorSet.ClearOcrClassMlp(hv_OCRHandle);
         
@@ -344,12 +344,12 @@ namespace Operators
           //显示识别结果
           HOperatorSet.WriteString(window.HalconWindow, hv_Number);
         }
-        RecordResult(string.Concat(hv_Number.ToSArr()), y);
+        RecordResult(string.Concat(hv_Number.ToSArr()), roi);
         Image.Dispose();
         image.Dispose();
         ImageGray.Dispose();
         Image1.Dispose();
-        Emphoto.Dispose();
+        brightRegion.Dispose();
         region.Dispose();
         ConnectedRegions.Dispose();
         SelectedRegions.Dispose();
@@ -359,8 +359,8 @@ namespace Operators
         rectangle2.Dispose();
         rectangleOrigin.Dispose();
         Reduction.Dispose();
-        inandpent.Dispose();
-        OpeningRegion.Dispose();
+        fieldRegion.Dispose();
+        fieldImage.Dispose();
         Rectangle.Dispose();
         RectRegion.Dispose();
         regionDifference.Dispose();
@@ -369,7 +369,7 @@ namespace Operators
         regionOpening1.Dispose();
         regionUnion.Dispose();
         regionComplement.Dispose();
-        image11111.Dispose();
+        ocrImage.Dispose();
         SortedRegions.Dispose();
       }
       catch (System.Exception ex)
