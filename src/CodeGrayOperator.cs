@@ -284,8 +284,8 @@ namespace Operators
                         {
                             Int32 _angle = Convert.ToInt32(reRotate);
                             HalconUtils.ImageRotate(grayImage, baseRegion, out mask, _angle);
-                            // The rotated result replaces grayImage, which is why the cumulative angle
-                            // grows by reRotate on each retry.
+                            // The rotated result replaces grayImage, which is why the cumulative
+                            // angle grows by reRotate on each retry.
                             grayImage = mask;
                         }
                         HOperatorSet.GenRectangle1(out regionArea, row1, column1, row2, column2);
