@@ -125,21 +125,21 @@ namespace Operators
                 new EventHandler((sender, e) =>
                 {
                     TrackBar tb = (TrackBar)sender;
-                    rotateText = Convert.ToInt32(tb.Value);
+                    rotateText = tb.Value;
                 }
             ));
             paras.addParameter("文字筛选", gray, 0, 255, 1,
                new EventHandler((sender, e) =>
                {
                    TrackBar tb = (TrackBar)sender;
-                   gray = Convert.ToInt32(tb.Value);
+                   gray = tb.Value;
                }
             ));
             paras.addParameter("文字大小", partition, 0, 150, 1,
                 new EventHandler((sender, e) =>
                 {
                     TrackBar tb = (TrackBar)sender;
-                    partition = Convert.ToInt32(tb.Value);
+                    partition = tb.Value;
                 }
             ));
             
@@ -175,28 +175,25 @@ namespace Operators
                     {
                         try
                         {
-                            HTuple row, column, width, height;
-                            HObject imageTmp = this.LoadROI(selectReg, GlobalVars);
+                            HTuple row, column, rowEnd, columnEnd;
+                            HObject region = this.LoadROI(selectReg, GlobalVars);
                             HObject image = this.LoadPic(selectImage, ImagePath);
-                            if (imageTmp == null)
+                            if (region == null)
                             {
-                                HTuple imageHeight, imageWidth;
-                                HOperatorSet.GetImageSize(image, out imageHeight, out imageWidth);
-                                HOperatorSet.GenRectangle1(out imageTmp, 0,0, imageWidth, imageHeight);
+                                HTuple imageWidth, imageHeight;
+                                HOperatorSet.GetImageSize(image, out imageWidth, out imageHeight);
+                                HOperatorSet.GenRectangle1(out region, 0,0, imageHeight, imageWidth);
                             }
-                            HOperatorSet.ReduceDomain(image, imageTmp, out image);
+                            HOperatorSet.ReduceDomain(image, region, out image);
                             FrmDrawRegion drawer = new FrmDrawRegion(image, BaseRegion.RegionType.RECTANGLE);
                             drawer.ShowDialog();
                             HObject ROI = drawer.ROI;
                             drawer.Dispose();
-                            // The outputs named width and height are actually the lower right row
-                            // and column, so row2 and column2 take the rectangle's corner, not its
-                            // size.
-                            HOperatorSet.SmallestRectangle1(ROI, out row, out column, out width, out height);
+                            HOperatorSet.SmallestRectangle1(ROI, out row, out column, out rowEnd, out columnEnd);
                             row1 = (int)row;
-                            row2 = (int)width;
+                            row2 = (int)rowEnd;
                             column1 = (int)column;
-                            column2 = (int)height;
+                            column2 = (int)columnEnd;
 
                         }
                         catch (Exception e1)
@@ -221,15 +218,15 @@ namespace Operators
                 HObject Image, ROI;
                 LoadAll(out Image, out ROI);
 
-                HObject ImageGray, EmptyRegion, Roi1, rect, regionFill,
+                HObject ImageGray, RoiCopy, Roi1, rect, regionFill,
                        regionOpening, rotateTextRegion, connectionText;
          
                
                 HTuple OcrHandle, Class, Confidence;
                 bool firstRecognize;
                 string OcrStr = "";
-                HOperatorSet.CopyObj(ROI, out EmptyRegion, 1, 1);
-                HOperatorSet.ReduceDomain(Image, EmptyRegion, out ImageGray);
+                HOperatorSet.CopyObj(ROI, out RoiCopy, 1, 1);
+                HOperatorSet.ReduceDomain(Image, RoiCopy, out ImageGray);
                 HalconUtils.ImageToGray(ImageGray,out ImageGray
                     );
                 HalconUtils.TraceDebug(window, ImageGray, time, true, "default");
@@ -260,7 +257,7 @@ namespace Operators
                         if (!firstRecognize)
                         {
                             int angle = Convert.ToInt32(reRotate);
-                            HalconUtils.ImageRotate(ImageGray, EmptyRegion, out ImageGray, angle);
+                            HalconUtils.ImageRotate(ImageGray, RoiCopy, out ImageGray, angle);
                         }
                         // With re-rotation the fixed rectangle row1,column1 to row2,column2
                         // replaces the loaded region, so it must still hold the text after

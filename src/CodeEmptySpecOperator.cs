@@ -31,9 +31,9 @@ namespace Operators
 
         public override List<object> GetParameters()
         {
-            List<object> paras = new List<object>();
-            paras.Add(gray);
-            return paras;
+            List<object> list = new List<object>();
+            list.Add(gray);
+            return list;
         }
 
         public override void SetParameters(List<object> para)
@@ -79,46 +79,40 @@ namespace Operators
             result = new BaseResult();
             mImg = LoadPic(selectImage, ImagePath);
             mROI = LoadROI(selectReg, GlobalVars);
-            // GetImageSize returns width first and height second, so mHeight holds the width and
-            // mWidth holds the height. The rectangle therefore runs from (0,0) to row = image
-            // height, column = image width.
             if (mROI == null)
             {
-                HTuple mHeight, mWidth;
-                HOperatorSet.GetImageSize(mImg, out mHeight, out mWidth);
-                HOperatorSet.GenRectangle1(out mROI, 0, 0, mWidth, mHeight);
+                HTuple mWidth, mHeight;
+                HOperatorSet.GetImageSize(mImg, out mWidth, out mHeight);
+                HOperatorSet.GenRectangle1(out mROI, 0, 0, mHeight, mWidth);
             }
 
             if (MODEL)
             {
                 // LoadModel receives its own copy of the image and overwrites mImg with its
                 // output.
-                HObject img= mImg.CopyObj(1,1);
-                LoadModel(selectModel, img, out mImg);
+                LoadModel(selectModel, mImg.CopyObj(1,1), out mImg);
             }
         }
 
         public override void Calculate(HWindowPlusControl window = null, int time = 0)
         {
-            HObject ModelImage;
-            HObject Image;
+            HObject ModelRoi;
+            HObject RoiCopy;
             HTuple Result=null;
-            bool flag = false;
-            string errStr = "";
             try
             {
                 // Timing only runs for unattended runs. With a display window the stopwatch is not
                 // restarted, but it is still stopped in finally.
-                if ((window) == null)
+                if (window == null)
                 {
                     CalcTimeSW.Restart();
                 }
                 HObject Image0, ho_Rectangle2;
                 LoadAll(out Image0, out ho_Rectangle2);
-                HOperatorSet.CopyObj(ho_Rectangle2, out Image, 1, 1);
+                HOperatorSet.CopyObj(ho_Rectangle2, out RoiCopy, 1, 1);
 
                 HalconUtils.TraceDebug(window,Image0, 0, true);
-                HalconUtils.TraceDebug(window, Image, time, false);
+                HalconUtils.TraceDebug(window, RoiCopy, time, false);
 
                 HTuple hv_Angle;
                 // Estimates the text line angle, searching only between -30° and +30°. Text tilted
@@ -129,11 +123,11 @@ namespace Operators
                 // threshold limits below assume this horizontal layout.
                 HOperatorSet.RotateImage(Image0, out Image0, -hv_Angle.TupleDeg(), "constant");
 
-                metal_ocr_detection(Image0, Image, out Result);
-                ModelImage = LoadModel(selectModel, ho_Rectangle2);
+                metal_ocr_detection(Image0, RoiCopy, out Result);
+                ModelRoi = LoadModel(selectModel, ho_Rectangle2);
                 // On a string tuple, TupleSum concatenates the elements, so the recognized
                 // characters become one string in sorted order.
-                RecordResult(Result.TupleSum().S, ModelImage);
+                RecordResult(Result.TupleSum().S, ModelRoi);
             }
             catch (Exception ex)
             {
