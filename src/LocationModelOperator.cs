@@ -90,7 +90,7 @@ namespace Operators
             }
             // In create mode greediness holds a contrast value from 0 to 160. Calculate sends 0 as
             // "auto".
-            paras.addParameter("对比度", (double)greediness, 0, 160, 1,
+            paras.addParameter("对比度", greediness, 0, 160, 1,
                 delegate(Object sender, EventArgs e)
                 {
                     NumericUpDown box = (NumericUpDown)sender;
@@ -99,7 +99,7 @@ namespace Operators
             );
 
             // In create mode minScore holds a minimum contrast. Calculate sends 0 as "auto".
-            paras.addParameter("最小对比度", (double)minScore, 0, 160, 1,
+            paras.addParameter("最小对比度", minScore, 0, 160, 1,
                 delegate(Object sender, EventArgs e)
                 {
                     NumericUpDown box = (NumericUpDown)sender;
@@ -137,7 +137,7 @@ namespace Operators
                 greediness = 0.9;
             if (minScore > 1)
                 minScore = 0.6;
-            paras.addParameter("贪婪系数", (double)greediness, 0, 1, 0.1,
+            paras.addParameter("贪婪系数", greediness, 0, 1, 0.1,
                 delegate(Object sender, EventArgs e)
                 {
                     NumericUpDown box = (NumericUpDown)sender;
@@ -145,7 +145,7 @@ namespace Operators
                 }
             );
             
-            paras.addParameter("最小得分", (double)minScore, 0, 1, 0.1,
+            paras.addParameter("最小得分", minScore, 0, 1, 0.1,
                 delegate(Object sender, EventArgs e)
                 {
                     NumericUpDown box = (NumericUpDown)sender;
