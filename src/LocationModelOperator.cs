@@ -118,8 +118,7 @@ namespace Operators
                 delegate(Object sender, EventArgs e)
                 {
                     ComboBox box = (ComboBox)sender;
-                    String modeStr = (String)box.SelectedItem;
-                    subPixel = modeStr;
+                    subPixel = (String)box.SelectedItem;
                 }
             );
         }
@@ -156,8 +155,7 @@ namespace Operators
                 delegate(Object sender, EventArgs e)
                 {
                     ComboBox box = (ComboBox)sender;
-                    String modeStr = (String)box.SelectedItem;
-                    subPixel = modeStr;
+                    subPixel = (String)box.SelectedItem;
                 }
             );
         }
