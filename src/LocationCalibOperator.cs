@@ -171,19 +171,17 @@ namespace Operators
                     // match the order the real points were entered in; otherwise the pairs are
                     // mismatched.
                     HOperatorSet.SortRegion(select, out calRects, "character", "true", "row");
-                    // AreaCenter returns row before column, so poCenCol here receives the row and
-                    // poCenRow the column despite their names.
-                    HOperatorSet.AreaCenter(calRects, out conbRc, out poCenCol, out poCenRow);
+                    HOperatorSet.AreaCenter(calRects, out conbRc, out poCenRow, out poCenCol);
 
                     if (window != null)
                     {
-                        HOperatorSet.GenCrossContourXld(out eroRect, poCenCol, poCenRow, 6, 0.785398);
+                        HOperatorSet.GenCrossContourXld(out eroRect, poCenRow, poCenCol, 6, 0.785398);
                         HalconUtils.TraceDebug(window, eroRect, time, false);
                     }
                     // Image columns are mapped to the entered X values and image rows to the entered
                     // Y values, as the calibrated measures pass columns as x and rows as y; each image
                     // dot is paired with the real point at the same index.
-                    HOperatorSet.VectorToHomMat2d(poCenRow, poCenCol, poRow, poCol, out hom_mat2d);
+                    HOperatorSet.VectorToHomMat2d(poCenCol, poCenRow, poRow, poCol, out hom_mat2d);
                     // The transform is stored under this operator's Name so other steps can look
                     // it up.
                     GlobalVars.calibList[Name] = hom_mat2d;
