@@ -121,11 +121,11 @@ namespace Operators
         {
             HObject eroRect = new HObject(), connRect, dilaRect, rectSub, select, calRects;
 
-            HTuple conbRc, hom_mat2d, poRow, poCol, poCenRow, poCenCol;
+            HTuple conbRc, hom_mat2d, poX, poY, poCenRow, poCenCol;
             hom_mat2d = 0;
 
-            double[] rowArr = new double[9];
-            double[] colArr = new double[9];
+            double[] xArr = new double[9];
+            double[] yArr = new double[9];
             HObject imgSelect, pic;
             try
             {
@@ -136,11 +136,11 @@ namespace Operators
                 LoadAll(out imgSelect, out pic);
                 for (int i = 0; i < 9; i++)
                 {
-                    rowArr[i] = realPoint[i * 2];
-                    colArr[i] = realPoint[i * 2 + 1];
+                    xArr[i] = realPoint[i * 2];
+                    yArr[i] = realPoint[i * 2 + 1];
                 }
-                poRow = new HTuple(rowArr);
-                poCol = new HTuple(colArr);
+                poX = new HTuple(xArr);
+                poY = new HTuple(yArr);
                 HOperatorSet.CopyObj(pic, out rectSub, 1, 1);
                 HOperatorSet.ReduceDomain(imgSelect, rectSub, out rectSub);
                 // Dots are taken as dark pixels, grey 0 to 150; this threshold and the area filter
@@ -181,7 +181,7 @@ namespace Operators
                     // Image columns are mapped to the entered X values and image rows to the entered
                     // Y values, as the calibrated measures pass columns as x and rows as y; each image
                     // dot is paired with the real point at the same index.
-                    HOperatorSet.VectorToHomMat2d(poCenCol, poCenRow, poRow, poCol, out hom_mat2d);
+                    HOperatorSet.VectorToHomMat2d(poCenCol, poCenRow, poX, poY, out hom_mat2d);
                     // The transform is stored under this operator's Name so other steps can look
                     // it up.
                     GlobalVars.calibList[Name] = hom_mat2d;
