@@ -355,15 +355,13 @@ namespace Operators
                     // asked for.
                     if (hv_Rows.Length > 0 && hv_Score.Length > 0 && hv_Score.D >= minScore)
                     {
-                        HTuple x, y, area;
-                        // Outputs come in area, row, column order, so x holds the row and y holds
-                        // the column.
-                        HOperatorSet.AreaCenter(ho_ModelRegion, out area, out x, out y);
+                        HTuple modelRow, modelCol, area;
+                        HOperatorSet.AreaCenter(ho_ModelRegion, out area, out modelRow, out modelCol);
                         HTuple newAngle;
 
                         // Rigid transform from the template region centre to the found pose,
                         // stored for later operators.
-                        HOperatorSet.VectorAngleToRigid(x, y, 0, hv_Rows, hv_Columns, hv_Angle, out newAngle);
+                        HOperatorSet.VectorAngleToRigid(modelRow, modelCol, 0, hv_Rows, hv_Columns, hv_Angle, out newAngle);
                         if (window != null)
                         {
                             HTuple m2d;
