@@ -357,11 +357,11 @@ namespace Operators
                     {
                         HTuple modelRow, modelCol, area;
                         HOperatorSet.AreaCenter(ho_ModelRegion, out area, out modelRow, out modelCol);
-                        HTuple newAngle;
+                        HTuple homMat2D;
 
                         // Rigid transform from the template region centre to the found pose,
                         // stored for later operators.
-                        HOperatorSet.VectorAngleToRigid(modelRow, modelCol, 0, hv_Rows, hv_Columns, hv_Angle, out newAngle);
+                        HOperatorSet.VectorAngleToRigid(modelRow, modelCol, 0, hv_Rows, hv_Columns, hv_Angle, out homMat2D);
                         if (window != null)
                         {
                             HTuple m2d;
@@ -381,7 +381,7 @@ namespace Operators
                         {
                             // Entry is row, column and the transform matrix, keyed by operator
                             // name.
-                            GlobalVars.ModelList[Name] = new HTuple[]{hv_Rows.D, hv_Columns.D, newAngle};
+                            GlobalVars.ModelList[Name] = new HTuple[]{hv_Rows.D, hv_Columns.D, homMat2D};
                             RecordResult(true, "", ho_Rectangle);
                         }
                     }
