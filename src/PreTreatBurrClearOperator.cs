@@ -93,14 +93,14 @@ namespace Operators
             try
             {
                 if (window == null) CalcTimeSW.Restart();
-                HObject image, imageReduc, imageEmphasize, imageResult, regionDynThresh, textLines, connectedRegion = null, selectedRegions = null;
+                HObject image, imageIlluminate, imageEmphasize, imageResult, regionDynThresh, textLines, connectedRegion = null, selectedRegions = null;
                 HObject tempObj, regionUnion,regionClosing,tempImg, tempRoi;
                 LoadAll(out tempImg, out tempRoi);
                 HOperatorSet.ReduceDomain(tempImg, tempRoi, out image);
                 // Fixed 80x80 illumination correction and difference-of-Gaussians emphasise fine
                 // line structure before thresholding.
-                HOperatorSet.Illuminate(image, out imageReduc, 80, 80, 0.5);
-                HOperatorSet.DiffOfGauss(imageReduc, out imageEmphasize, 8, 6);
+                HOperatorSet.Illuminate(image, out imageIlluminate, 80, 80, 0.5);
+                HOperatorSet.DiffOfGauss(imageIlluminate, out imageEmphasize, 8, 6);
                 HOperatorSet.Rgb1ToGray(imageEmphasize, out imageResult);
                 HOperatorSet.ScaleImageMax(imageResult, out imageResult);
                 HalconUtils.TraceDebug( window, imageResult, time, true);
