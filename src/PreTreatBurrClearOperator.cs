@@ -14,7 +14,7 @@ namespace Operators
     {
         private int minGray;
         private int maxGray;
-        private int radius;
+        private int threadWidth;
         private string fill;
         private int selectLow;
         private int selectHigh;
@@ -38,7 +38,7 @@ namespace Operators
         {
             minGray = 158;
             maxGray = 255;
-            radius = 120;
+            threadWidth = 120;
             selectHigh = 1000;  
             selectLow = 220;
             fill = "黑";
@@ -51,7 +51,7 @@ namespace Operators
             var para = new List<object>();
             para.Add(minGray);
             para.Add(maxGray);
-            para.Add(radius);
+            para.Add(threadWidth);
             para.Add(fill);
             para.Add(selectHigh);
             para.Add(selectLow);
@@ -67,7 +67,7 @@ namespace Operators
             {
                 minGray = Convert.ToInt32(para[0]);
                 maxGray = Convert.ToInt32(para[1]);
-                radius = Convert.ToInt32(para[2]);
+                threadWidth = Convert.ToInt32(para[2]);
                 fill = para[3].ToString();
                 selectHigh= Convert.ToInt32(para[4]);
                 selectLow = Convert.ToInt32(para[5]);
@@ -83,7 +83,7 @@ namespace Operators
             paras.clear();
             paras.addParameter("灰度起始", minGray, 0, 255, 1, new EventHandler(delegate(object sender, EventArgs e) { TrackBar obj = (TrackBar)sender; minGray = obj.Value; }));
             paras.addParameter("灰度结束", maxGray, 0, 255, 1, new EventHandler(delegate(object sender, EventArgs e) { TrackBar obj = (TrackBar)sender; maxGray = obj.Value; }));
-            paras.addParameter("单螺纹宽度", radius, 1,200, 1, new EventHandler(delegate(object sender, EventArgs e) { TrackBar obj = (TrackBar)sender; radius = obj.Value; }));
+            paras.addParameter("单螺纹宽度", threadWidth, 1,200, 1, new EventHandler(delegate(object sender, EventArgs e) { TrackBar obj = (TrackBar)sender; threadWidth = obj.Value; }));
             paras.addParameter("筛选低值", selectLow, 0, 9999, 1, new EventHandler(delegate(object sender, EventArgs e) { TrackBar obj = (TrackBar)sender; selectLow = obj.Value; }));
             paras.addParameter("筛选高值", selectHigh, 0, 9999, 1, new EventHandler(delegate(object sender, EventArgs e) { TrackBar obj = (TrackBar)sender; selectHigh = obj.Value; }));
             paras.addParameter("填充", fill, new string[] { "黑", "白", "不填充" }, new EventHandler(delegate(object sender, EventArgs e) { ComboBox obj = (ComboBox)sender; fill = (string)obj.SelectedItem; }));
@@ -113,7 +113,7 @@ namespace Operators
                 HOperatorSet.SelectShape(connectedRegion, out selectedRegions, "height", "and",selectLow, selectHigh);//根据长度进行筛选
                 // The "single thread width" setting caps region width, so wider blobs are not
                 // treated as threads.
-                HOperatorSet.SelectShape(selectedRegions, out selectedRegions, "width", "and", 0, radius);  //根据宽度进行筛选
+                HOperatorSet.SelectShape(selectedRegions, out selectedRegions, "width", "and", 0, threadWidth);  //根据宽度进行筛选
                 HOperatorSet.SelectShape(selectedRegions, out selectedRegions, "roundness", "and", 0,0.6); //根据圆度进行筛选
                 HOperatorSet.Union1(selectedRegions, out regionUnion);              //进行连通
                 HalconUtils.TraceDebug( window, regionUnion, time, false, "fill");
