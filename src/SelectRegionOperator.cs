@@ -82,16 +82,16 @@ namespace Operators
             {
                 if (window == null) { CalcTimeSW.Restart(); }
 
-                HObject curImage, ho_CopyRegion, ho_Reg, ho_RegionCopy, ho_Regions;
+                HObject curImage, ho_ImageReduced, ho_Reg, ho_RegionCopy, ho_Regions;
                 LoadAll(out curImage, out ho_Reg);
 
                 // Works on a copy so the stored input region stays unchanged.
                 HOperatorSet.CopyObj(ho_Reg, out ho_RegionCopy, 1, 1);
-                HOperatorSet.ReduceDomain(curImage, ho_RegionCopy, out ho_CopyRegion);
+                HOperatorSet.ReduceDomain(curImage, ho_RegionCopy, out ho_ImageReduced);
 
-                HalconUtils.TraceDebug(window, ho_CopyRegion, time);
+                HalconUtils.TraceDebug(window, ho_ImageReduced, time);
 
-                HOperatorSet.Threshold(ho_CopyRegion, out ho_RegionCopy, grayStart, grayEnd);
+                HOperatorSet.Threshold(ho_ImageReduced, out ho_RegionCopy, grayStart, grayEnd);
 
                 HalconUtils.TraceDebug(window, ho_RegionCopy, time);
 
