@@ -76,7 +76,7 @@ namespace Operators
                 HObject ho_ImageGray, ho_Region1, ho_RegionFillUp;
                 HObject ho_RegionOpening, ho_ConnectedRegions, ho_SelectedRegions;
                 HObject ho_RegionOpening2, ho_RegionDifference2, ho_ImageReduced;
-                HObject ho_Image, ho_Image0, ho_Image1_1;
+                HObject ho_Image, ho_Region0, ho_Image1_1;
                    
                 LoadAll(out ho_Image, out ho_ImageGray);
                 HOperatorSet.ReduceDomain(ho_Image, ho_ImageGray, out ho_ImageReduced);
@@ -95,26 +95,26 @@ namespace Operators
 
                 
                 // Stage two takes the largest bright blob at or above gray. Opening with 80x10
-                // keeps only parts at least 80 wide, so ho_Image0 holds the wide body.
+                // keeps only parts at least 80 wide, so ho_Region0 holds the wide body.
                 HOperatorSet.Threshold(ho_ImageReduced, out ho_Region1, gray, 255);
                 HOperatorSet.FillUp(ho_Region1, out ho_RegionFillUp);
                 HOperatorSet.OpeningRectangle1(ho_RegionFillUp, out ho_RegionOpening, 10, 10);
                 HOperatorSet.Connection(ho_RegionOpening, out ho_ConnectedRegions);
                 HOperatorSet.SelectShapeStd(ho_ConnectedRegions, out ho_SelectedRegions, "max_area", 100);
-                HOperatorSet.OpeningRectangle1(ho_SelectedRegions, out ho_Image0, 80, 10);
+                HOperatorSet.OpeningRectangle1(ho_SelectedRegions, out ho_Region0, 80, 10);
 
                 HalconUtils.TraceDebug(window, ho_ImageReduced, 10, true, "default");
-                HalconUtils.TraceDebug(window, ho_Image0, time, false, "default");
+                HalconUtils.TraceDebug(window, ho_Region0, time, false, "default");
 
                 // Removing the wide body leaves the narrower bright parts. These are opened 15x15,
                 // stretched vertically by dilation and boxed.
-                HOperatorSet.Difference(ho_RegionOpening, ho_Image0, out ho_RegionDifference2);
+                HOperatorSet.Difference(ho_RegionOpening, ho_Region0, out ho_RegionDifference2);
                 HOperatorSet.OpeningRectangle1(ho_RegionDifference2, out ho_RegionDifference2, 15, 15);
                 HOperatorSet.DilationRectangle1(ho_RegionDifference2, out ho_RegionDifference2, 3, 40);
-                HOperatorSet.ShapeTrans(ho_RegionDifference2, out ho_Image0, "rectangle1");
+                HOperatorSet.ShapeTrans(ho_RegionDifference2, out ho_Region0, "rectangle1");
                 // Only the part of that box inside the stage-one edge box is painted. This keeps
                 // the paint off areas with no strong edges.
-                HOperatorSet.Intersection(ho_RegionOpening2, ho_Image0, out ho_RegionDifference2);
+                HOperatorSet.Intersection(ho_RegionOpening2, ho_Region0, out ho_RegionDifference2);
 
                 HalconUtils.TraceDebug(window, ho_RegionDifference2, time, true, "default");
                 HalconUtils.TraceDebug(window, ho_ImageReduced, 10, true, "default");

@@ -96,8 +96,8 @@ namespace Operators
                 HObject ho_SelectedRegions, ho_RegionOpening2, ho_ImageReduced2;
                 HObject ho_RegionDynThresh, ho_Image, ho_ImageReduced;
                 HObject ho_RegionIntersection;
-                HObject ho_Image2_1, ho_Image2_2;
-                HObject ho_Image2_3, ho_Image3_1, ho_Image3_2;
+                HObject ho_Region2_1, ho_Region2_2;
+                HObject ho_Region2_3, ho_Region3_1, ho_Region3_2;
 
                 LoadAll(out ho_Image, out ho_ImageGray);
                 HOperatorSet.ReduceDomain(ho_Image, ho_ImageGray, out ho_ImageReduced);
@@ -111,26 +111,26 @@ namespace Operators
                 HOperatorSet.SelectShapeStd(ho_ConnectedRegions, out ho_SelectedRegions, "max_area", 100);
                 HOperatorSet.ClosingRectangle1(ho_SelectedRegions, out ho_SelectedRegions, 1, 10);
                 HOperatorSet.OpeningRectangle1(ho_SelectedRegions, out ho_RegionOpening2, 10, 20);
-                HOperatorSet.ShapeTrans(ho_RegionOpening2, out ho_Image2_1, "rectangle1");
-                HOperatorSet.DilationRectangle1(ho_Image2_1, out ho_Image2_2, 1, 40);
+                HOperatorSet.ShapeTrans(ho_RegionOpening2, out ho_Region2_1, "rectangle1");
+                HOperatorSet.DilationRectangle1(ho_Region2_1, out ho_Region2_2, 1, 40);
 
-                HalconUtils.TraceDebug(window, ho_Image2_1, time);
+                HalconUtils.TraceDebug(window, ho_Region2_1, time);
                 
-                HOperatorSet.ReduceDomain(ho_ImageReduced, ho_Image2_2, out ho_ImageReduced2);
+                HOperatorSet.ReduceDomain(ho_ImageReduced, ho_Region2_2, out ho_ImageReduced2);
                 // Marks pixels darker than their column neighbourhood by StdDevScale times the
                 // deviation, or by at least AbsThreshold gray levels.
                 HOperatorSet.VarThreshold(ho_ImageReduced2, out ho_RegionDynThresh, 1, width, StdDevScale, AbsThreshold, "dark");
                 // The 10x1 opening keeps only dark runs at least 10 pixels wide.
-                HOperatorSet.OpeningRectangle1(ho_RegionDynThresh, out ho_Image2_3, 10, 1);
+                HOperatorSet.OpeningRectangle1(ho_RegionDynThresh, out ho_Region2_3, 10, 1);
 
                 HalconUtils.TraceDebug(window, ho_ImageReduced2, 10, true, "default");
-                HalconUtils.TraceDebug(window, ho_Image2_3, time);
+                HalconUtils.TraceDebug(window, ho_Region2_3, time);
                 
-                HOperatorSet.Union2(ho_Image2_3, ho_Image2_1, out ho_Image2_1);
-                HOperatorSet.ShapeTrans(ho_Image2_1, out ho_Image2_2, "rectangle1");
+                HOperatorSet.Union2(ho_Region2_3, ho_Region2_1, out ho_Region2_1);
+                HOperatorSet.ShapeTrans(ho_Region2_1, out ho_Region2_2, "rectangle1");
  
                 HalconUtils.TraceDebug(window, ho_ImageReduced2, 10, true, "default");
-                HalconUtils.TraceDebug(window, ho_Image2_2, time);
+                HalconUtils.TraceDebug(window, ho_Region2_2, time);
                 
                 // A separate 200 threshold outlines the body. The paint box is clipped to it, so
                 // the paint never spreads past the body box.
@@ -138,9 +138,9 @@ namespace Operators
                 HOperatorSet.FillUp(ho_Region1, out ho_RegionFillUp);
                 HOperatorSet.ClosingRectangle1(ho_RegionFillUp, out ho_RegionOpening, 1, 15);
                 HOperatorSet.OpeningRectangle1(ho_RegionOpening, out ho_RegionErosion, 10, 20);
-                HOperatorSet.DilationRectangle1(ho_RegionErosion, out ho_Image3_1, 3, 30);
-                HOperatorSet.ShapeTrans(ho_Image3_1, out ho_Image3_2, "rectangle1");
-                HOperatorSet.Intersection(ho_Image2_2, ho_Image3_2, out ho_RegionIntersection);
+                HOperatorSet.DilationRectangle1(ho_RegionErosion, out ho_Region3_1, 3, 30);
+                HOperatorSet.ShapeTrans(ho_Region3_1, out ho_Region3_2, "rectangle1");
+                HOperatorSet.Intersection(ho_Region2_2, ho_Region3_2, out ho_RegionIntersection);
 
                 HalconUtils.TraceDebug(window, ho_RegionIntersection, time, true, "default");
                 HalconUtils.TraceDebug(window, ho_ImageReduced, 10, true, "default");
