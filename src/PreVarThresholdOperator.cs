@@ -52,7 +52,7 @@ namespace Operators
             try
             {
                 // Positional contract: the order must match GetParameters (width, height, scale,
-                // threshold, mode, radius). Lists of six or fewer entries leave every field
+                // threshold, mode, radius). Lists of fewer than six entries leave every field
                 // unchanged.
                 if (para.Count > 5)
                 {
