@@ -108,9 +108,9 @@ namespace Operators
                 if (window == null) { CalcTimeSW.Restart(); }
 
                 HObject curImage, ho_ImageReduced, ho_Region1, ho_ConnectedRegions;
-                HObject Region2, SelectedRegions, RegionUnion;
+                HObject roi, SelectedRegions, RegionUnion;
 
-                LoadAll(out curImage, out Region2);
+                LoadAll(out curImage, out roi);
 
                 // A label outside the table falls back to area.
                 HTuple feature2 = "area";
@@ -123,7 +123,7 @@ namespace Operators
                 else if (feature == "方度") { feature2 = "rectangularity"; }
                 else if (feature == "凸性") { feature2 = "convexity"; }
 
-                HOperatorSet.ReduceDomain(curImage, Region2, out ho_ImageReduced);
+                HOperatorSet.ReduceDomain(curImage, roi, out ho_ImageReduced);
                 HOperatorSet.Threshold(ho_ImageReduced, out ho_Region1, GrayBegin, GrayEnd);
 
                 HalconUtils.TraceDebug(window, ho_Region1, time, false, "fill");
