@@ -126,14 +126,14 @@ namespace Operators
 
             double[] xArr = new double[9];
             double[] yArr = new double[9];
-            HObject imgSelect, pic;
+            HObject imgSelect, roi;
             try
             {
                 if (window == null)
                 {
                     CalcTimeSW.Restart();
                 }
-                LoadAll(out imgSelect, out pic);
+                LoadAll(out imgSelect, out roi);
                 for (int i = 0; i < 9; i++)
                 {
                     xArr[i] = realPoint[i * 2];
@@ -141,7 +141,7 @@ namespace Operators
                 }
                 poX = new HTuple(xArr);
                 poY = new HTuple(yArr);
-                HOperatorSet.CopyObj(pic, out rectSub, 1, 1);
+                HOperatorSet.CopyObj(roi, out rectSub, 1, 1);
                 HOperatorSet.ReduceDomain(imgSelect, rectSub, out rectSub);
                 // Dots are taken as dark pixels, grey 0 to 150; this threshold and the area filter
                 // below must stay the same as in check9Points or the dialog and the run can
@@ -215,9 +215,9 @@ namespace Operators
         /// </summary>
         private bool check9Points()
         {
-            HObject eroRect, connRect, dilaRect, rectSub, select, src, imgSelect;
-            LoadAll(out imgSelect, out src);
-            HOperatorSet.ReduceDomain(imgSelect, src, out eroRect);
+            HObject eroRect, connRect, dilaRect, rectSub, select, roi, imgSelect;
+            LoadAll(out imgSelect, out roi);
+            HOperatorSet.ReduceDomain(imgSelect, roi, out eroRect);
             HOperatorSet.Threshold(eroRect, out imgSelect, 0, 150);
             if (modelType == "方形九点")
             {
