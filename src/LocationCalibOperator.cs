@@ -119,10 +119,9 @@ namespace Operators
         /// </summary>
         public override void Calculate(HWindowPlusControl window = null, int time = 0)
         {
-            HObject eroRect = new HObject(), connRect, dilaRect, rectSub, select, calRects;
+            HObject eroRect, connRect, dilaRect, rectSub, select, calRects;
 
             HTuple conbRc, hom_mat2d, poX, poY, poCenRow, poCenCol;
-            hom_mat2d = 0;
 
             double[] xArr = new double[9];
             double[] yArr = new double[9];
