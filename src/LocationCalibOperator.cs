@@ -119,29 +119,28 @@ namespace Operators
         /// </summary>
         public override void Calculate(HWindowPlusControl window = null, int time = 0)
         {
-            HObject eroRect = new HObject(), connRect, dilaRect, rectSub, select, calRects;
+            HObject eroRect, connRect, dilaRect, rectSub, select, calRects;
 
-            HTuple conbRc, hom_mat2d, poRow, poCol, poCenRow, poCenCol;
-            hom_mat2d = 0;
+            HTuple conbRc, hom_mat2d, poX, poY, poCenRow, poCenCol;
 
-            double[] rowArr = new double[9];
-            double[] colArr = new double[9];
-            HObject imgSelect, pic;
+            double[] xArr = new double[9];
+            double[] yArr = new double[9];
+            HObject imgSelect, roi;
             try
             {
                 if (window == null)
                 {
                     CalcTimeSW.Restart();
                 }
-                LoadAll(out imgSelect, out pic);
+                LoadAll(out imgSelect, out roi);
                 for (int i = 0; i < 9; i++)
                 {
-                    rowArr[i] = realPoint[i * 2];
-                    colArr[i] = realPoint[i * 2 + 1];
+                    xArr[i] = realPoint[i * 2];
+                    yArr[i] = realPoint[i * 2 + 1];
                 }
-                poRow = new HTuple(rowArr);
-                poCol = new HTuple(colArr);
-                HOperatorSet.CopyObj(pic, out rectSub, 1, 1);
+                poX = new HTuple(xArr);
+                poY = new HTuple(yArr);
+                HOperatorSet.CopyObj(roi, out rectSub, 1, 1);
                 HOperatorSet.ReduceDomain(imgSelect, rectSub, out rectSub);
                 // Dots are taken as dark pixels, grey 0 to 150; this threshold and the area filter
                 // below must stay the same as in check9Points or the dialog and the run can
@@ -171,19 +170,17 @@ namespace Operators
                     // match the order the real points were entered in; otherwise the pairs are
                     // mismatched.
                     HOperatorSet.SortRegion(select, out calRects, "character", "true", "row");
-                    // AreaCenter returns row before column, so poCenCol here receives the row and
-                    // poCenRow the column despite their names.
-                    HOperatorSet.AreaCenter(calRects, out conbRc, out poCenCol, out poCenRow);
+                    HOperatorSet.AreaCenter(calRects, out conbRc, out poCenRow, out poCenCol);
 
                     if (window != null)
                     {
-                        HOperatorSet.GenCrossContourXld(out eroRect, poCenCol, poCenRow, 6, 0.785398);
+                        HOperatorSet.GenCrossContourXld(out eroRect, poCenRow, poCenCol, 6, 0.785398);
                         HalconUtils.TraceDebug(window, eroRect, time, false);
                     }
                     // Image columns are mapped to the entered X values and image rows to the entered
                     // Y values, as the calibrated measures pass columns as x and rows as y; each image
                     // dot is paired with the real point at the same index.
-                    HOperatorSet.VectorToHomMat2d(poCenRow, poCenCol, poRow, poCol, out hom_mat2d);
+                    HOperatorSet.VectorToHomMat2d(poCenCol, poCenRow, poX, poY, out hom_mat2d);
                     // The transform is stored under this operator's Name so other steps can look
                     // it up.
                     GlobalVars.calibList[Name] = hom_mat2d;
@@ -217,9 +214,9 @@ namespace Operators
         /// </summary>
         private bool check9Points()
         {
-            HObject eroRect, connRect, dilaRect, rectSub, select, src, imgSelect;
-            LoadAll(out imgSelect, out src);
-            HOperatorSet.ReduceDomain(imgSelect, src, out eroRect);
+            HObject eroRect, connRect, dilaRect, rectSub, select, roi, imgSelect;
+            LoadAll(out imgSelect, out roi);
+            HOperatorSet.ReduceDomain(imgSelect, roi, out eroRect);
             HOperatorSet.Threshold(eroRect, out imgSelect, 0, 150);
             if (modelType == "方形九点")
             {

@@ -90,7 +90,7 @@ namespace Operators
             }
             // In create mode greediness holds a contrast value from 0 to 160. Calculate sends 0 as
             // "auto".
-            paras.addParameter("对比度", (double)greediness, 0, 160, 1,
+            paras.addParameter("对比度", greediness, 0, 160, 1,
                 delegate(Object sender, EventArgs e)
                 {
                     NumericUpDown box = (NumericUpDown)sender;
@@ -99,7 +99,7 @@ namespace Operators
             );
 
             // In create mode minScore holds a minimum contrast. Calculate sends 0 as "auto".
-            paras.addParameter("最小对比度", (double)minScore, 0, 160, 1,
+            paras.addParameter("最小对比度", minScore, 0, 160, 1,
                 delegate(Object sender, EventArgs e)
                 {
                     NumericUpDown box = (NumericUpDown)sender;
@@ -118,8 +118,7 @@ namespace Operators
                 delegate(Object sender, EventArgs e)
                 {
                     ComboBox box = (ComboBox)sender;
-                    String modeStr = (String)box.SelectedItem;
-                    subPixel = modeStr;
+                    subPixel = (String)box.SelectedItem;
                 }
             );
         }
@@ -137,7 +136,7 @@ namespace Operators
                 greediness = 0.9;
             if (minScore > 1)
                 minScore = 0.6;
-            paras.addParameter("贪婪系数", (double)greediness, 0, 1, 0.1,
+            paras.addParameter("贪婪系数", greediness, 0, 1, 0.1,
                 delegate(Object sender, EventArgs e)
                 {
                     NumericUpDown box = (NumericUpDown)sender;
@@ -145,7 +144,7 @@ namespace Operators
                 }
             );
             
-            paras.addParameter("最小得分", (double)minScore, 0, 1, 0.1,
+            paras.addParameter("最小得分", minScore, 0, 1, 0.1,
                 delegate(Object sender, EventArgs e)
                 {
                     NumericUpDown box = (NumericUpDown)sender;
@@ -156,8 +155,7 @@ namespace Operators
                 delegate(Object sender, EventArgs e)
                 {
                     ComboBox box = (ComboBox)sender;
-                    String modeStr = (String)box.SelectedItem;
-                    subPixel = modeStr;
+                    subPixel = (String)box.SelectedItem;
                 }
             );
         }
@@ -357,15 +355,13 @@ namespace Operators
                     // asked for.
                     if (hv_Rows.Length > 0 && hv_Score.Length > 0 && hv_Score.D >= minScore)
                     {
-                        HTuple x, y, area;
-                        // Outputs come in area, row, column order, so x holds the row and y holds
-                        // the column.
-                        HOperatorSet.AreaCenter(ho_ModelRegion, out area, out x, out y);
-                        HTuple newAngle;
+                        HTuple modelRow, modelCol, area;
+                        HOperatorSet.AreaCenter(ho_ModelRegion, out area, out modelRow, out modelCol);
+                        HTuple homMat2D;
 
                         // Rigid transform from the template region centre to the found pose,
                         // stored for later operators.
-                        HOperatorSet.VectorAngleToRigid(x, y, 0, hv_Rows, hv_Columns, hv_Angle, out newAngle);
+                        HOperatorSet.VectorAngleToRigid(modelRow, modelCol, 0, hv_Rows, hv_Columns, hv_Angle, out homMat2D);
                         if (window != null)
                         {
                             HTuple m2d;
@@ -385,7 +381,7 @@ namespace Operators
                         {
                             // Entry is row, column and the transform matrix, keyed by operator
                             // name.
-                            GlobalVars.ModelList[Name] = new HTuple[]{hv_Rows.D, hv_Columns.D, newAngle};
+                            GlobalVars.ModelList[Name] = new HTuple[]{hv_Rows.D, hv_Columns.D, homMat2D};
                             RecordResult(true, "", ho_Rectangle);
                         }
                     }
