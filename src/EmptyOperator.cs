@@ -344,8 +344,8 @@ namespace Operators
             // the image is used.
             if (mROI == null)
             {
-                HOperatorSet.GetImageSize(mImg, out HTuple height, out HTuple width);
-                HOperatorSet.GenRectangle1(out mROI, 0, 0, width, height);
+                HOperatorSet.GetImageSize(mImg, out HTuple width, out HTuple height);
+                HOperatorSet.GenRectangle1(out mROI, 0, 0, height, width);
             }
             // The model transform is applied after the fallback, so the fallback rectangle moves
             // with the model too.
