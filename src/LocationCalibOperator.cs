@@ -121,7 +121,7 @@ namespace Operators
         {
             HObject eroRect, connRect, dilaRect, rectSub, select, calRects;
 
-            HTuple conbRc, hom_mat2d, poX, poY, poCenRow, poCenCol;
+            HTuple area, hom_mat2d, poX, poY, poCenRow, poCenCol;
 
             double[] xArr = new double[9];
             double[] yArr = new double[9];
@@ -170,7 +170,7 @@ namespace Operators
                     // match the order the real points were entered in; otherwise the pairs are
                     // mismatched.
                     HOperatorSet.SortRegion(select, out calRects, "character", "true", "row");
-                    HOperatorSet.AreaCenter(calRects, out conbRc, out poCenRow, out poCenCol);
+                    HOperatorSet.AreaCenter(calRects, out area, out poCenRow, out poCenCol);
 
                     if (window != null)
                     {
